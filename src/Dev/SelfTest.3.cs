@@ -15,6 +15,14 @@ namespace ElderDragons.Dev
 {
     public partial class SelfTest : MonoBehaviour
     {
+        // One recorded frame of a flight: times, camera, dragon, claws, load and body.
+        private struct Frame
+        {
+            public float T, Dt, FixedT;
+            public Vector3 Cam, Dragon, Claw, Load, Eye, Body, Vel;
+            public Quaternion CamRot, DragonRot, LoadRot;
+        }
+
         /// <summary>
         /// Only the four most frequent entries are listed, most frequent first.
         /// </summary>

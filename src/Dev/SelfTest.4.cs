@@ -60,7 +60,7 @@ namespace ElderDragons.Dev
             yield return StartCoroutine(Stage(0));
             var c = _stage;
 
-            var due = SpawnTame("Dragon_Lightning_4", c + new Vector3(10, 0, 12), 180f, due: 120, raised: true);
+            var due = SpawnTame("Dragon_Lightning_4", c + new Vector3(10, 0, 12), 180f, age: 120, full: true);
             var dueE = Elder.For(due);
             yield return WaitFor(() => dueE != null && dueE.Awakened, 15f);
             Check(dueE != null && dueE.Awakened && dueE.OwnerId == m.GetPlayerID(), "a last-stage dragon awakens on the client and answers it");

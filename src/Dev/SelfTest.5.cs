@@ -219,7 +219,7 @@ namespace ElderDragons.Dev
         }
 
         // placed on the map's ground; age is set by moving the spawn time in its save data back
-        Character SpawnTame(string prefab, Vector3 at, float yaw = 0, double age = 0, bool tame = true)
+        Character SpawnTame(string prefab, Vector3 at, float yaw = 0, double age = 0, bool full = true)
         {
             GameObject prefab2 = ZNetScene.instance.GetPrefab(prefab);
             if (prefab2 == null) { Note($"spawn: no prefab {prefab}"); return null; }
@@ -228,7 +228,7 @@ namespace ElderDragons.Dev
             _spawned.Add(g);
             Character c = g.GetComponent<Character>();
             ZNetView n = g.GetComponent<ZNetView>();
-            if (tame)
+            if (full)
             {
                 Tameable t = g.GetComponent<Tameable>();
                 if (t != null) t.Tame();

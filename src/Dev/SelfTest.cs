@@ -334,7 +334,7 @@ namespace ElderDragons.Dev
             }
         }
 
-        GameObject Drop(string item, Vector3 at, int stack)
+        GameObject Drop(string item, Vector3 at, int stack = 1)
         {
             GameObject prefab = ObjectDB.instance.GetItemPrefab(item);
             if (prefab == null) return null;

@@ -81,8 +81,8 @@ namespace ElderDragons.Gameplay
             Kind = _player != null ? Elder.Hold.Player
                  : _character != null ? Elder.Hold.Creature
                  : _item != null ? Elder.Hold.Item
-                 : GetComponent<Vagon>() != null ? Elder.Hold.Vagon
-                 : Elder.Hold.Other;
+                 : GetComponent<Vagon>() != null ? Elder.Hold.Cart
+                 : Elder.Hold.Log;
 
             // Hang below the parking point: a player is picked up by the shoulders, carried items are spread into a
             // small cluster of spots under the claws, and anything else hangs straight off the claw point.

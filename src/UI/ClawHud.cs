@@ -51,7 +51,7 @@ namespace ElderDragons.UI
                 return key + Lang.T("ed_claw_letgo", what);
             }
             var t = e.FindTarget();
-            if (t.Kind == Elder.CandidateKind.None)
+            if (t.Kind == Elder.Hold.None)
                 return "<color=#bbbbbb>" + Lang.T("ed_claw_none") + "</color>";
             return key + Lang.T("ed_claw_grab", t.Name);
         }
