@@ -1,0 +1,423 @@
+// Stand-in for the Unity engine (UnityEngine.dll): Object, GameObject, Component, Behaviour, MonoBehaviour and Instantiate.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+
+namespace UnityEngine
+{
+    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsInactive { Exclude, Include }
+    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
+
+    public class Object
+    {
+        static int s_nextId;
+        internal int m_id = ++s_nextId;
+        internal bool m_dead;
+        string m_name = "";
+        public virtual string name { get => m_name; set => m_name = value ?? ""; }
+        public HideFlags hideFlags { get; set; }
+        public int GetInstanceID() => m_id;
+        public override string ToString() => name + " (" + GetType().FullName + ")";
+        public override bool Equals(object other) => other is Object o ? ReferenceEquals(this, o) : other == null && m_dead;
+        public override int GetHashCode() => m_id;
+        internal virtual Object CopyAsset() => (Object)MemberwiseClone();
+
+        static bool Gone(Object o) => ReferenceEquals(o, null) || o.m_dead;
+        public static bool operator ==(Object a, Object b) => Gone(a) || Gone(b) ? Gone(a) && Gone(b) : ReferenceEquals(a, b);
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public static implicit operator bool(Object o) => !Gone(o);
+
+        public static void Destroy(Object obj) => Destroy(obj, 0f);
+        public static void Destroy(Object obj, float t) { if (!Gone(obj)) Engine.QueueDestroy(obj, t); }
+        public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Engine.DestroyNow(obj);
+        // Nothing is unloaded between scenes here, so every object already lives on.
+        public static void DontDestroyOnLoad(Object target) { if (target is Component c) c.gameObject.m_keep = true; else if (target is GameObject g) g.m_keep = true; }
+
+        public static Object Instantiate(Object original) => Clone(original, null, false, null);
+        public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, null);
+        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Clone(original, parent, instantiateInWorldSpace, null);
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, false, new Pose(position, rotation));
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Clone(original, parent, false, new Pose(position, rotation));
+        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, worldPositionStays, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, false, new Pose(position, rotation));
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, false, new Pose(position, rotation));
+
+        public static T FindObjectOfType<T>() where T : Object => FindAll(typeof(T), false).OfType<T>().FirstOrDefault();
+        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindAll(typeof(T), includeInactive).OfType<T>().FirstOrDefault();
+        public static T[] FindObjectsOfType<T>() where T : Object => FindAll(typeof(T), false).OfType<T>().ToArray();
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindAll(typeof(T), includeInactive).OfType<T>().ToArray();
+        public static Object[] FindObjectsOfType(Type type) => FindAll(type, false).ToArray();
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
+        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
+        {
+            var all = FindAll(typeof(T), findObjectsInactive == FindObjectsInactive.Include).OfType<T>();
+            return (sortMode == FindObjectsSortMode.InstanceID ? all.OrderBy(o => o.m_id) : all).ToArray();
+        }
+        public static T FindFirstObjectByType<T>() where T : Object => FindAll(typeof(T), false).OfType<T>().FirstOrDefault();
+        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
+
+        static IEnumerable<Object> FindAll(Type type, bool includeInactive)
+        {
+            foreach (var go in Engine.s_objects.ToArray())
+            {
+                if (go.m_dead || !(includeInactive || go.m_live)) continue;
+                if (type.IsAssignableFrom(typeof(GameObject))) yield return go;
+                foreach (var c in go.m_comps.ToArray()) if (type.IsInstanceOfType(c) && !c.m_dead) yield return c;
+            }
+        }
+
+        // Instantiate: GameObjects (with a Component picking its GameObject) are cloned as a hierarchy, every
+        // component's serialized fields copied deep, references into the original re-pointed into the clone.
+        // Any other Object (Material, Mesh, ...) is copied field by field.
+        static Object Clone(Object original, Transform parent, bool worldStays, Pose? pose)
+        {
+            if (Gone(original)) throw new ArgumentException("The Object you want to instantiate is null.");
+            GameObject src = original as GameObject ?? (original as Component)?.gameObject;
+            if (src == null)
+            {
+                var copy = original.CopyAsset();
+                copy.m_id = ++s_nextId; copy.name = original.name + "(Clone)";
+                return copy;
+            }
+            var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
+            var root = CloneTree(src, map);
+            foreach (var pair in map.ToArray())
+                if (pair.Key is Component c) Serial.CopyFields(c, pair.Value, map);
+            root.name = src.name + "(Clone)";
+            var t = root.m_transform; var st = src.m_transform;
+            if (pose.HasValue) { t.m_lp = pose.Value.position; t.m_lr = pose.Value.rotation; }
+            else if (parent == null || worldStays) { t.m_lp = st.position; t.m_lr = st.rotation; }
+            if (parent != null) t.SetParent(parent, pose.HasValue || worldStays);
+            foreach (var go in map.Keys.OfType<GameObject>()) Engine.Register((GameObject)map[go]);
+            Engine.Refresh(root);
+            return map[original];
+        }
+        static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
+        {
+            var go = new GameObject(src.name, false) { m_layer = src.m_layer, m_tag = src.m_tag, m_activeSelf = src.m_activeSelf, hideFlags = src.hideFlags };
+            var st = src.m_transform;
+            if (st.GetType() != typeof(Transform)) go.AddComponent(st.GetType());
+            var t = go.m_transform;
+            map[src] = go; map[st] = t;
+            t.m_lp = st.m_lp; t.m_lr = st.m_lr; t.m_ls = st.m_ls;
+            foreach (var c in src.m_comps)
+            {
+                if (c is Transform || c.m_dead) continue;
+                var cc = (Component)Activator.CreateInstance(c.GetType(), true);
+                cc.m_go = go; go.m_comps.Add(cc); map[c] = cc;
+                if (c is Behaviour b) ((Behaviour)cc).m_enabled = b.m_enabled;
+            }
+            foreach (var child in st.m_children)
+            {
+                var ct = CloneTree(child.gameObject, map).m_transform;
+                ct.m_parent = t; t.m_children.Add(ct);
+            }
+            return go;
+        }
+    }
+
+    // Unity's serialization rules, as far as Instantiate needs them.
+    static class Serial
+    {
+        static readonly Assembly s_engine = typeof(Object).Assembly;
+        static readonly Dictionary<Type, FieldInfo[]> s_fields = new Dictionary<Type, FieldInfo[]>();
+
+        static FieldInfo[] Fields(Type type)
+        {
+            lock (s_fields)
+            {
+                if (s_fields.TryGetValue(type, out var fs)) return fs;
+                var list = new List<FieldInfo>();
+                for (var t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != typeof(Object) && t != typeof(object); t = t.BaseType)
+                    foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        if (t.Assembly == s_engine ? !f.IsDefined(typeof(NonSerializedAttribute)) : IsSerialized(f)) list.Add(f);
+                return s_fields[type] = list.ToArray();
+            }
+        }
+        static bool IsSerialized(FieldInfo f) => !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute)) && !f.IsLiteral
+            && (f.IsPublic || f.IsDefined(typeof(SerializeField)) || f.IsDefined(typeof(SerializeReference))) && SerializableType(f.FieldType);
+        static bool SerializableType(Type t)
+        {
+            if (t.IsArray) return t.GetArrayRank() == 1 && SerializableType(t.GetElementType());
+            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return SerializableType(t.GetGenericArguments()[0]);
+            if (t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)) return true;
+            if (t.Assembly == s_engine) return t.IsValueType;
+            if (t.Assembly == typeof(object).Assembly || typeof(Delegate).IsAssignableFrom(t) || t.IsAbstract || t.IsInterface) return false;
+            return t.IsDefined(typeof(SerializableAttribute), false);
+        }
+        public static void CopyFields(object src, object dst, Dictionary<Object, Object> map, int depth = 0)
+        {
+            foreach (var f in Fields(src.GetType())) f.SetValue(dst, Value(f.GetValue(src), map, depth));
+        }
+        static object Value(object v, Dictionary<Object, Object> map, int depth)
+        {
+            switch (v)
+            {
+                case null: return null;
+                case Object o: return map.TryGetValue(o, out var c) ? c : o;
+                case string _: return v;
+                case Array a:
+                    var arr = Array.CreateInstance(a.GetType().GetElementType(), a.Length);
+                    for (int i = 0; i < a.Length; i++) arr.SetValue(Value(a.GetValue(i), map, depth), i);
+                    return arr;
+                case IList l when v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>):
+                    var nl = (IList)Activator.CreateInstance(v.GetType());
+                    foreach (var x in l) nl.Add(Value(x, map, depth));
+                    return nl;
+            }
+            var t = v.GetType();
+            // Other collections only come from the engine's own components, each clone gets its own copy.
+            if (v is IEnumerable && t.IsGenericType && t.Assembly == typeof(object).Assembly) return Activator.CreateInstance(t, v);
+            if (t.IsPrimitive || t.IsEnum || t.Assembly == s_engine || t.Assembly == typeof(object).Assembly) return v;
+            if (depth > 8) return t.IsValueType ? v : null;
+            var n = t.IsValueType || t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null
+                ? RuntimeHelpers.GetUninitializedObject(t) : Activator.CreateInstance(t, true);
+            if (t.IsValueType) foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)) f.SetValue(n, f.GetValue(v));
+            CopyFields(v, n, map, depth + 1);
+            return n;
+        }
+    }
+
+    public sealed class GameObject : Object
+    {
+        internal readonly List<Component> m_comps = new List<Component>();
+        internal Transform m_transform;
+        internal bool m_activeSelf = true, m_live, m_keep;
+        internal int m_layer;
+        internal string m_tag = "Untagged";
+
+        public GameObject() : this("New Game Object") { }
+        public GameObject(string name) : this(name, false) { Engine.Register(this); Engine.Refresh(this); }
+        public GameObject(string name, params Type[] components) : this(name) { foreach (var t in components) AddComponent(t); }
+        internal GameObject(string name, bool _)
+        {
+            this.name = name;
+            m_transform = new Transform { m_go = this };
+            m_comps.Add(m_transform);
+        }
+
+        public GameObject gameObject => this;
+        public Transform transform => m_transform;
+        public int layer { get => m_layer; set => m_layer = value; }
+        public string tag { get => m_tag; set => m_tag = value; }
+        public bool isStatic { get; set; }
+        public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
+        public bool activeSelf => m_activeSelf;
+        public bool activeInHierarchy => m_live;
+        public void SetActive(bool value)
+        {
+            if (m_dead || m_activeSelf == value) return;
+            m_activeSelf = value;
+            Engine.Refresh(this);
+        }
+        public bool CompareTag(string tag) => m_tag == tag;
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+        public Component AddComponent(Type componentType)
+        {
+            if (typeof(Transform).IsAssignableFrom(componentType))
+            {
+                // A RectTransform takes the place of the plain Transform.
+                if (componentType.IsInstanceOfType(m_transform)) return m_transform;
+                var old = m_transform;
+                var nt = (Transform)Activator.CreateInstance(componentType, true);
+                nt.m_go = this; nt.m_lp = old.m_lp; nt.m_lr = old.m_lr; nt.m_ls = old.m_ls; nt.m_parent = old.m_parent;
+                if (old.m_parent != null) old.m_parent.m_children[old.m_parent.m_children.IndexOf(old)] = nt;
+                foreach (var ch in old.m_children) ch.m_parent = nt;
+                nt.m_children.AddRange(old.m_children);
+                m_comps[0] = m_transform = nt; old.m_dead = true;
+                return nt;
+            }
+            foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
+                foreach (var need in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
+                    if (need != null && GetComponent(need) == null) AddComponent(need);
+            var c = (Component)Activator.CreateInstance(componentType, true);
+            c.m_go = this;
+            m_comps.Add(c);
+            Engine.Added(c);
+            return c;
+        }
+
+        public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
+        public Component GetComponent(Type type) { foreach (var c in m_comps) if (type.IsInstanceOfType(c)) return c; return null; }
+        public Component GetComponent(string type) { foreach (var c in m_comps) if (c.GetType().Name == type) return c; return null; }
+        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
+        public T[] GetComponents<T>() => m_comps.OfType<T>().ToArray();
+        public Component[] GetComponents(Type type) => m_comps.Where(type.IsInstanceOfType).ToArray();
+        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(m_comps.OfType<T>()); }
+
+        IEnumerable<GameObject> Down(bool includeInactive)
+        {
+            if (!includeInactive && !m_live) yield break;
+            yield return this;
+            foreach (var ch in m_transform.m_children.ToArray())
+                foreach (var g in ch.gameObject.Down(includeInactive)) yield return g;
+        }
+        IEnumerable<GameObject> Up(bool includeInactive)
+        {
+            for (var t = m_transform; t != null; t = t.m_parent)
+                if (includeInactive || t.gameObject.m_live) yield return t.gameObject;
+        }
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => Down(includeInactive).SelectMany(g => g.m_comps).OfType<T>().FirstOrDefault();
+        public Component GetComponentInChildren(Type type, bool includeInactive = false) => Down(includeInactive).SelectMany(g => g.m_comps).FirstOrDefault(type.IsInstanceOfType);
+        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => Down(includeInactive).SelectMany(g => g.m_comps).OfType<T>().ToArray();
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { result.Clear(); result.AddRange(GetComponentsInChildren<T>(includeInactive)); }
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Down(includeInactive).SelectMany(g => g.m_comps).Where(type.IsInstanceOfType).ToArray();
+        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>(bool includeInactive) => Up(includeInactive).SelectMany(g => g.m_comps).OfType<T>().FirstOrDefault();
+        public Component GetComponentInParent(Type type, bool includeInactive = false) => Up(includeInactive).SelectMany(g => g.m_comps).FirstOrDefault(type.IsInstanceOfType);
+        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
+        public T[] GetComponentsInParent<T>(bool includeInactive) => Up(includeInactive).SelectMany(g => g.m_comps).OfType<T>().ToArray();
+
+        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
+        {
+            bool any = false;
+            foreach (var c in m_comps.OfType<MonoBehaviour>().ToArray())
+            {
+                var m = c.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                    .FirstOrDefault(x => x.Name == methodName && x.GetParameters().Length <= 1);
+                if (m == null) continue;
+                any = true;
+                Engine.Call(c, m, m.GetParameters().Length == 1 ? new[] { value } : null);
+            }
+            if (!any && options == SendMessageOptions.RequireReceiver) Debug.LogError("SendMessage " + methodName + " has no receiver!");
+        }
+
+        public static GameObject Find(string name)
+        {
+            if (name.Contains('/'))
+            {
+                var parts = name.TrimStart('/').Split('/', 2);
+                foreach (var go in Engine.s_objects.ToArray())
+                    if (go.m_live && go.m_transform.m_parent == null && go.name == parts[0])
+                    {
+                        var t = go.m_transform.Find(parts[1]);
+                        if (t != null && t.gameObject.m_live) return t.gameObject;
+                    }
+                return null;
+            }
+            foreach (var go in Engine.s_objects.ToArray()) if (go.m_live && !go.m_dead && go.name == name) return go;
+            return null;
+        }
+        public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.s_objects.Where(g => g.m_live && !g.m_dead && g.m_tag == tag).ToArray();
+        public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
+    }
+
+    public class Component : Object
+    {
+        internal GameObject m_go;
+        public GameObject gameObject => m_go;
+        public Transform transform => m_go?.m_transform;
+        public override string name { get => m_go != null ? m_go.name : base.name; set { if (m_go != null) m_go.name = value; else base.name = value; } }
+        public string tag { get => m_go.tag; set => m_go.tag = value; }
+        public bool CompareTag(string tag) => m_go.CompareTag(tag);
+        public T GetComponent<T>() => m_go.GetComponent<T>();
+        public Component GetComponent(Type type) => m_go.GetComponent(type);
+        public Component GetComponent(string type) => m_go.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => m_go.TryGetComponent(out component);
+        public T[] GetComponents<T>() => m_go.GetComponents<T>();
+        public Component[] GetComponents(Type type) => m_go.GetComponents(type);
+        public void GetComponents<T>(List<T> results) => m_go.GetComponents(results);
+        public T GetComponentInChildren<T>() => m_go.GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => m_go.GetComponentInChildren<T>(includeInactive);
+        public Component GetComponentInChildren(Type type, bool includeInactive = false) => m_go.GetComponentInChildren(type, includeInactive);
+        public T[] GetComponentsInChildren<T>() => m_go.GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => m_go.GetComponentsInChildren<T>(includeInactive);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => m_go.GetComponentsInChildren(includeInactive, result);
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => m_go.GetComponentsInChildren(type, includeInactive);
+        public T GetComponentInParent<T>() => m_go.GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>(bool includeInactive) => m_go.GetComponentInParent<T>(includeInactive);
+        public Component GetComponentInParent(Type type, bool includeInactive = false) => m_go.GetComponentInParent(type, includeInactive);
+        public T[] GetComponentsInParent<T>() => m_go.GetComponentsInParent<T>(false);
+        public T[] GetComponentsInParent<T>(bool includeInactive) => m_go.GetComponentsInParent<T>(includeInactive);
+        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => m_go.SendMessage(methodName, value, options);
+    }
+
+    public class Behaviour : Component
+    {
+        internal bool m_enabled = true;
+        public bool enabled
+        {
+            get => m_enabled;
+            set { if (m_enabled == value) return; m_enabled = value; if (this is MonoBehaviour mb) Engine.EnabledChanged(mb); }
+        }
+        public bool isActiveAndEnabled => m_enabled && m_go != null && m_go.m_live;
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        internal bool m_awoken, m_started, m_onEnabled, m_queued;
+        internal int m_seq;
+        public bool useGUILayout { get; set; } = true;
+        public static void print(object message) => Debug.Log(message);
+
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            if (routine == null) throw new NullReferenceException("routine is null");
+            if (m_go == null || !m_go.m_live)
+            {
+                Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
+                return null;
+            }
+            return Coroutine.Start(this, routine);
+        }
+        public Coroutine StartCoroutine(string methodName, object value = null)
+        {
+            var m = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            var r = (IEnumerator)m.Invoke(this, m.GetParameters().Length == 1 ? new[] { value } : null);
+            var co = StartCoroutine(r);
+            if (co != null) co.m_method = methodName;
+            return co;
+        }
+        public void StopCoroutine(Coroutine routine) { if (routine != null && routine.m_owner == this) routine.Stop(); }
+        public void StopCoroutine(IEnumerator routine) { foreach (var c in Coroutine.s_all.ToArray()) if (c.m_owner == this && c.m_root == routine) c.Stop(); }
+        public void StopCoroutine(string methodName) { foreach (var c in Coroutine.s_all.ToArray()) if (c.m_owner == this && c.m_method == methodName) c.Stop(); }
+        public void StopAllCoroutines() => Coroutine.StopAll(this);
+
+        public void Invoke(string methodName, float time) => Engine.s_invokes.Add(new Engine.Invocation { owner = this, method = methodName, due = Time.timeAsDouble + time, rate = -1 });
+        public void InvokeRepeating(string methodName, float time, float repeatRate) =>
+            Engine.s_invokes.Add(new Engine.Invocation { owner = this, method = methodName, due = Time.timeAsDouble + time, rate = repeatRate });
+        public void CancelInvoke() => Engine.s_invokes.RemoveAll(i => i.owner == this);
+        public void CancelInvoke(string methodName) => Engine.s_invokes.RemoveAll(i => i.owner == this && i.method == methodName);
+        public bool IsInvoking() => Engine.s_invokes.Any(i => i.owner == this);
+        public bool IsInvoking(string methodName) => Engine.s_invokes.Any(i => i.owner == this && i.method == methodName);
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class DefaultExecutionOrder : Attribute
+    {
+        public DefaultExecutionOrder(int order) { this.order = order; }
+        public int order { get; }
+    }
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public Type m_Type0, m_Type1, m_Type2;
+        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
+        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) { m_Type1 = requiredComponent2; }
+        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2) { m_Type2 = requiredComponent3; }
+    }
+    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
+    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeReference : Attribute { }
+    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
+    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
+    [AttributeUsage(AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public readonly string header; public HeaderAttribute(string header) { this.header = header; } }
+    [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public readonly string tooltip; public TooltipAttribute(string tooltip) { this.tooltip = tooltip; } }
+    [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public readonly float min, max; public RangeAttribute(float min, float max) { this.min = min; this.max = max; } }
+
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
+        public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);
+    }
+}

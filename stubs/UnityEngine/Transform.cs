@@ -1,0 +1,137 @@
+// Stand-in for the Unity engine (UnityEngine.dll): the transform hierarchy (local and world position, rotation and scale).
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Transform : Component, IEnumerable
+    {
+        internal Vector3 m_lp, m_ls = Vector3.one;
+        internal Quaternion m_lr = Quaternion.identity;
+        [System.NonSerialized] internal Transform m_parent;
+        [System.NonSerialized] internal readonly List<Transform> m_children = new List<Transform>();
+
+        public Vector3 localPosition { get => m_lp; set { m_lp = value; hasChanged = true; } }
+        public Quaternion localRotation { get => m_lr; set { m_lr = Quaternion.Normalize(value); hasChanged = true; } }
+        public Vector3 localScale { get => m_ls; set { m_ls = value; hasChanged = true; } }
+        public Vector3 localEulerAngles { get => m_lr.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+        public bool hasChanged { get; set; }
+
+        public Vector3 position
+        {
+            get => m_parent == null ? m_lp : m_parent.TransformPoint(m_lp);
+            set => localPosition = m_parent == null ? value : m_parent.InverseTransformPoint(value);
+        }
+        public Quaternion rotation
+        {
+            get => m_parent == null ? m_lr : m_parent.rotation * m_lr;
+            set => localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value;
+        }
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 lossyScale => m_parent == null ? m_ls : Vector3.Scale(m_parent.lossyScale, m_ls);
+        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+        public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
+        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
+        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
+
+        static Vector3 Div(Vector3 a, Vector3 s) => new Vector3(s.x == 0 ? 0 : a.x / s.x, s.y == 0 ? 0 : a.y / s.y, s.z == 0 ? 0 : a.z / s.z);
+        public Vector3 TransformPoint(Vector3 position)
+        {
+            var p = m_lp + m_lr * Vector3.Scale(m_ls, position);
+            return m_parent == null ? p : m_parent.TransformPoint(p);
+        }
+        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
+        public Vector3 InverseTransformPoint(Vector3 position)
+        {
+            if (m_parent != null) position = m_parent.InverseTransformPoint(position);
+            return Div(Quaternion.Inverse(m_lr) * (position - m_lp), m_ls);
+        }
+        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
+        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
+        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
+        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
+        public Vector3 TransformVector(Vector3 vector) => TransformPoint(vector) - TransformPoint(Vector3.zero);
+        public Vector3 InverseTransformVector(Vector3 vector) => InverseTransformPoint(vector + position) - InverseTransformPoint(position);
+
+        public Transform parent { get => m_parent; set => SetParent(value, true); }
+        public Transform root { get { var t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
+        public int childCount => m_children.Count;
+        public Transform GetChild(int index) => m_children[index];
+        public void SetParent(Transform p) => SetParent(p, true);
+        public void SetParent(Transform p, bool worldPositionStays)
+        {
+            if (p == this || (p != null && p.IsChildOf(this))) { Debug.LogError("Cannot make " + name + " a child of itself or its children."); return; }
+            Vector3 wp = position, ws = lossyScale; Quaternion wr = rotation;
+            m_parent?.m_children.Remove(this);
+            m_parent = p;
+            p?.m_children.Add(this);
+            if (worldPositionStays)
+            {
+                localPosition = p == null ? wp : p.InverseTransformPoint(wp);
+                localRotation = p == null ? wr : Quaternion.Inverse(p.rotation) * wr;
+                localScale = p == null ? ws : Div(ws, p.lossyScale);
+            }
+            hasChanged = true;
+            if (!m_go.m_dead) Engine.Refresh(m_go);
+        }
+        internal void Detach() { m_parent?.m_children.Remove(this); m_parent = null; }
+        public void DetachChildren() { foreach (var c in m_children.ToArray()) c.SetParent(null, true); }
+        public bool IsChildOf(Transform parent) { for (var t = this; t != null; t = t.m_parent) if (t == parent) return true; return false; }
+        public int GetSiblingIndex() => m_parent != null ? m_parent.m_children.IndexOf(this) : 0;
+        public void SetSiblingIndex(int index)
+        {
+            if (m_parent == null) return;
+            var l = m_parent.m_children; l.Remove(this); l.Insert(Mathf.Clamp(index, 0, l.Count), this);
+        }
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+        // A path of child names separated by '/', from this transform down; inactive children count.
+        public Transform Find(string n)
+        {
+            var t = this;
+            foreach (var part in n.Split('/'))
+            {
+                if (part.Length == 0) continue;
+                if (part == "..") { t = t.m_parent; if (t == null) return null; continue; }
+                Transform next = null;
+                foreach (var c in t.m_children) if (c.name == part) { next = c; break; }
+                if (next == null) return null;
+                t = next;
+            }
+            return t;
+        }
+        public Transform FindChild(string n) => Find(n);
+        public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
+
+        public void Translate(Vector3 translation, Space relativeTo = Space.Self) =>
+            position += relativeTo == Space.World ? translation : TransformDirection(translation);
+        public void Translate(float x, float y, float z, Space relativeTo = Space.Self) => Translate(new Vector3(x, y, z), relativeTo);
+        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
+        {
+            var q = Quaternion.Euler(eulers);
+            if (relativeTo == Space.Self) localRotation = m_lr * q; else rotation = q * rotation;
+        }
+        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
+        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
+        {
+            if (relativeTo == Space.Self) localRotation = m_lr * Quaternion.AngleAxis(angle, axis);
+            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
+        }
+        public void RotateAround(Vector3 point, Vector3 axis, float angle)
+        {
+            var q = Quaternion.AngleAxis(angle, axis);
+            position = point + q * (position - point);
+            rotation = q * rotation;
+        }
+        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
+        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
+        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
+        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
+        {
+            var d = worldPosition - position;
+            if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp);
+        }
+    }
+}
