@@ -31,10 +31,13 @@ public static class Program
         Engine.Reset();
         new GameObject("_GameMain").AddComponent<FejdStartup>();
         var plugins = new[] { typeof(Jotunn.Main), typeof(ElementalDragons.ElementalDragonsPlugin), typeof(ElderDragonsPlugin) };
-        if (betterRiding) plugins = new[] { plugins[0], plugins[1], typeof(BetterRiding.BetterRidingPlugin), plugins[2] };
+        if (betterRiding) plugins = new[] { plugins[0], plugins[1], BetterRidingPlugin(), plugins[2] };
         Chainloader.Load(plugins);
         PrefabManager.FireVanillaPrefabsAvailable();
     }
+
+    // Better Riding's assembly is loaded only when asked for, as the game loads only the plugins it has.
+    static Type BetterRidingPlugin() => typeof(BetterRiding.BetterRidingPlugin);
 
     /// <summary>Loads a world the menu's way and plays until the local player is there.</summary>
     public static void EnterWorld()

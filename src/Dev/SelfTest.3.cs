@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
 using ElderDragons.Gameplay;
-using HarmonyLib;
 using Jotunn.Entities;
 using UnityEngine;
 using UnityEngine.UI;

@@ -143,7 +143,7 @@ namespace Jotunn.Managers
                 _holder = new GameObject("JotunnPrefabs");
                 _holder.SetActive(false);
             }
-            var clone = Object.Instantiate(baseObject, _holder.transform);
+            var clone = UnityEngine.Object.Instantiate(baseObject, _holder.transform);
             clone.name = name;
             _prefabs[name] = clone;
             return clone;

@@ -280,9 +280,13 @@ namespace UnityEngine
         public int defaultInt { get; set; }
         public bool defaultBool { get; set; }
     }
-    public class RuntimeAnimatorController : Object { }
+    public class RuntimeAnimatorController : Object
+    {
+        // Stand-in only: the parameters the controller declares (there is no controller asset here).
+        public AnimatorControllerParameter[] parameters { get; set; } = new AnimatorControllerParameter[0];
+    }
 
-    // Parameters live by name hash; a parameter exists once it was set (stand-in: there is no controller asset).
+    // Parameters are the controller's (with their defaults) plus any other that was set, kept by name hash.
     public sealed class Animator : Behaviour
     {
         readonly Dictionary<int, (string name, AnimatorControllerParameterType type, float value)> m_params = new Dictionary<int, (string, AnimatorControllerParameterType, float)>();
@@ -301,12 +305,19 @@ namespace UnityEngine
         public bool applyRootMotion { get; set; }
         public float speed { get; set; } = 1f;
         public bool isInitialized => m_go != null && m_go.m_live;
-        public AnimatorControllerParameter[] parameters => m_params.Values.Select(p => new AnimatorControllerParameter
-            { name = p.name, type = p.type, defaultFloat = p.value, defaultInt = (int)p.value, defaultBool = p.value != 0f }).ToArray();
-        public int parameterCount => m_params.Count;
+        AnimatorControllerParameter[] Declared => runtimeAnimatorController != null ? runtimeAnimatorController.parameters ?? new AnimatorControllerParameter[0] : new AnimatorControllerParameter[0];
+        public AnimatorControllerParameter[] parameters => Declared.Concat(m_params.Where(kv => !Declared.Any(d => d.nameHash == kv.Key))
+            .Select(kv => new AnimatorControllerParameter { name = kv.Value.name, type = kv.Value.type })).ToArray();
+        public int parameterCount => parameters.Length;
         void Set(string name, AnimatorControllerParameterType type, float v) => m_params[StringToHash(name)] = (name, type, v);
-        void Set(int id, AnimatorControllerParameterType type, float v) => m_params[id] = (m_params.TryGetValue(id, out var p) ? p.name : id.ToString(), type, v);
-        float Get(int id) => m_params.TryGetValue(id, out var p) ? p.value : 0f;
+        void Set(int id, AnimatorControllerParameterType type, float v) =>
+            m_params[id] = (m_params.TryGetValue(id, out var p) ? p.name : Declared.FirstOrDefault(x => x.nameHash == id)?.name ?? id.ToString(), type, v);
+        float Get(int id)
+        {
+            if (m_params.TryGetValue(id, out var p)) return p.value;
+            var d = Declared.FirstOrDefault(x => x.nameHash == id);
+            return d == null ? 0f : d.type == AnimatorControllerParameterType.Float ? d.defaultFloat : d.type == AnimatorControllerParameterType.Int ? d.defaultInt : d.defaultBool ? 1f : 0f;
+        }
         public void SetBool(string name, bool value) => Set(name, AnimatorControllerParameterType.Bool, value ? 1 : 0);
         public void SetBool(int id, bool value) => Set(id, AnimatorControllerParameterType.Bool, value ? 1 : 0);
         public bool GetBool(string name) => Get(StringToHash(name)) != 0f;

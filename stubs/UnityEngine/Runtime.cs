@@ -239,6 +239,16 @@ namespace UnityEngine
         static string Str(object m) => m == null ? "Null" : m.ToString();
     }
 
+    public static class SystemInfo
+    {
+        // A dedicated server runs with -nographics: then there is no graphics device.
+        public static Rendering.GraphicsDeviceType graphicsDeviceType =>
+            Environment.GetCommandLineArgs().Any(a => a.Equals("-nographics", StringComparison.OrdinalIgnoreCase)) ? Rendering.GraphicsDeviceType.Null : Rendering.GraphicsDeviceType.Vulkan;
+        public static string operatingSystem => Environment.OSVersion.ToString();
+        public static int processorCount => Environment.ProcessorCount;
+        public static string deviceUniqueIdentifier => Environment.MachineName;
+    }
+
     public static class Screen
     {
         public static int width { get; set; } = 1920;
@@ -247,4 +257,9 @@ namespace UnityEngine
         public static float dpi => 96f;
         public static void SetResolution(int w, int h, bool fullscreen) { width = w; height = h; fullScreen = fullscreen; }
     }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17, Direct3D12 = 18, Metal = 16, Vulkan = 21 }
 }

@@ -192,15 +192,21 @@ public class Localization
     {
         ["English"] = new Dictionary<string, string>
         {
-            ["KEY_Use"] = "E", ["hud_tamehungry"] = "Hungry", ["hud_tamehappy"] = "Happy",
-            ["item_stone"] = "Stone", ["item_crystal"] = "Crystal", ["item_dragontear"] = "Dragon tear",
-            ["item_wood"] = "Wood", ["item_hammer"] = "Hammer", ["item_knife_butcher"] = "Butcher knife",
-            ["item_trophy_dragonqueen"] = "Moder trophy", ["piece_stonepillar"] = "Stone pillar",
-            ["piece_stonecutter"] = "Stonecutter", ["piece_guardstone"] = "Ward", ["enemy_boar"] = "Boar",
-            ["enemy_troll"] = "Troll", ["enemy_lox"] = "Lox", ["enemy_wolf"] = "Wolf", ["enemy_eikthyr"] = "Eikthyr",
-            ["enemy_deer"] = "Deer", ["tool_cart"] = "Cart", ["tree_log"] = "Log",
+            ["KEY_Use"] = "E", ["hud_tame"] = "Tame", ["hud_tamehungry"] = "Hungry", ["hud_tamehappy"] = "Happy",
+            ["hud_tamefrightened"] = "Frightened", ["hud_tameinprogress"] = "Taming", ["hud_tamefollow"] = "Follow",
+            ["hud_tamestay"] = "Stay", ["msg_inuse"] = "In use", ["msg_missingrequirement"] = "Missing requirements",
+            ["msg_repaired"] = "repaired", ["item_stone"] = "Stone", ["item_crystal"] = "Crystal",
+            ["item_dragontear"] = "Dragon tear", ["item_wood"] = "Wood", ["item_meat_raw"] = "Raw meat",
+            ["item_hammer"] = "Hammer", ["item_knife_butcher"] = "Butcher knife", ["item_trophy_dragonqueen"] = "Moder trophy",
+            ["piece_stonepillar"] = "Stone pillar", ["piece_stonecutter"] = "Stonecutter", ["piece_guardstone"] = "Ward", ["piece_chair"] = "Chair",
+            ["enemy_boar"] = "Boar", ["enemy_troll"] = "Troll", ["enemy_lox"] = "Lox", ["enemy_wolf"] = "Wolf",
+            ["enemy_eikthyr"] = "Eikthyr", ["enemy_deer"] = "Deer",
         },
-        ["German"] = new Dictionary<string, string> { ["hud_tamehungry"] = "Hungrig", ["hud_tamehappy"] = "Zufrieden" },
+        ["German"] = new Dictionary<string, string>
+        {
+            ["hud_tame"] = "Zahm", ["hud_tamehungry"] = "Hungrig", ["hud_tamehappy"] = "Zufrieden",
+            ["hud_tamefollow"] = "Folgen", ["hud_tamestay"] = "Bleiben",
+        },
     };
     static readonly Regex s_token = new Regex(@"\$([A-Za-z0-9_]+)");
 

@@ -113,8 +113,10 @@ public class FejdStartup : MonoBehaviour
     void Awake()
     {
         instance = this;
+        // A new game at its menu: English, no profile and no world chosen yet.
         Localization.Reset();
         Game.SetProfile(null, FileHelpers.FileSource.Local);
+        ZNet.m_world = null;
         m_mainMenu = new GameObject("MainMenu");
         m_mainMenu.transform.SetParent(transform, false);
         if (Console.instance == null) new GameObject("_Console").AddComponent<Console>();

@@ -194,25 +194,36 @@ public class ClutterSystem : MonoBehaviour
 }
 
 // A ward: inside its radius only its builder has access while it is enabled (a new ward starts enabled).
+// A refused access flashes its area marker for a second.
 public class PrivateArea : MonoBehaviour
 {
     public static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
     public float m_radius = 32f;
     public ZNetView m_nview;
     public Piece m_piece;
+    public GameObject m_areaMarker;
+    float m_flashUntil;
 
     void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_piece = GetComponent<Piece>();
+        m_areaMarker = new GameObject("AreaMarker");
+        m_areaMarker.transform.SetParent(transform, false);
+        m_areaMarker.SetActive(false);
         m_allAreas.Add(this);
     }
 
     void OnDestroy() { m_allAreas.Remove(this); }
 
+    void Update()
+    {
+        if (m_areaMarker.activeSelf != Time.time < m_flashUntil) m_areaMarker.SetActive(Time.time < m_flashUntil);
+    }
+
     bool IsEnabled() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_enabled, true);
 
-    public static bool CheckAccess(Vector3 point, float radius = 0f)
+    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true)
     {
         long me = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
         foreach (var area in m_allAreas)
@@ -220,7 +231,9 @@ public class PrivateArea : MonoBehaviour
             if (area == null || !area.IsEnabled()) continue;
             var d = area.transform.position - point;
             if (new Vector2(d.x, d.z).magnitude > area.m_radius + radius) continue;
-            if (area.m_piece == null || area.m_piece.GetCreator() != me || me == 0L) return false;
+            if (me != 0L && area.m_piece != null && area.m_piece.GetCreator() == me) continue;
+            if (flash) area.m_flashUntil = Time.time + 1f;
+            return false;
         }
         return true;
     }
