@@ -43,6 +43,37 @@ namespace ElderDragons.Tests
             return (p.ExitCode, output);
         }
 
+        public static Player Me => Player.m_localPlayer;
+
+        public static System.Collections.Generic.List<string> Messages => MessageHud.instance.m_shown;
+
+        /// <summary>A creature placed on the ground near the player, as the self test spawns one: tamed, its spawn time moved back by age.</summary>
+        public static Character Spawn(string prefab, Vector3 offset, bool tame = true, double age = 0)
+        {
+            Vector3 at = Me.transform.position + offset;
+            at.y = ZoneSystem.instance.GetGroundHeight(at) + 0.3f;
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
+            var c = go.GetComponent<Character>();
+            if (tame) go.GetComponent<Tameable>().Tame();
+            if (age > 0) c.m_nview.GetZDO().Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().AddSeconds(-age).Ticks);
+            return c;
+        }
+
+        /// <summary>An Elder that awoke long ago, owned by the local player.</summary>
+        public static Gameplay.Elder SpawnElder(string prefab, Vector3 offset)
+        {
+            var c = Spawn(prefab, offset, true, Gameplay.Elder.NeededSeconds + 120);
+            var z = c.m_nview.GetZDO();
+            z.Set(Gameplay.Keys.Elder, true);
+            z.Set(Gameplay.Keys.AwokeAt, ZNet.instance.GetTime().AddSeconds(-600).Ticks);
+            z.Set(Gameplay.Keys.Owner, Me.GetPlayerID());
+            Run(0.1f);
+            return Gameplay.Elder.For(c);
+        }
+
+        public static void Hit(Character target, float damage, Character attacker = null) =>
+            target.Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = damage }, m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None });
+
         public static string ConfigText => File.ReadAllText(Path.Combine(Dir, "BepInEx", "config", "zap.elderdragons.cfg"));
     }
 }

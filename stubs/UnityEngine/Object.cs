@@ -254,9 +254,11 @@ namespace UnityEngine
         public Component[] GetComponents(Type type) => m_comps.Where(type.IsInstanceOfType).ToArray();
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(m_comps.OfType<T>()); }
 
+        // Without includeInactive only the activeSelf flags inside the searched part of the hierarchy count (not
+        // those above it), so a prefab kept under an inactive holder answers as a prefab asset does in Unity.
         IEnumerable<GameObject> Down(bool includeInactive)
         {
-            if (!includeInactive && !m_live) yield break;
+            if (!includeInactive && !m_activeSelf) yield break;
             yield return this;
             foreach (var ch in m_transform.m_children.ToArray())
                 foreach (var g in ch.gameObject.Down(includeInactive)) yield return g;
@@ -264,7 +266,7 @@ namespace UnityEngine
         IEnumerable<GameObject> Up(bool includeInactive)
         {
             for (var t = m_transform; t != null; t = t.m_parent)
-                if (includeInactive || t.gameObject.m_live) yield return t.gameObject;
+                if (includeInactive || t.gameObject.m_activeSelf) yield return t.gameObject;
         }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => Down(includeInactive).SelectMany(g => g.m_comps).OfType<T>().FirstOrDefault();

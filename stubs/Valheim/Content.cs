@@ -1,5 +1,6 @@
 // Stand-in for the game's assembly_valheim content: the vanilla prefabs the jobs name, built in code with blank art.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 // Every prefab is an active child of the inactive root "_VanillaPrefabs", so it never wakes itself while
@@ -177,6 +178,11 @@ public static class VanillaPrefabs
         var eye = new GameObject("EyePos");
         eye.transform.SetParent(go.transform, false);
         eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+        // The player's animator controller declares the poses others see in his ZDO.
+        var controller = new RuntimeAnimatorController { name = "player" };
+        controller.parameters = new[] { "attach_chair", "attach_lox", "intro" }
+            .Select(n => new AnimatorControllerParameter { name = n, type = AnimatorControllerParameterType.Bool }).ToArray();
+        go.GetComponentInChildren<Animator>(true).runtimeAnimatorController = controller;
         var p = go.AddComponent<global::Player>();
         p.m_name = "Human";
         p.m_health = 25f;
