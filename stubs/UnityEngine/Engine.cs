@@ -50,8 +50,9 @@ namespace UnityEngine
         /// <summary>Runs frames until that much game time passed or Application.Quit was called.</summary>
         public static void Run(float seconds)
         {
-            double end = Time.s_time + seconds - 1e-6;
-            while (Time.s_time < end && !Application.IsQuitRequested) Frame();
+            double end = Time.s_time + seconds - 1e-6, realEnd = Time.s_unscaled + seconds - 1e-6;
+            // With the clock paused (timeScale 0) the same span of unscaled time ends the run.
+            while (Time.s_time < end && !Application.IsQuitRequested && (Time.timeScale > 0f || Time.s_unscaled < realEnd)) Frame();
         }
 
         /// <summary>Destroys every object at once (OnDestroy runs) and clears Time, Input, Physics settings and the quit flag.</summary>
@@ -274,15 +275,10 @@ namespace UnityEngine
         static float s_deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime => (float)s_fixedTime;
-        public static double fixedTimeAsDouble => s_fixedTime;
         public static float unscaledTime => (float)s_unscaled;
         public static float unscaledDeltaTime { get; private set; }
-        public static float fixedUnscaledTime => (float)s_fixedTime;
         public static float realtimeSinceStartup => (float)s_unscaled;
         public static double realtimeSinceStartupAsDouble => s_unscaled;
-        public static float timeSinceLevelLoad => (float)s_time;
-        public static float smoothDeltaTime => s_deltaTime;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
         public static bool inFixedTimeStep { get; internal set; }

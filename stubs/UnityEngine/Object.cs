@@ -21,7 +21,6 @@ namespace UnityEngine
         string m_name = "";
         public virtual string name { get => m_name; set => m_name = value ?? ""; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => m_id;
         public override string ToString() => name + " (" + GetType().FullName + ")";
         public override bool Equals(object other) => other is Object o ? ReferenceEquals(this, o) : other == null && m_dead;
         public override int GetHashCode() => m_id;
@@ -37,7 +36,6 @@ namespace UnityEngine
         public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Engine.DestroyNow(obj);
         // Nothing is unloaded between scenes here, so every object already lives on.
-        public static void DontDestroyOnLoad(Object target) { if (target is Component c) c.gameObject.m_keep = true; else if (target is GameObject g) g.m_keep = true; }
 
         public static Object Instantiate(Object original) => Clone(original, null, false, null);
         public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, null);
@@ -61,8 +59,6 @@ namespace UnityEngine
             var all = FindAll(typeof(T), findObjectsInactive == FindObjectsInactive.Include).OfType<T>();
             return (sortMode == FindObjectsSortMode.InstanceID ? all.OrderBy(o => o.m_id) : all).ToArray();
         }
-        public static T FindFirstObjectByType<T>() where T : Object => FindAll(typeof(T), false).OfType<T>().FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
 
         static IEnumerable<Object> FindAll(Type type, bool includeInactive)
         {
@@ -208,7 +204,6 @@ namespace UnityEngine
         public Transform transform => m_transform;
         public int layer { get => m_layer; set => m_layer = value; }
         public string tag { get => m_tag; set => m_tag = value; }
-        public bool isStatic { get; set; }
         public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => m_live;
@@ -311,8 +306,6 @@ namespace UnityEngine
             foreach (var go in Engine.s_objects.ToArray()) if (go.m_live && !go.m_dead && go.name == name) return go;
             return null;
         }
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.s_objects.Where(g => g.m_live && !g.m_dead && g.m_tag == tag).ToArray();
-        public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
     }
 
     public class Component : Object
@@ -353,14 +346,12 @@ namespace UnityEngine
             get => m_enabled;
             set { if (m_enabled == value) return; m_enabled = value; if (this is MonoBehaviour mb) Engine.EnabledChanged(mb); }
         }
-        public bool isActiveAndEnabled => m_enabled && m_go != null && m_go.m_live;
     }
 
     public class MonoBehaviour : Behaviour
     {
         internal bool m_awoken, m_started, m_onEnabled, m_queued;
         internal int m_seq;
-        public bool useGUILayout { get; set; } = true;
         public static void print(object message) => Debug.Log(message);
 
         public Coroutine StartCoroutine(IEnumerator routine)
@@ -387,8 +378,6 @@ namespace UnityEngine
         public void StopAllCoroutines() => Coroutine.StopAll(this);
 
         public void Invoke(string methodName, float time) => Engine.s_invokes.Add(new Engine.Invocation { owner = this, method = methodName, due = Time.timeAsDouble + time, rate = -1 });
-        public void InvokeRepeating(string methodName, float time, float repeatRate) =>
-            Engine.s_invokes.Add(new Engine.Invocation { owner = this, method = methodName, due = Time.timeAsDouble + time, rate = repeatRate });
         public void CancelInvoke() => Engine.s_invokes.RemoveAll(i => i.owner == this);
         public void CancelInvoke(string methodName) => Engine.s_invokes.RemoveAll(i => i.owner == this && i.method == methodName);
         public bool IsInvoking() => Engine.s_invokes.Any(i => i.owner == this);

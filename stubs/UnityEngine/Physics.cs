@@ -8,7 +8,6 @@ namespace UnityEngine
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
     public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
     [Flags]
     public enum RigidbodyConstraints
     {
@@ -49,9 +48,6 @@ namespace UnityEngine
         internal Vector3 m_point, m_normal; internal Collider m_this, m_other; internal float m_separation;
         public Vector3 point => m_point;
         public Vector3 normal => m_normal;
-        public Collider thisCollider => m_this;
-        public Collider otherCollider => m_other;
-        public float separation => m_separation;
     }
 
     public class Collision
@@ -63,11 +59,8 @@ namespace UnityEngine
         public GameObject gameObject => m_body != null ? m_body.gameObject : m_collider.gameObject;
         public Transform transform => gameObject.transform;
         public Vector3 relativeVelocity => m_relVel;
-        public Vector3 impulse => m_impulse;
-        public ContactPoint[] contacts => m_contacts;
         public int contactCount => m_contacts.Length;
         public ContactPoint GetContact(int index) => m_contacts[index];
-        public int GetContacts(ContactPoint[] contacts) { int n = Math.Min(contacts.Length, m_contacts.Length); Array.Copy(m_contacts, contacts, n); return n; }
     }
 
     public struct RaycastHit
@@ -79,13 +72,10 @@ namespace UnityEngine
         public float distance { get => m_Distance; set => m_Distance = value; }
         public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
         public Transform transform => rigidbody != null ? rigidbody.transform : m_Collider != null ? m_Collider.transform : null;
-        public int triangleIndex => -1;
-        public Vector3 barycentricCoordinate => Vector3.zero;
     }
 
     public class PhysicMaterial : Object
     {
-        public float dynamicFriction = 0.6f, staticFriction = 0.6f, bounciness;
         public PhysicMaterial() { }
         public PhysicMaterial(string name) { this.name = name; }
     }
@@ -95,7 +85,6 @@ namespace UnityEngine
         internal bool m_enabled = true;
         public bool enabled { get => m_enabled; set => m_enabled = value; }
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
         public PhysicMaterial material { get; set; }
         public PhysicMaterial sharedMaterial { get => material; set => material = value; }
         public Rigidbody attachedRigidbody => m_go?.GetComponentInParent<Rigidbody>(true);
@@ -114,7 +103,6 @@ namespace UnityEngine
         }
         internal bool Live => !m_dead && m_enabled && m_go != null && m_go.m_live;
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
@@ -148,7 +136,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
         internal override Bounds LocalBox => sharedMesh != null ? sharedMesh.bounds : base.LocalBox;
     }
 
@@ -164,12 +151,10 @@ namespace UnityEngine
         public float drag { get; set; }
         public float linearDamping { get => drag; set => drag = value; }
         public float angularDrag { get; set; } = 0.05f;
-        public float angularDamping { get => angularDrag; set => angularDrag = value; }
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
         public bool detectCollisions { get; set; } = true;
         public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
         public RigidbodyConstraints constraints { get; set; }
         public bool freezeRotation
         {
@@ -177,14 +162,8 @@ namespace UnityEngine
             set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation;
         }
         public float maxAngularVelocity { get; set; } = 7f;
-        public float maxDepenetrationVelocity { get; set; } = 1e32f;
-        public float sleepThreshold { get; set; } = 0.005f;
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 position) { transform.position = position; m_sleeping = false; }
-        public void MoveRotation(Quaternion rot) { transform.rotation = rot; m_sleeping = false; }
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
             m_sleeping = false;
@@ -197,22 +176,7 @@ namespace UnityEngine
             }
         }
         public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-        {
-            m_sleeping = false;
-            float k = mode == ForceMode.Force || mode == ForceMode.Impulse ? 1f / Mathf.Max(1e-6f, mass) : 1f;
-            angularVelocity += torque * k * (mode == ForceMode.Force || mode == ForceMode.Acceleration ? Time.fixedDeltaTime : 1f);
-        }
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(torque), mode);
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
-        {
-            AddForce(force, mode);
-            AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
-        }
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => m_velocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
         public void WakeUp() => m_sleeping = false;
-        public void Sleep() { m_sleeping = true; m_velocity = Vector3.zero; angularVelocity = Vector3.zero; }
         public bool IsSleeping() => m_sleeping;
 
         // One fixed step: gravity and forces, damping, move, and land on the top of a collider below.
@@ -273,7 +237,6 @@ namespace UnityEngine
         public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = ~IgnoreRaycastLayer, AllLayers = -1;
         public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool autoSyncTransforms { get; set; }
         internal static readonly List<Rigidbody> s_bodies = new List<Rigidbody>();
         internal static readonly List<Collider> s_colliders = new List<Collider>();
         static readonly HashSet<(Collider, Collider)> s_ignore = new HashSet<(Collider, Collider)>();
@@ -298,7 +261,6 @@ namespace UnityEngine
             else { s_ignore.Remove((collider1, collider2)); s_ignore.Remove((collider2, collider1)); }
         }
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => s_ignore.Contains((collider1, collider2));
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) { s_layerIgnore[layer1, layer2] = ignore; s_layerIgnore[layer2, layer1] = ignore; }
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => s_layerIgnore[layer1 & 31, layer2 & 31];
         // Queries read the transforms as they are, so there is nothing held back to push.
         public static void SyncTransforms() { }
@@ -424,23 +386,9 @@ namespace UnityEngine
             => CastAll(origin, direction, maxDistance, radius, layerMask, queryTriggerInteraction).ToArray();
         public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(CastAll(origin, direction, maxDistance, radius, layerMask, queryTriggerInteraction), results);
         static int Fill<T>(List<T> found, T[] results) { int n = Math.Min(found.Count, results.Length); found.CopyTo(0, results, 0, n); return n; }
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Live(layerMask, queryTriggerInteraction).Where(x => x.b.SqrDistance(position) <= radius * radius).Select(x => x.c).ToArray();
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction).ToList(), results);
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var q = orientation.w == 0 && orientation.x == 0 && orientation.y == 0 && orientation.z == 0 ? Quaternion.identity : orientation;
-            var box = new Bounds(center, Vector3.zero);
-            for (int i = 0; i < 8; i++)
-                box.Encapsulate(center + q * new Vector3((i & 1) == 0 ? -halfExtents.x : halfExtents.x, (i & 2) == 0 ? -halfExtents.y : halfExtents.y, (i & 4) == 0 ? -halfExtents.z : halfExtents.z));
-            return Live(layerMask, queryTriggerInteraction).Where(x => x.b.Intersects(box)).Select(x => x.c).ToArray();
-        }
     }
 }

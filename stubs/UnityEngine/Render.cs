@@ -16,7 +16,6 @@ namespace UnityEngine
             if (!s_known.TryGetValue(name, out var s) || !s) s_known[name] = s = new Shader { name = name };
             return s;
         }
-        public static int PropertyToID(string name) => Animator.StringToHash(name);
     }
 
     public class Material : Object
@@ -34,20 +33,12 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public string[] shaderKeywords { get => m_keywords.ToArray(); set { m_keywords.Clear(); m_keywords.UnionWith(value); } }
         public bool HasProperty(string name) => m_props.ContainsKey(name);
         public void SetFloat(string name, float value) => m_props[name] = value;
         public float GetFloat(string name) => m_props.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public void SetInt(string name, int value) => m_props[name] = (float)value;
         public int GetInt(string name) => (int)GetFloat(name);
         public void SetColor(string name, Color value) => m_props[name] = value;
         public Color GetColor(string name) => m_props.TryGetValue(name, out var v) && v is Color c ? c : Color.white;
-        public void SetVector(string name, Vector4 value) => m_props[name] = value;
-        public void SetTexture(string name, Texture value) => m_props[name] = value;
-        public Texture GetTexture(string name) => m_props.TryGetValue(name, out var v) ? v as Texture : null;
-        public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
     }
 
@@ -55,11 +46,7 @@ namespace UnityEngine
     {
         public virtual int width { get; set; }
         public virtual int height { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode { get; set; }
     }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
 
     public class Texture2D : Texture
@@ -72,22 +59,8 @@ namespace UnityEngine
             m_pixels = new Color[width * height];
         }
         public TextureFormat format { get; }
-        public static Texture2D whiteTexture { get { var t = new Texture2D(4, 4); t.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); return t; } }
-        public void SetPixel(int x, int y, Color color) => m_pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => m_pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public void SetPixels(Color[] colors) => Array.Copy(colors, m_pixels, Math.Min(colors.Length, m_pixels.Length));
-        public Color[] GetPixels() => (Color[])m_pixels.Clone();
-        public bool Reinitialize(int width, int height) { base.width = width; base.height = height; m_pixels = new Color[width * height]; return true; }
         // Pixels live in this object already; there is no GPU copy to update.
         public void Apply() { }
-        public void ReadPixels(Rect source, int destX, int destY)
-        {
-            // Nothing is rendered here: what is read back is blank.
-            for (int y = 0; y < (int)source.height; y++)
-                for (int x = 0; x < (int)source.width; x++)
-                    if (x + destX < width && y + destY < height) m_pixels[(y + destY) * width + x + destX] = Color.clear;
-        }
-        public byte[] EncodeToPNG() => Png.Encode(width, height, m_pixels);
     }
 
     public sealed class Sprite : Object
@@ -106,8 +79,6 @@ namespace UnityEngine
         Vector3[] m_vertices = new Vector3[0];
         public Mesh() { }
         public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set { m_vertices = (Vector3[])value.Clone(); RecalculateBounds(); } }
-        public int[] triangles { get; set; } = new int[0];
-        public int vertexCount => m_vertices.Length;
         public Bounds bounds { get; set; }
         public void RecalculateBounds()
         {
@@ -128,7 +99,6 @@ namespace UnityEngine
     {
         Material[] m_materials = new Material[0];
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && m_go != null && m_go.m_live;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
@@ -158,7 +128,6 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
-        public Transform rootBone { get; set; }
         public Transform[] bones { get; set; } = new Transform[0];
         public Bounds localBounds { get; set; }
         internal override Bounds LocalBox() => localBounds.size != Vector3.zero ? localBounds : sharedMesh != null ? sharedMesh.bounds : new Bounds();
@@ -172,15 +141,9 @@ namespace UnityEngine
         public bool loop { get; set; }
         public bool useWorldSpace { get; set; } = true;
         public float widthMultiplier { get; set; } = 1f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
         public Gradient colorGradient { get; set; } = new Gradient();
         public void SetPosition(int index, Vector3 position) => m_positions[index] = position;
         public Vector3 GetPosition(int index) => m_positions[index];
-        public void SetPositions(Vector3[] positions) { m_positions = (Vector3[])positions.Clone(); }
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, m_positions.Length); Array.Copy(m_positions, positions, n); return n; }
         internal override Bounds LocalBox()
         {
             if (m_positions.Length == 0) return new Bounds();
@@ -210,12 +173,6 @@ namespace UnityEngine
             this.colorKeys = colorKeys.OrderBy(k => k.time).ToArray();
             this.alphaKeys = alphaKeys.OrderBy(k => k.time).ToArray();
         }
-        public Color Evaluate(float time)
-        {
-            var c = Between(colorKeys.Select(k => (k.time, k.color)).ToArray(), time, Color.Lerp, Color.white);
-            c.a = Between(alphaKeys.Select(k => (k.time, k.alpha)).ToArray(), time, Mathf.Lerp, 1f);
-            return c;
-        }
         static T Between<T>((float t, T v)[] keys, float time, Func<T, T, float, T> lerp, T none)
         {
             if (keys.Length == 0) return none;
@@ -234,9 +191,7 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
         public int cullingMask { get; set; } = -1;
     }
 
@@ -244,28 +199,9 @@ namespace UnityEngine
     {
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public int cullingMask { get; set; } = -1;
         public float depth { get; set; }
-        public Color backgroundColor { get; set; }
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
-        public float aspect => (float)Screen.width / Screen.height;
         // Pinhole projection of the camera's view: x, y in pixels from the bottom left, z the depth in metres.
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            var local = transform.InverseTransformDirection(position - transform.position);
-            float f = pixelHeight * 0.5f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad), z = Mathf.Abs(local.z) < 1e-6f ? 1e-6f : local.z;
-            return new Vector3(pixelWidth * 0.5f + local.x * f / z, pixelHeight * 0.5f + local.y * f / z, local.z);
-        }
-        public Ray ScreenPointToRay(Vector3 pos)
-        {
-            float f = pixelHeight * 0.5f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            var dir = new Vector3((pos.x - pixelWidth * 0.5f) / f, (pos.y - pixelHeight * 0.5f) / f, 1f);
-            return new Ray(transform.position, transform.TransformDirection(dir));
-        }
-        public Ray ViewportPointToRay(Vector3 pos) => ScreenPointToRay(new Vector3(pos.x * pixelWidth, pos.y * pixelHeight, pos.z));
     }
 
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
@@ -304,11 +240,9 @@ namespace UnityEngine
         public AnimatorUpdateMode updateMode { get; set; }
         public bool applyRootMotion { get; set; }
         public float speed { get; set; } = 1f;
-        public bool isInitialized => m_go != null && m_go.m_live;
         AnimatorControllerParameter[] Declared => runtimeAnimatorController != null ? runtimeAnimatorController.parameters ?? new AnimatorControllerParameter[0] : new AnimatorControllerParameter[0];
         public AnimatorControllerParameter[] parameters => Declared.Concat(m_params.Where(kv => !Declared.Any(d => d.nameHash == kv.Key))
             .Select(kv => new AnimatorControllerParameter { name = kv.Value.name, type = kv.Value.type })).ToArray();
-        public int parameterCount => parameters.Length;
         void Set(string name, AnimatorControllerParameterType type, float v) => m_params[StringToHash(name)] = (name, type, v);
         void Set(int id, AnimatorControllerParameterType type, float v) =>
             m_params[id] = (m_params.TryGetValue(id, out var p) ? p.name : Declared.FirstOrDefault(x => x.nameHash == id)?.name ?? id.ToString(), type, v);
@@ -340,14 +274,12 @@ namespace UnityEngine
     {
         bool m_playing = true;
         public bool isPlaying => m_playing && m_go != null && m_go.m_live;
-        public bool isStopped => !m_playing;
         public int particleCount { get; private set; }
         public void Play() => m_playing = true;
         public void Play(bool withChildren) { foreach (var p in GetComponentsInChildren<ParticleSystem>(true)) if (withChildren || p == this) p.m_playing = true; }
         public void Stop() { m_playing = false; particleCount = 0; }
         public void Stop(bool withChildren) { foreach (var p in GetComponentsInChildren<ParticleSystem>(true)) if (withChildren || p == this) p.Stop(); }
         public void Clear() => particleCount = 0;
-        public void Emit(int count) { if (count > 0) particleCount += count; }
     }
 
     public static class ScreenCapture
@@ -417,15 +349,11 @@ namespace UnityEngine.SceneManagement
     {
         internal string m_name;
         public string name => m_name;
-        public bool isLoaded => m_name != null;
-        public int buildIndex => m_name == "main" ? 1 : 0;
         public bool IsValid() => m_name != null;
-        public GameObject[] GetRootGameObjects() => Engine.s_objects.Where(g => !g.m_dead && g.m_transform.m_parent == null).ToArray();
     }
     public static class SceneManager
     {
         internal static string s_active = "start";
         public static Scene GetActiveScene() => new Scene { m_name = s_active };
-        public static int sceneCount => 1;
     }
 }

@@ -165,11 +165,6 @@ namespace UnityEngine
         public static bool GetKey(string name) => GetKey(Parse(name));
         public static bool GetKeyDown(string name) => GetKeyDown(Parse(name));
         public static bool GetKeyUp(string name) => GetKeyUp(Parse(name));
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKey => s_now.Count > 0;
-        public static bool anyKeyDown => s_now.Any(k => !s_before.Contains(k));
         public static Vector3 mousePosition { get; set; }
         static KeyCode Parse(string name) =>
             name.Length == 1 && char.IsDigit(name[0]) ? KeyCode.Alpha0 + (name[0] - '0')
@@ -177,7 +172,6 @@ namespace UnityEngine
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, OSXPlayer = 1 }
 
     public static class Application
     {
@@ -196,18 +190,7 @@ namespace UnityEngine
             quitting?.Invoke();
         }
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isBatchMode => true;
-        public static bool isFocused => true;
         public static bool runInBackground { get; set; }
-        public static int targetFrameRate { get; set; } = -1;
-        public static string version => "0.0.0";
-        public static string unityVersion => "2022.3";
-        public static string productName => "Valheim";
-        public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
-        public static string dataPath => System.IO.Path.Combine(Environment.CurrentDirectory, "valheim_Data");
-        public static string persistentDataPath => System.IO.Path.Combine(Environment.CurrentDirectory, "persistent");
-        public static string streamingAssetsPath => System.IO.Path.Combine(dataPath, "StreamingAssets");
 
         internal static void Log(string condition, string stackTrace, LogType type)
         {
@@ -221,16 +204,12 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static bool isDebugBuild => false;
         public static void Log(object message) => Application.Log(Str(message), "", LogType.Log);
         public static void Log(object message, Object context) => Log(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
         public static void LogWarning(object message) => Application.Log(Str(message), "", LogType.Warning);
         public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
         public static void LogError(object message) => Application.Log(Str(message), Environment.StackTrace, LogType.Error);
         public static void LogError(object message, Object context) => LogError(message);
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
         public static void LogException(Exception exception) =>
             Application.Log(exception.GetType().FullName + ": " + exception.Message, exception.StackTrace ?? "", LogType.Exception);
         public static void LogException(Exception exception, Object context) => LogException(exception);
@@ -244,18 +223,12 @@ namespace UnityEngine
         // A dedicated server runs with -nographics: then there is no graphics device.
         public static Rendering.GraphicsDeviceType graphicsDeviceType =>
             Environment.GetCommandLineArgs().Any(a => a.Equals("-nographics", StringComparison.OrdinalIgnoreCase)) ? Rendering.GraphicsDeviceType.Null : Rendering.GraphicsDeviceType.Vulkan;
-        public static string operatingSystem => Environment.OSVersion.ToString();
-        public static int processorCount => Environment.ProcessorCount;
-        public static string deviceUniqueIdentifier => Environment.MachineName;
     }
 
     public static class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static bool fullScreen { get; set; }
-        public static float dpi => 96f;
-        public static void SetResolution(int w, int h, bool fullscreen) { width = w; height = h; fullScreen = fullscreen; }
     }
 }
 

@@ -14,7 +14,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => m_lp; set { m_lp = value; hasChanged = true; } }
         public Quaternion localRotation { get => m_lr; set { m_lr = Quaternion.Normalize(value); hasChanged = true; } }
         public Vector3 localScale { get => m_ls; set { m_ls = value; hasChanged = true; } }
-        public Vector3 localEulerAngles { get => m_lr.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public bool hasChanged { get; set; }
 
         public Vector3 position
@@ -33,8 +32,6 @@ namespace UnityEngine
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
 
         static Vector3 Div(Vector3 a, Vector3 s) => new Vector3(s.x == 0 ? 0 : a.x / s.x, s.y == 0 ? 0 : a.y / s.y, s.z == 0 ? 0 : a.z / s.z);
         public Vector3 TransformPoint(Vector3 position)
@@ -51,9 +48,6 @@ namespace UnityEngine
         public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public Vector3 TransformVector(Vector3 vector) => TransformPoint(vector) - TransformPoint(Vector3.zero);
-        public Vector3 InverseTransformVector(Vector3 vector) => InverseTransformPoint(vector + position) - InverseTransformPoint(position);
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
@@ -77,16 +71,7 @@ namespace UnityEngine
             if (!m_go.m_dead) Engine.Refresh(m_go);
         }
         internal void Detach() { m_parent?.m_children.Remove(this); m_parent = null; }
-        public void DetachChildren() { foreach (var c in m_children.ToArray()) c.SetParent(null, true); }
         public bool IsChildOf(Transform parent) { for (var t = this; t != null; t = t.m_parent) if (t == parent) return true; return false; }
-        public int GetSiblingIndex() => m_parent != null ? m_parent.m_children.IndexOf(this) : 0;
-        public void SetSiblingIndex(int index)
-        {
-            if (m_parent == null) return;
-            var l = m_parent.m_children; l.Remove(this); l.Insert(Mathf.Clamp(index, 0, l.Count), this);
-        }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         // A path of child names separated by '/', from this transform down; inactive children count.
         public Transform Find(string n)
         {
@@ -102,7 +87,6 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string n) => Find(n);
         public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
 
         public void Translate(Vector3 translation, Space relativeTo = Space.Self) =>
@@ -118,12 +102,6 @@ namespace UnityEngine
         {
             if (relativeTo == Space.Self) localRotation = m_lr * Quaternion.AngleAxis(angle, axis);
             else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            var q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
         }
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);

@@ -4,18 +4,12 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
 
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
-        public float scaleFactor { get; set; } = 1f;
-        public Camera worldCamera { get; set; }
-        public bool isRootCanvas => GetComponentsInParent<Canvas>(true).Length == 1;
     }
 
     public sealed class RectTransform : Transform
@@ -51,37 +45,26 @@ namespace UnityEngine.UI
     {
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>(true);
     }
     public class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
     public class Text : MaskableGraphic
     {
         public virtual string text { get; set; } = "";
         public Font font { get; set; }
         public int fontSize { get; set; } = 14;
-        public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public bool supportRichText { get; set; } = true;
-        public bool resizeTextForBestFit { get; set; }
-        public float lineSpacing { get; set; } = 1f;
-        public HorizontalWrapMode horizontalOverflow { get; set; }
-        public VerticalWrapMode verticalOverflow { get; set; }
     }
     public class Image : MaskableGraphic
     {
         public Sprite sprite { get; set; }
-        public bool preserveAspect { get; set; }
-        public float fillAmount { get; set; } = 1f;
     }
     public class Shadow : MonoBehaviour
     {
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
-        public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-        public bool useGraphicAlpha { get; set; } = true;
     }
     public class Outline : Shadow { }
     public class ContentSizeFitter : MonoBehaviour

@@ -216,10 +216,6 @@ public class Localization
         return words;
     }
 
-    public string GetSelectedLanguage() => m_language;
-
-    public void SetLanguage(string language) => SetupLanguage(language);
-
     // Selects a language; its words (the game's and those added for it) are kept in m_words.
     public void SetupLanguage(string language)
     {
@@ -229,8 +225,6 @@ public class Localization
 
     // A new game starts in English with the game's own words only.
     public static void Reset() => s_instance = null;
-
-    public void AddWord(string key, string text) => Words(m_language)[key.TrimStart('$')] = text;
 
     public void AddWords(string language, IDictionary<string, string> words)
     {

@@ -193,7 +193,7 @@ public class ZNetPeer
     public bool m_server;
 }
 
-// The world's network: this process is the server and the only client; the clock advances with the frames.
+// The world's network: this process is the server and the only client; the clock advances with the physics steps.
 public class ZNet : MonoBehaviour
 {
     // A world opens on its tenth day, so spawn times set days back still lie on the clock.
@@ -212,7 +212,7 @@ public class ZNet : MonoBehaviour
         new ZRoutedRpc();
     }
 
-    void Update() => m_netTime += Time.deltaTime;
+    void FixedUpdate() => m_netTime += Time.fixedDeltaTime;
 
     void OnDestroy()
     {

@@ -23,7 +23,6 @@ public class Piece : MonoBehaviour
     public CraftingStation m_craftingStation;
     public bool m_canBeRemoved = true;
     public bool m_noInWater;
-    public bool m_groundOnly;
     public ZNetView m_nview;
 
     void Awake() { m_nview = GetComponent<ZNetView>(); }
