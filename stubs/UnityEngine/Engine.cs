@@ -15,7 +15,7 @@ namespace UnityEngine
         internal static readonly List<MonoBehaviour> s_startQueue = new List<MonoBehaviour>();
         internal static readonly List<(Object obj, double due)> s_destroyQueue = new List<(Object, double)>();
         internal static readonly List<Invocation> s_invokes = new List<Invocation>();
-        internal class Invocation { public MonoBehaviour owner; public string method; public double due; public float rate; }
+        internal class Invocation { public MonoBehaviour owner; public string method; public double due; }
         static bool s_sortDirty;
         static int s_seq;
 
@@ -31,6 +31,7 @@ namespace UnityEngine
                 Time.inFixedTimeStep = true;
                 try
                 {
+                    Physics.BeforeFixed();
                     Each(m => m.FixedUpdate);
                     Physics.Step(Time.fixedDeltaTime);
                     Coroutine.Resume(Coroutine.Wait.Fixed);
@@ -38,6 +39,7 @@ namespace UnityEngine
                 finally { Time.inFixedTimeStep = false; }
                 RunStarts();
             }
+            Physics.Interpolate(Mathf.Clamp01((float)((Time.s_time - Time.s_fixedTime) / Time.fixedDeltaTime)));
             RunStarts();
             Each(m => m.Update);
             RunInvokes();
@@ -163,7 +165,7 @@ namespace UnityEngine
             foreach (var inv in s_invokes.ToArray())
             {
                 if (Time.s_time < inv.due - 1e-7 || !s_invokes.Contains(inv)) continue;
-                if (inv.rate > 0f) inv.due += inv.rate; else s_invokes.Remove(inv);
+                s_invokes.Remove(inv);
                 if (inv.owner.m_dead) { s_invokes.Remove(inv); continue; }
                 var m = inv.owner.GetType().GetMethod(inv.method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
                 if (m == null) Debug.LogError("Trying to Invoke method: " + inv.owner.GetType().Name + "." + inv.method + " couldn't be called.");

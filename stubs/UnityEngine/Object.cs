@@ -8,10 +8,7 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     public enum FindObjectsSortMode { None, InstanceID }
-    public enum FindObjectsInactive { Exclude, Include }
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     public class Object
     {
@@ -20,7 +17,6 @@ namespace UnityEngine
         internal bool m_dead;
         string m_name = "";
         public virtual string name { get => m_name; set => m_name = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
         public override string ToString() => name + " (" + GetType().FullName + ")";
         public override bool Equals(object other) => other is Object o ? ReferenceEquals(this, o) : other == null && m_dead;
         public override int GetHashCode() => m_id;
@@ -35,9 +31,6 @@ namespace UnityEngine
         public static void Destroy(Object obj, float t) { if (!Gone(obj)) Engine.QueueDestroy(obj, t); }
         public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Engine.DestroyNow(obj);
-        // Nothing is unloaded between scenes here, so every object already lives on.
-
-        public static Object Instantiate(Object original) => Clone(original, null, false, null);
         public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, null);
         public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Clone(original, parent, instantiateInWorldSpace, null);
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, false, new Pose(position, rotation));
@@ -48,15 +41,10 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, false, new Pose(position, rotation));
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, false, new Pose(position, rotation));
 
-        public static T FindObjectOfType<T>() where T : Object => FindAll(typeof(T), false).OfType<T>().FirstOrDefault();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindAll(typeof(T), includeInactive).OfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => FindAll(typeof(T), false).OfType<T>().ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindAll(typeof(T), includeInactive).OfType<T>().ToArray();
-        public static Object[] FindObjectsOfType(Type type) => FindAll(type, false).ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
-            var all = FindAll(typeof(T), findObjectsInactive == FindObjectsInactive.Include).OfType<T>();
+            var all = FindAll(typeof(T), false).OfType<T>();
             return (sortMode == FindObjectsSortMode.InstanceID ? all.OrderBy(o => o.m_id) : all).ToArray();
         }
 
@@ -98,7 +86,7 @@ namespace UnityEngine
         }
         static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(src.name, false) { m_layer = src.m_layer, m_tag = src.m_tag, m_activeSelf = src.m_activeSelf, hideFlags = src.hideFlags };
+            var go = new GameObject(src.name, false) { m_layer = src.m_layer, m_tag = src.m_tag, m_activeSelf = src.m_activeSelf };
             var st = src.m_transform;
             if (st.GetType() != typeof(Transform)) go.AddComponent(st.GetType());
             var t = go.m_transform;
@@ -139,7 +127,7 @@ namespace UnityEngine
             }
         }
         static bool IsSerialized(FieldInfo f) => !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute)) && !f.IsLiteral
-            && (f.IsPublic || f.IsDefined(typeof(SerializeField)) || f.IsDefined(typeof(SerializeReference))) && SerializableType(f.FieldType);
+            && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && SerializableType(f.FieldType);
         static bool SerializableType(Type t)
         {
             if (t.IsArray) return t.GetArrayRank() == 1 && SerializableType(t.GetElementType());
@@ -186,7 +174,7 @@ namespace UnityEngine
     {
         internal readonly List<Component> m_comps = new List<Component>();
         internal Transform m_transform;
-        internal bool m_activeSelf = true, m_live, m_keep;
+        internal bool m_activeSelf = true, m_live;
         internal int m_layer;
         internal string m_tag = "Untagged";
 
@@ -204,7 +192,6 @@ namespace UnityEngine
         public Transform transform => m_transform;
         public int layer { get => m_layer; set => m_layer = value; }
         public string tag { get => m_tag; set => m_tag = value; }
-        public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => m_live;
         public void SetActive(bool value)
@@ -213,7 +200,6 @@ namespace UnityEngine
             m_activeSelf = value;
             Engine.Refresh(this);
         }
-        public bool CompareTag(string tag) => m_tag == tag;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type componentType)
@@ -231,9 +217,6 @@ namespace UnityEngine
                 m_comps[0] = m_transform = nt; old.m_dead = true;
                 return nt;
             }
-            foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var need in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
-                    if (need != null && GetComponent(need) == null) AddComponent(need);
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.m_go = this;
             m_comps.Add(c);
@@ -244,7 +227,6 @@ namespace UnityEngine
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) { foreach (var c in m_comps) if (type.IsInstanceOfType(c)) return c; return null; }
         public Component GetComponent(string type) { foreach (var c in m_comps) if (c.GetType().Name == type) return c; return null; }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => m_comps.OfType<T>().ToArray();
         public Component[] GetComponents(Type type) => m_comps.Where(type.IsInstanceOfType).ToArray();
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(m_comps.OfType<T>()); }
@@ -273,22 +255,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => Up(includeInactive).SelectMany(g => g.m_comps).OfType<T>().FirstOrDefault();
         public Component GetComponentInParent(Type type, bool includeInactive = false) => Up(includeInactive).SelectMany(g => g.m_comps).FirstOrDefault(type.IsInstanceOfType);
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => Up(includeInactive).SelectMany(g => g.m_comps).OfType<T>().ToArray();
-
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            bool any = false;
-            foreach (var c in m_comps.OfType<MonoBehaviour>().ToArray())
-            {
-                var m = c.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-                    .FirstOrDefault(x => x.Name == methodName && x.GetParameters().Length <= 1);
-                if (m == null) continue;
-                any = true;
-                Engine.Call(c, m, m.GetParameters().Length == 1 ? new[] { value } : null);
-            }
-            if (!any && options == SendMessageOptions.RequireReceiver) Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
 
         public static GameObject Find(string name)
         {
@@ -315,11 +281,9 @@ namespace UnityEngine
         public Transform transform => m_go?.m_transform;
         public override string name { get => m_go != null ? m_go.name : base.name; set { if (m_go != null) m_go.name = value; else base.name = value; } }
         public string tag { get => m_go.tag; set => m_go.tag = value; }
-        public bool CompareTag(string tag) => m_go.CompareTag(tag);
         public T GetComponent<T>() => m_go.GetComponent<T>();
         public Component GetComponent(Type type) => m_go.GetComponent(type);
         public Component GetComponent(string type) => m_go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_go.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_go.GetComponents<T>();
         public Component[] GetComponents(Type type) => m_go.GetComponents(type);
         public void GetComponents<T>(List<T> results) => m_go.GetComponents(results);
@@ -333,9 +297,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => m_go.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => m_go.GetComponentInParent<T>(includeInactive);
         public Component GetComponentInParent(Type type, bool includeInactive = false) => m_go.GetComponentInParent(type, includeInactive);
-        public T[] GetComponentsInParent<T>() => m_go.GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => m_go.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => m_go.SendMessage(methodName, value, options);
     }
 
     public class Behaviour : Component
@@ -352,7 +313,6 @@ namespace UnityEngine
     {
         internal bool m_awoken, m_started, m_onEnabled, m_queued;
         internal int m_seq;
-        public static void print(object message) => Debug.Log(message);
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -364,24 +324,13 @@ namespace UnityEngine
             }
             return Coroutine.Start(this, routine);
         }
-        public Coroutine StartCoroutine(string methodName, object value = null)
-        {
-            var m = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            var r = (IEnumerator)m.Invoke(this, m.GetParameters().Length == 1 ? new[] { value } : null);
-            var co = StartCoroutine(r);
-            if (co != null) co.m_method = methodName;
-            return co;
-        }
         public void StopCoroutine(Coroutine routine) { if (routine != null && routine.m_owner == this) routine.Stop(); }
         public void StopCoroutine(IEnumerator routine) { foreach (var c in Coroutine.s_all.ToArray()) if (c.m_owner == this && c.m_root == routine) c.Stop(); }
-        public void StopCoroutine(string methodName) { foreach (var c in Coroutine.s_all.ToArray()) if (c.m_owner == this && c.m_method == methodName) c.Stop(); }
         public void StopAllCoroutines() => Coroutine.StopAll(this);
 
-        public void Invoke(string methodName, float time) => Engine.s_invokes.Add(new Engine.Invocation { owner = this, method = methodName, due = Time.timeAsDouble + time, rate = -1 });
+        public void Invoke(string methodName, float time) => Engine.s_invokes.Add(new Engine.Invocation { owner = this, method = methodName, due = Time.timeAsDouble + time });
         public void CancelInvoke() => Engine.s_invokes.RemoveAll(i => i.owner == this);
         public void CancelInvoke(string methodName) => Engine.s_invokes.RemoveAll(i => i.owner == this && i.method == methodName);
-        public bool IsInvoking() => Engine.s_invokes.Any(i => i.owner == this);
-        public bool IsInvoking(string methodName) => Engine.s_invokes.Any(i => i.owner == this && i.method == methodName);
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -390,25 +339,6 @@ namespace UnityEngine
         public DefaultExecutionOrder(int order) { this.order = order; }
         public int order { get; }
     }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent : Attribute
-    {
-        public Type m_Type0, m_Type1, m_Type2;
-        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) { m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2) { m_Type2 = requiredComponent3; }
-    }
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeReference : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public readonly string header; public HeaderAttribute(string header) { this.header = header; } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public readonly string tooltip; public TooltipAttribute(string tooltip) { this.tooltip = tooltip; } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public readonly float min, max; public RangeAttribute(float min, float max) { this.min = min; this.max = max; } }
 
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);
-    }
 }

@@ -6,7 +6,6 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
     public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
     [Flags]
     public enum RigidbodyConstraints
@@ -45,19 +44,14 @@ namespace UnityEngine
 
     public struct ContactPoint
     {
-        internal Vector3 m_point, m_normal; internal Collider m_this, m_other; internal float m_separation;
+        internal Vector3 m_point;
         public Vector3 point => m_point;
-        public Vector3 normal => m_normal;
     }
 
     public class Collision
     {
-        internal Collider m_collider; internal Rigidbody m_body; internal Vector3 m_relVel, m_impulse; internal ContactPoint[] m_contacts;
+        internal Collider m_collider; internal Vector3 m_relVel; internal ContactPoint[] m_contacts;
         public Collider collider => m_collider;
-        public Rigidbody rigidbody => m_body;
-        public Rigidbody body => m_body;
-        public GameObject gameObject => m_body != null ? m_body.gameObject : m_collider.gameObject;
-        public Transform transform => gameObject.transform;
         public Vector3 relativeVelocity => m_relVel;
         public int contactCount => m_contacts.Length;
         public ContactPoint GetContact(int index) => m_contacts[index];
@@ -65,19 +59,10 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        internal Collider m_Collider; internal Vector3 m_Point, m_Normal; internal float m_Distance;
+        internal Collider m_Collider; internal Vector3 m_Point; internal float m_Distance;
         public Collider collider => m_Collider;
-        public Vector3 point { get => m_Point; set => m_Point = value; }
-        public Vector3 normal { get => m_Normal; set => m_Normal = value; }
-        public float distance { get => m_Distance; set => m_Distance = value; }
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-        public Transform transform => rigidbody != null ? rigidbody.transform : m_Collider != null ? m_Collider.transform : null;
-    }
-
-    public class PhysicMaterial : Object
-    {
-        public PhysicMaterial() { }
-        public PhysicMaterial(string name) { this.name = name; }
+        public Vector3 point => m_Point;
+        public float distance => m_Distance;
     }
 
     public class Collider : Component
@@ -85,29 +70,11 @@ namespace UnityEngine
         internal bool m_enabled = true;
         public bool enabled { get => m_enabled; set => m_enabled = value; }
         public bool isTrigger { get; set; }
-        public PhysicMaterial material { get; set; }
-        public PhysicMaterial sharedMaterial { get => material; set => material = value; }
         public Rigidbody attachedRigidbody => m_go?.GetComponentInParent<Rigidbody>(true);
         internal virtual Bounds LocalBox => new Bounds(Vector3.zero, Vector3.zero);
-        // The collider's box in world space (the box of its eight transformed corners).
-        public Bounds bounds
-        {
-            get
-            {
-                var lb = LocalBox; var t = transform; Vector3 c = lb.center, e = lb.extents;
-                var b = new Bounds(t.TransformPoint(c), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                    b.Encapsulate(t.TransformPoint(c + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
-                return b;
-            }
-        }
+        public Bounds bounds => transform.WorldBox(LocalBox);
         internal bool Live => !m_dead && m_enabled && m_go != null && m_go.m_live;
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default;
-            return Physics.Cast(this, bounds, ray.origin, ray.direction, maxDistance, 0f, ref hitInfo);
-        }
     }
 
     public class BoxCollider : Collider
@@ -141,19 +108,14 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        Vector3 m_velocity, m_accel;
-        [NonSerialized] internal bool m_sleeping;
         [NonSerialized] internal readonly HashSet<Collider> m_touching = new HashSet<Collider>();
-        public Vector3 velocity { get => m_velocity; set { m_velocity = value; m_sleeping = false; } }
+        public Vector3 velocity { get; set; }
         public Vector3 linearVelocity { get => velocity; set => velocity = value; }
         public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
-        public float drag { get; set; }
-        public float linearDamping { get => drag; set => drag = value; }
-        public float angularDrag { get; set; } = 0.05f;
+        public float linearDamping { get; set; }
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
-        public bool detectCollisions { get; set; } = true;
         public RigidbodyInterpolation interpolation { get; set; }
         public RigidbodyConstraints constraints { get; set; }
         public bool freezeRotation
@@ -161,38 +123,47 @@ namespace UnityEngine
             get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation;
             set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation;
         }
-        public float maxAngularVelocity { get; set; } = 7f;
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
+        // With interpolation the transform shows the body between its last two physics positions during a frame;
+        // rigidbody.position stays the physics one. Moving the transform by hand counts as a teleport.
+        [NonSerialized] Vector3 m_from, m_to, m_shownLocal;
+        [NonSerialized] bool m_track, m_shown;
+        public Vector3 position
         {
-            m_sleeping = false;
-            switch (mode)
-            {
-                case ForceMode.Force: m_accel += force / Mathf.Max(1e-6f, mass); break;
-                case ForceMode.Acceleration: m_accel += force; break;
-                case ForceMode.Impulse: m_velocity += force / Mathf.Max(1e-6f, mass); break;
-                default: m_velocity += force; break;
-            }
+            get => m_track && m_shown && transform.m_lp == m_shownLocal ? m_to : transform.position;
+            set { transform.position = value; m_track = false; }
         }
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-        public void WakeUp() => m_sleeping = false;
-        public bool IsSleeping() => m_sleeping;
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        // Bodies never fall asleep here, so there is nothing to wake.
+        public void WakeUp() { }
 
-        // One fixed step: gravity and forces, damping, move, and land on the top of a collider below.
+        bool Interpolating => interpolation != RigidbodyInterpolation.None && !isKinematic && !m_dead && m_go.m_live;
+        internal void BeforeFixed()
+        {
+            if (!Interpolating) { m_track = false; return; }
+            if (m_track && m_shown && transform.m_lp == m_shownLocal) transform.position = m_to;
+            m_shown = false;
+            m_from = transform.position;
+        }
+        internal void AfterFixed() { if (Interpolating) { m_to = transform.position; m_track = true; } }
+        internal void Interpolate(float alpha)
+        {
+            if (!m_track || !Interpolating) return;
+            if (m_shown ? transform.m_lp != m_shownLocal : transform.position != m_to) { m_track = false; return; }
+            transform.position = Vector3.Lerp(m_from, m_to, alpha);
+            m_shownLocal = transform.m_lp; m_shown = true;
+        }
+
+        // One fixed step: gravity, damping, turn, move, and land on the top of a collider below.
         internal void Step(float dt, List<(Collider c, Bounds b, Rigidbody rb)> world)
         {
-            var v = m_velocity;
+            var v = velocity;
             if (useGravity) v += Physics.gravity * dt;
-            v += m_accel * dt; m_accel = Vector3.zero;
-            v *= 1f / (1f + drag * dt);
+            v *= 1f / (1f + linearDamping * dt);
             var fc = constraints;
             if ((fc & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0;
             if ((fc & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0;
             if ((fc & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0;
-            var w = angularVelocity * (1f / (1f + angularDrag * dt));
-            if (w.magnitude > maxAngularVelocity) w = w.normalized * maxAngularVelocity;
-            angularVelocity = w;
+            var w = angularVelocity;
             if (w.sqrMagnitude > 1e-12f && (fc & RigidbodyConstraints.FreezeRotation) == 0)
                 transform.rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w) * transform.rotation;
 
@@ -200,7 +171,7 @@ namespace UnityEngine
             float bottomBefore = Box(mine).min.y;
             var t = transform;
             t.position += v * dt;
-            if (v.y <= 0f && detectCollisions)
+            if (v.y <= 0f)
             {
                 var box = Box(mine);
                 // A body sunk a little into a top (up to half its height, at most 1 m) is pushed back up onto it.
@@ -215,7 +186,7 @@ namespace UnityEngine
                 }
                 if (best > float.NegativeInfinity) { t.position += new Vector3(0, best - bottom, 0); v.y = 0f; }
             }
-            m_velocity = v;
+            velocity = v;
         }
         internal Collider[] Colliders() => m_go.GetComponentsInChildren<Collider>().Where(c => c.m_enabled && !c.isTrigger && c.attachedRigidbody == this).ToArray();
         internal Bounds Box(Collider[] mine)
@@ -225,28 +196,18 @@ namespace UnityEngine
             for (int i = 1; i < mine.Length; i++) b.Encapsulate(mine[i].bounds);
             return b;
         }
-        internal static bool Ignored(Collider[] mine, Collider other)
-        {
-            foreach (var m in mine) if (Physics.GetIgnoreCollision(m, other) || Physics.GetIgnoreLayerCollision(m.m_go.m_layer, other.m_go.m_layer)) return true;
-            return false;
-        }
+        internal static bool Ignored(Collider[] mine, Collider other) => mine.Any(m => Physics.s_ignore.Contains((m, other)));
     }
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = ~IgnoreRaycastLayer, AllLayers = -1;
-        public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
-        public static bool queriesHitTriggers { get; set; } = true;
+        public const int DefaultRaycastLayers = ~4, AllLayers = -1;
+        public static Vector3 gravity { get; } = new Vector3(0, -9.81f, 0);
         internal static readonly List<Rigidbody> s_bodies = new List<Rigidbody>();
         internal static readonly List<Collider> s_colliders = new List<Collider>();
-        static readonly HashSet<(Collider, Collider)> s_ignore = new HashSet<(Collider, Collider)>();
-        static readonly bool[,] s_layerIgnore = new bool[32, 32];
+        internal static readonly HashSet<(Collider, Collider)> s_ignore = new HashSet<(Collider, Collider)>();
 
-        internal static void Clear()
-        {
-            s_bodies.Clear(); s_colliders.Clear(); s_ignore.Clear(); Array.Clear(s_layerIgnore);
-            gravity = new Vector3(0, -9.81f, 0); queriesHitTriggers = true;
-        }
+        internal static void Clear() { s_bodies.Clear(); s_colliders.Clear(); s_ignore.Clear(); }
         internal static void Forget(Collider c)
         {
             s_colliders.Remove(c);
@@ -260,24 +221,23 @@ namespace UnityEngine
             if (ignore) { s_ignore.Add((collider1, collider2)); s_ignore.Add((collider2, collider1)); }
             else { s_ignore.Remove((collider1, collider2)); s_ignore.Remove((collider2, collider1)); }
         }
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => s_ignore.Contains((collider1, collider2));
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => s_layerIgnore[layer1 & 31, layer2 & 31];
         // Queries read the transforms as they are, so there is nothing held back to push.
         public static void SyncTransforms() { }
 
-        // One fixed step for every awake, non-kinematic body, then the contact messages.
+        internal static void BeforeFixed() { foreach (var rb in s_bodies.ToArray()) rb.BeforeFixed(); }
+        internal static void Interpolate(float alpha) { foreach (var rb in s_bodies.ToArray()) rb.Interpolate(alpha); }
+
+        // One fixed step for every non-kinematic body, then the contact messages.
         internal static void Step(float dt)
         {
             var world = Live(AllLayers, QueryTriggerInteraction.Ignore).ToList();
             foreach (var rb in s_bodies.ToArray())
-            {
-                if (rb.m_dead || !rb.m_go.m_live || rb.isKinematic || rb.m_sleeping) continue;
-                rb.Step(dt, world);
-            }
+                if (!rb.m_dead && rb.m_go.m_live && !rb.isKinematic) rb.Step(dt, world);
+            foreach (var rb in s_bodies.ToArray()) rb.AfterFixed();
             world = Live(AllLayers, QueryTriggerInteraction.Ignore).ToList();
             foreach (var rb in s_bodies.ToArray())
             {
-                if (rb.m_dead || !rb.m_go.m_live || !rb.detectCollisions) continue;
+                if (rb.m_dead || !rb.m_go.m_live) continue;
                 var mine = rb.Colliders();
                 var box = rb.Box(mine);
                 box.Expand(0.04f);
@@ -288,22 +248,16 @@ namespace UnityEngine
                 rb.m_touching.Clear(); rb.m_touching.UnionWith(now.Where(c => !c.m_dead));
             }
         }
+        // The body hears of the other collider; a collider without a simulated body hears of the body back.
         static void Contact(Rigidbody rb, Collider[] mine, Collider other, string message)
         {
             if (rb.m_dead || other.m_dead) return;
             var otherBody = other.attachedRigidbody;
-            var point = other.bounds.ClosestPoint(rb.transform.position);
-            var me = mine.Length > 0 ? mine[0] : null;
+            var point = new[] { new ContactPoint { m_point = other.bounds.ClosestPoint(rb.transform.position) } };
             var rel = rb.velocity - (otherBody != null ? otherBody.velocity : Vector3.zero);
-            var toMe = new Collision { m_collider = other, m_body = otherBody, m_relVel = rel, m_impulse = Vector3.zero,
-                m_contacts = new[] { new ContactPoint { m_point = point, m_normal = Vector3.up, m_this = me, m_other = other } } };
-            Send(rb.gameObject, message, toMe);
-            if (me != null && (otherBody == null || !s_bodies.Contains(otherBody) || otherBody.isKinematic))
-            {
-                var toThem = new Collision { m_collider = me, m_body = rb, m_relVel = -rel, m_impulse = Vector3.zero,
-                    m_contacts = new[] { new ContactPoint { m_point = point, m_normal = Vector3.down, m_this = other, m_other = me } } };
-                Send(otherBody != null ? otherBody.gameObject : other.gameObject, message, toThem);
-            }
+            Send(rb.gameObject, message, new Collision { m_collider = other, m_relVel = rel, m_contacts = point });
+            if (mine.Length > 0 && (otherBody == null || otherBody.isKinematic))
+                Send(otherBody != null ? otherBody.gameObject : other.gameObject, message, new Collision { m_collider = mine[0], m_relVel = -rel, m_contacts = point });
         }
         static void Send(GameObject go, string message, Collision c)
         {
@@ -317,77 +271,46 @@ namespace UnityEngine
 
         static IEnumerable<(Collider c, Bounds b, Rigidbody rb)> Live(int layerMask, QueryTriggerInteraction q)
         {
-            bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
             foreach (var c in s_colliders.ToArray())
-                if (c.Live && (layerMask & (1 << c.m_go.m_layer)) != 0 && (triggers || !c.isTrigger)) yield return (c, c.bounds, c.attachedRigidbody);
+                if (c.Live && (layerMask & (1 << c.m_go.m_layer)) != 0 && (q != QueryTriggerInteraction.Ignore || !c.isTrigger)) yield return (c, c.bounds, c.attachedRigidbody);
         }
 
-        // Ray (radius 0) or swept sphere against one box; a cast starting inside the box does not hit it.
-        internal static bool Cast(Collider c, Bounds b, Vector3 origin, Vector3 direction, float maxDistance, float radius, ref RaycastHit hit)
-        {
-            var dir = direction.normalized;
-            if (dir.sqrMagnitude < 1e-12f) return false;
-            if (radius > 0f) b.Expand(radius * 2f);
-            if (b.Contains(origin)) return false;
-            if (!b.IntersectRay(new Ray(origin, dir), out float d) || d > maxDistance) return false;
-            var p = origin + dir * d;
-            Vector3 n = Vector3.zero, lo = b.min, hi = b.max;
-            float bestGap = float.MaxValue;
-            for (int i = 0; i < 3; i++)
-            {
-                float gl = Mathf.Abs(p[i] - lo[i]), gh = Mathf.Abs(p[i] - hi[i]);
-                if (gl < bestGap) { bestGap = gl; n = Vector3.zero; n[i] = -1f; }
-                if (gh < bestGap) { bestGap = gh; n = Vector3.zero; n[i] = 1f; }
-            }
-            hit = new RaycastHit { m_Collider = c, m_Distance = d, m_Normal = n, m_Point = radius > 0f ? p - n * radius : p };
-            return true;
-        }
-        static List<RaycastHit> CastAll(Vector3 origin, Vector3 direction, float maxDistance, float radius, int layerMask, QueryTriggerInteraction q)
+        // Ray (radius 0) or swept sphere against the boxes, nearest first; a cast starting inside a box does not hit it.
+        static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance, float radius, int layerMask, QueryTriggerInteraction q)
         {
             var hits = new List<RaycastHit>();
+            var dir = direction.normalized;
+            if (dir.sqrMagnitude < 1e-12f) return hits;
             foreach (var (c, b, _) in Live(layerMask, q))
             {
-                var h = default(RaycastHit);
-                if (Cast(c, b, origin, direction, maxDistance, radius, ref h)) hits.Add(h);
+                var grown = b;
+                grown.Expand(radius * 2f);
+                if (grown.Contains(origin) || !grown.IntersectRay(origin, dir, out float d) || d > maxDistance) continue;
+                hits.Add(new RaycastHit { m_Collider = c, m_Distance = d, m_Point = b.ClosestPoint(origin + dir * d) });
             }
             hits.Sort((x, y) => x.distance.CompareTo(y.distance));
             return hits;
         }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastAll(origin, direction, maxDistance, 0f, layerMask, queryTriggerInteraction).Count > 0;
+            => Cast(origin, direction, maxDistance, 0f, layerMask, queryTriggerInteraction).Count > 0;
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            var hits = CastAll(origin, direction, maxDistance, 0f, layerMask, queryTriggerInteraction);
+            var hits = Cast(origin, direction, maxDistance, 0f, layerMask, queryTriggerInteraction);
             hitInfo = hits.Count > 0 ? hits[0] : default;
             return hits.Count > 0;
         }
-        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastAll(origin, direction, maxDistance, 0f, layerMask, queryTriggerInteraction).ToArray();
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
+            => Cast(origin, direction, maxDistance, 0f, layerMask, queryTriggerInteraction).ToArray();
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(CastAll(origin, direction, maxDistance, 0f, layerMask, queryTriggerInteraction), results);
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            var hits = CastAll(origin, direction, maxDistance, radius, layerMask, queryTriggerInteraction);
-            hitInfo = hits.Count > 0 ? hits[0] : default;
-            return hits.Count > 0;
+            var hits = Cast(origin, direction, maxDistance, 0f, layerMask, queryTriggerInteraction);
+            int n = Math.Min(hits.Count, results.Length);
+            hits.CopyTo(0, results, 0, n);
+            return n;
         }
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastAll(origin, direction, maxDistance, radius, layerMask, queryTriggerInteraction).ToArray();
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        static int Fill<T>(List<T> found, T[] results) { int n = Math.Min(found.Count, results.Length); found.CopyTo(0, results, 0, n); return n; }
-
+            => Cast(origin, direction, maxDistance, radius, layerMask, queryTriggerInteraction).ToArray();
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Live(layerMask, queryTriggerInteraction).Where(x => x.b.SqrDistance(position) <= radius * radius).Select(x => x.c).ToArray();
     }

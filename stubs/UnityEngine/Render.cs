@@ -20,79 +20,45 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        readonly Dictionary<string, object> m_props = new Dictionary<string, object>();
+        readonly Dictionary<string, float> m_floats = new Dictionary<string, float>();
         readonly HashSet<string> m_keywords = new HashSet<string>();
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
         public Material(Material source)
         {
-            shader = source.shader; name = source.name; renderQueue = source.renderQueue;
-            foreach (var kv in source.m_props) m_props[kv.Key] = kv.Value;
+            shader = source.shader; name = source.name;
+            foreach (var kv in source.m_floats) m_floats[kv.Key] = kv.Value;
             m_keywords.UnionWith(source.m_keywords);
         }
         internal override Object CopyAsset() => new Material(this);
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = 2000;
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public bool HasProperty(string name) => m_props.ContainsKey(name);
-        public void SetFloat(string name, float value) => m_props[name] = value;
-        public float GetFloat(string name) => m_props.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public int GetInt(string name) => (int)GetFloat(name);
-        public void SetColor(string name, Color value) => m_props[name] = value;
-        public Color GetColor(string name) => m_props.TryGetValue(name, out var v) && v is Color c ? c : Color.white;
+        public bool HasProperty(string name) => m_floats.ContainsKey(name);
+        public void SetFloat(string name, float value) => m_floats[name] = value;
+        public float GetFloat(string name) => m_floats.TryGetValue(name, out var f) ? f : 0f;
+        public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
         public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
     }
 
-    public class Texture : Object
+    public class Texture2D : Object
     {
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
-    }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-
-    public class Texture2D : Texture
-    {
-        Color[] m_pixels;
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
-        {
-            base.width = width; base.height = height; format = textureFormat;
-            m_pixels = new Color[width * height];
-        }
-        public TextureFormat format { get; }
-        // Pixels live in this object already; there is no GPU copy to update.
-        public void Apply() { }
+        public Texture2D(int width, int height) { this.width = width; this.height = height; }
+        public int width { get; }
+        public int height { get; }
     }
 
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; } = 100f;
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture != null ? texture.name : "" };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, name = texture != null ? texture.name : "" };
     }
 
     public class Mesh : Object
     {
-        Vector3[] m_vertices = new Vector3[0];
-        public Mesh() { }
-        public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set { m_vertices = (Vector3[])value.Clone(); RecalculateBounds(); } }
         public Bounds bounds { get; set; }
-        public void RecalculateBounds()
-        {
-            if (m_vertices.Length == 0) { bounds = new Bounds(); return; }
-            var b = new Bounds(m_vertices[0], Vector3.zero);
-            foreach (var v in m_vertices) b.Encapsulate(v);
-            bounds = b;
-        }
     }
 
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -101,23 +67,10 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
-        public Material sharedMaterial { get => m_materials.Length > 0 ? m_materials[0] : null; set => m_materials = new[] { value }; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
+        public Material material { get => m_materials.Length > 0 ? m_materials[0] : null; set => m_materials = new[] { value }; }
         public Material[] sharedMaterials { get => (Material[])m_materials.Clone(); set => m_materials = (Material[])value.Clone(); }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         // The box of the drawn shape: the mesh's box where there is one, else a point at the transform.
-        public Bounds bounds
-        {
-            get
-            {
-                var local = LocalBox(); var t = transform; Vector3 c = local.center, e = local.extents;
-                var b = new Bounds(t.TransformPoint(c), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                    b.Encapsulate(t.TransformPoint(c + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
-                return b;
-            }
-        }
+        public Bounds bounds => transform.WorldBox(LocalBox());
         internal virtual Bounds LocalBox()
         {
             var mesh = GetComponent<MeshFilter>()?.sharedMesh;
@@ -125,14 +78,8 @@ namespace UnityEngine
         }
     }
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer
-    {
-        public Mesh sharedMesh { get; set; }
-        public Transform[] bones { get; set; } = new Transform[0];
-        public Bounds localBounds { get; set; }
-        internal override Bounds LocalBox() => localBounds.size != Vector3.zero ? localBounds : sharedMesh != null ? sharedMesh.bounds : new Bounds();
-    }
     public sealed class ParticleSystemRenderer : Renderer { }
+    public sealed class ParticleSystem : Component { }
 
     public sealed class LineRenderer : Renderer
     {
@@ -143,7 +90,6 @@ namespace UnityEngine
         public float widthMultiplier { get; set; } = 1f;
         public Gradient colorGradient { get; set; } = new Gradient();
         public void SetPosition(int index, Vector3 position) => m_positions[index] = position;
-        public Vector3 GetPosition(int index) => m_positions[index];
         internal override Bounds LocalBox()
         {
             if (m_positions.Length == 0) return new Bounds();
@@ -166,20 +112,12 @@ namespace UnityEngine
     }
     public class Gradient
     {
-        public GradientColorKey[] colorKeys { get; set; } = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
-        public GradientAlphaKey[] alphaKeys { get; set; } = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
+        public GradientColorKey[] colorKeys { get; private set; } = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
+        public GradientAlphaKey[] alphaKeys { get; private set; } = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
             this.colorKeys = colorKeys.OrderBy(k => k.time).ToArray();
             this.alphaKeys = alphaKeys.OrderBy(k => k.time).ToArray();
-        }
-        static T Between<T>((float t, T v)[] keys, float time, Func<T, T, float, T> lerp, T none)
-        {
-            if (keys.Length == 0) return none;
-            if (time <= keys[0].t) return keys[0].v;
-            for (int i = 1; i < keys.Length; i++)
-                if (time <= keys[i].t) return lerp(keys[i - 1].v, keys[i].v, (time - keys[i - 1].t) / Mathf.Max(1e-6f, keys[i].t - keys[i - 1].t));
-            return keys[keys.Length - 1].v;
         }
     }
 
@@ -192,28 +130,22 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public LightShadows shadows { get; set; }
-        public int cullingMask { get; set; } = -1;
     }
 
     public sealed class Camera : Behaviour
     {
-        public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
+        public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.gameObject.tag == "MainCamera");
         public float fieldOfView { get; set; } = 60f;
-        public int cullingMask { get; set; } = -1;
-        public float depth { get; set; }
-        // Pinhole projection of the camera's view: x, y in pixels from the bottom left, z the depth in metres.
     }
 
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
-    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime, Fixed = 1 }
+    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
     public class AnimatorControllerParameter
     {
         public string name { get; set; }
         public AnimatorControllerParameterType type { get; set; }
         public int nameHash => Animator.StringToHash(name);
-        public float defaultFloat { get; set; }
-        public int defaultInt { get; set; }
         public bool defaultBool { get; set; }
     }
     public class RuntimeAnimatorController : Object
@@ -225,7 +157,7 @@ namespace UnityEngine
     // Parameters are the controller's (with their defaults) plus any other that was set, kept by name hash.
     public sealed class Animator : Behaviour
     {
-        readonly Dictionary<int, (string name, AnimatorControllerParameterType type, float value)> m_params = new Dictionary<int, (string, AnimatorControllerParameterType, float)>();
+        readonly Dictionary<int, (string name, AnimatorControllerParameterType type, bool value)> m_params = new Dictionary<int, (string, AnimatorControllerParameterType, bool)>();
         public static int StringToHash(string name)
         {
             unchecked
@@ -239,76 +171,40 @@ namespace UnityEngine
         public AnimatorCullingMode cullingMode { get; set; }
         public AnimatorUpdateMode updateMode { get; set; }
         public bool applyRootMotion { get; set; }
-        public float speed { get; set; } = 1f;
-        AnimatorControllerParameter[] Declared => runtimeAnimatorController != null ? runtimeAnimatorController.parameters ?? new AnimatorControllerParameter[0] : new AnimatorControllerParameter[0];
+        AnimatorControllerParameter[] Declared => runtimeAnimatorController?.parameters ?? new AnimatorControllerParameter[0];
         public AnimatorControllerParameter[] parameters => Declared.Concat(m_params.Where(kv => !Declared.Any(d => d.nameHash == kv.Key))
             .Select(kv => new AnimatorControllerParameter { name = kv.Value.name, type = kv.Value.type })).ToArray();
-        void Set(string name, AnimatorControllerParameterType type, float v) => m_params[StringToHash(name)] = (name, type, v);
-        void Set(int id, AnimatorControllerParameterType type, float v) =>
-            m_params[id] = (m_params.TryGetValue(id, out var p) ? p.name : Declared.FirstOrDefault(x => x.nameHash == id)?.name ?? id.ToString(), type, v);
-        float Get(int id)
+        void Set(string name, AnimatorControllerParameterType type, bool v) => m_params[StringToHash(name)] = (name, type, v);
+        public void SetBool(string name, bool value) => Set(name, AnimatorControllerParameterType.Bool, value);
+        public bool GetBool(string name)
         {
-            if (m_params.TryGetValue(id, out var p)) return p.value;
-            var d = Declared.FirstOrDefault(x => x.nameHash == id);
-            return d == null ? 0f : d.type == AnimatorControllerParameterType.Float ? d.defaultFloat : d.type == AnimatorControllerParameterType.Int ? d.defaultInt : d.defaultBool ? 1f : 0f;
+            int id = StringToHash(name);
+            return m_params.TryGetValue(id, out var p) ? p.value : Declared.FirstOrDefault(x => x.nameHash == id)?.defaultBool ?? false;
         }
-        public void SetBool(string name, bool value) => Set(name, AnimatorControllerParameterType.Bool, value ? 1 : 0);
-        public void SetBool(int id, bool value) => Set(id, AnimatorControllerParameterType.Bool, value ? 1 : 0);
-        public bool GetBool(string name) => Get(StringToHash(name)) != 0f;
-        public bool GetBool(int id) => Get(id) != 0f;
-        public void SetFloat(string name, float value) => Set(name, AnimatorControllerParameterType.Float, value);
-        public void SetFloat(int id, float value) => Set(id, AnimatorControllerParameterType.Float, value);
-        public float GetFloat(string name) => Get(StringToHash(name));
-        public float GetFloat(int id) => Get(id);
-        public void SetInteger(string name, int value) => Set(name, AnimatorControllerParameterType.Int, value);
-        public void SetInteger(int id, int value) => Set(id, AnimatorControllerParameterType.Int, value);
-        public int GetInteger(string name) => (int)Get(StringToHash(name));
-        public int GetInteger(int id) => (int)Get(id);
-        public void SetTrigger(string name) => Set(name, AnimatorControllerParameterType.Trigger, 1);
-        public void SetTrigger(int id) => Set(id, AnimatorControllerParameterType.Trigger, 1);
-        public void ResetTrigger(string name) => Set(name, AnimatorControllerParameterType.Trigger, 0);
-        public void ResetTrigger(int id) => Set(id, AnimatorControllerParameterType.Trigger, 0);
-    }
-
-    public sealed class ParticleSystem : Component
-    {
-        bool m_playing = true;
-        public bool isPlaying => m_playing && m_go != null && m_go.m_live;
-        public int particleCount { get; private set; }
-        public void Play() => m_playing = true;
-        public void Play(bool withChildren) { foreach (var p in GetComponentsInChildren<ParticleSystem>(true)) if (withChildren || p == this) p.m_playing = true; }
-        public void Stop() { m_playing = false; particleCount = 0; }
-        public void Stop(bool withChildren) { foreach (var p in GetComponentsInChildren<ParticleSystem>(true)) if (withChildren || p == this) p.Stop(); }
-        public void Clear() => particleCount = 0;
+        public void SetTrigger(string name) => Set(name, AnimatorControllerParameterType.Trigger, true);
     }
 
     public static class ScreenCapture
     {
-        // Nothing is rendered here, so a screenshot is a blank PNG of the screen's size.
-        public static void CaptureScreenshot(string filename) => CaptureScreenshot(filename, 1);
-        public static void CaptureScreenshot(string filename, int superSize)
+        // Nothing is rendered here, so a screenshot is a blank PNG of a 1920 x 1080 screen.
+        public static void CaptureScreenshot(string filename)
         {
-            int s = Math.Max(1, superSize), w = Screen.width * s, h = Screen.height * s;
             var dir = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(filename));
             if (!string.IsNullOrEmpty(dir)) System.IO.Directory.CreateDirectory(dir);
-            System.IO.File.WriteAllBytes(filename, Png.Encode(w, h, null));
+            System.IO.File.WriteAllBytes(filename, Png.Encode(1920, 1080));
         }
     }
 
-    // A plain PNG writer (stored deflate blocks) for blank screenshots and textures.
+    // A plain PNG writer for blank (opaque black) images.
     static class Png
     {
-        public static byte[] Encode(int w, int h, Color[] pixels)
+        public static byte[] Encode(int w, int h)
         {
             var raw = new System.IO.MemoryStream();
             for (int y = h - 1; y >= 0; y--)
             {
                 raw.WriteByte(0);
-                for (int x = 0; x < w; x++)
-                {
-                    var c = pixels != null ? (Color32)pixels[y * w + x] : new Color32(0, 0, 0, 255);
-                    raw.WriteByte(c.r); raw.WriteByte(c.g); raw.WriteByte(c.b); raw.WriteByte(c.a);
-                }
+                for (int x = 0; x < w; x++) { raw.WriteByte(0); raw.WriteByte(0); raw.WriteByte(0); raw.WriteByte(255); }
             }
             var z = new System.IO.MemoryStream();
             using (var zs = new System.IO.Compression.ZLibStream(z, System.IO.Compression.CompressionLevel.Fastest, true)) raw.WriteTo(zs);
@@ -345,15 +241,13 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.SceneManagement
 {
+    // There is one scene here, and nothing in the plugin loads another.
     public struct Scene
     {
-        internal string m_name;
-        public string name => m_name;
-        public bool IsValid() => m_name != null;
+        public string name => "main";
     }
     public static class SceneManager
     {
-        internal static string s_active = "start";
-        public static Scene GetActiveScene() => new Scene { m_name = s_active };
+        public static Scene GetActiveScene() => new Scene();
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.dll): coroutines and yield instructions, Input, Application, Debug and Screen.
+// Stand-in for the Unity engine (UnityEngine.dll): coroutines and yield instructions, Input, Application, Debug and SystemInfo.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -39,18 +39,6 @@ namespace UnityEngine
         }
         public override void Reset() => m_until = -1;
     }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_predicate;
-        public WaitUntil(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => !m_predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_predicate;
-        public WaitWhile(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => m_predicate();
-    }
 
     // A running coroutine: a stack of iterators (nested IEnumerators run inside their parent) and what it waits for.
     public sealed class Coroutine : YieldInstruction
@@ -59,7 +47,6 @@ namespace UnityEngine
         internal static readonly List<Coroutine> s_all = new List<Coroutine>();
         internal MonoBehaviour m_owner;
         internal IEnumerator m_root;
-        internal string m_method;
         readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         Wait m_wait;
         int m_frame;
@@ -158,17 +145,10 @@ namespace UnityEngine
             s_now.Clear(); s_now.UnionWith(s_held); s_now.UnionWith(s_tap);
             s_tap.Clear();
         }
-        internal static void Clear() { s_now.Clear(); s_before.Clear(); s_held.Clear(); s_tap.Clear(); mousePosition = Vector3.zero; }
+        internal static void Clear() { s_now.Clear(); s_before.Clear(); s_held.Clear(); s_tap.Clear(); }
         public static bool GetKey(KeyCode key) => s_now.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_now.Contains(key) && !s_before.Contains(key);
         public static bool GetKeyUp(KeyCode key) => !s_now.Contains(key) && s_before.Contains(key);
-        public static bool GetKey(string name) => GetKey(Parse(name));
-        public static bool GetKeyDown(string name) => GetKeyDown(Parse(name));
-        public static bool GetKeyUp(string name) => GetKeyUp(Parse(name));
-        public static Vector3 mousePosition { get; set; }
-        static KeyCode Parse(string name) =>
-            name.Length == 1 && char.IsDigit(name[0]) ? KeyCode.Alpha0 + (name[0] - '0')
-            : Enum.TryParse(name.Replace(" ", ""), true, out KeyCode k) ? k : throw new ArgumentException("Input Key named: " + name + " is unknown");
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -177,45 +157,25 @@ namespace UnityEngine
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
-        public static event LogCallback logMessageReceivedThreaded;
-        public static event Action quitting;
         /// <summary>Stand-in only: Quit was called (Engine.Run stops).</summary>
         public static bool IsQuitRequested { get; set; }
-        public static int QuitExitCode { get; private set; }
-        public static void Quit() => Quit(0);
-        public static void Quit(int exitCode)
-        {
-            if (IsQuitRequested) return;
-            IsQuitRequested = true; QuitExitCode = exitCode;
-            quitting?.Invoke();
-        }
-        public static bool isPlaying => true;
+        public static void Quit() => IsQuitRequested = true;
         public static bool runInBackground { get; set; }
 
+        // With nobody listening (no BepInEx), log lines go to the console.
         internal static void Log(string condition, string stackTrace, LogType type)
         {
-            var h = logMessageReceived; var t = logMessageReceivedThreaded;
-            if (h == null && t == null)
-                (type == LogType.Log ? System.Console.Out : System.Console.Error).WriteLine(type == LogType.Exception ? condition + "\n" + stackTrace : condition);
-            h?.Invoke(condition, stackTrace, type);
-            t?.Invoke(condition, stackTrace, type);
+            var h = logMessageReceived;
+            if (h != null) h(condition, stackTrace, type);
+            else System.Console.Error.WriteLine(type == LogType.Exception ? condition + "\n" + stackTrace : condition);
         }
     }
 
     public static class Debug
     {
-        public static void Log(object message) => Application.Log(Str(message), "", LogType.Log);
-        public static void Log(object message, Object context) => Log(message);
-        public static void LogWarning(object message) => Application.Log(Str(message), "", LogType.Warning);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogError(object message) => Application.Log(Str(message), Environment.StackTrace, LogType.Error);
-        public static void LogError(object message, Object context) => LogError(message);
+        public static void LogError(object message) => Application.Log(message?.ToString() ?? "Null", Environment.StackTrace, LogType.Error);
         public static void LogException(Exception exception) =>
             Application.Log(exception.GetType().FullName + ": " + exception.Message, exception.StackTrace ?? "", LogType.Exception);
-        public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void Assert(bool condition) { if (!condition) Application.Log("Assertion failed", Environment.StackTrace, LogType.Assert); }
-        public static void Assert(bool condition, object message) { if (!condition) Application.Log(Str(message), Environment.StackTrace, LogType.Assert); }
-        static string Str(object m) => m == null ? "Null" : m.ToString();
     }
 
     public static class SystemInfo
@@ -223,12 +183,6 @@ namespace UnityEngine
         // A dedicated server runs with -nographics: then there is no graphics device.
         public static Rendering.GraphicsDeviceType graphicsDeviceType =>
             Environment.GetCommandLineArgs().Any(a => a.Equals("-nographics", StringComparison.OrdinalIgnoreCase)) ? Rendering.GraphicsDeviceType.Null : Rendering.GraphicsDeviceType.Vulkan;
-    }
-
-    public static class Screen
-    {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
     }
 }
 

@@ -11,10 +11,9 @@ namespace UnityEngine
         [System.NonSerialized] internal Transform m_parent;
         [System.NonSerialized] internal readonly List<Transform> m_children = new List<Transform>();
 
-        public Vector3 localPosition { get => m_lp; set { m_lp = value; hasChanged = true; } }
-        public Quaternion localRotation { get => m_lr; set { m_lr = Quaternion.Normalize(value); hasChanged = true; } }
-        public Vector3 localScale { get => m_ls; set { m_ls = value; hasChanged = true; } }
-        public bool hasChanged { get; set; }
+        public Vector3 localPosition { get => m_lp; set => m_lp = value; }
+        public Quaternion localRotation { get => m_lr; set => m_lr = Quaternion.Normalize(value); }
+        public Vector3 localScale { get => m_ls; set => m_ls = value; }
 
         public Vector3 position
         {
@@ -26,11 +25,11 @@ namespace UnityEngine
             get => m_parent == null ? m_lr : m_parent.rotation * m_lr;
             set => localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 lossyScale => m_parent == null ? m_ls : Vector3.Scale(m_parent.lossyScale, m_ls);
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
 
         static Vector3 Div(Vector3 a, Vector3 s) => new Vector3(s.x == 0 ? 0 : a.x / s.x, s.y == 0 ? 0 : a.y / s.y, s.z == 0 ? 0 : a.z / s.z);
@@ -40,6 +39,15 @@ namespace UnityEngine
             return m_parent == null ? p : m_parent.TransformPoint(p);
         }
         public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
+        // The box (in world space) around a box given in this transform's space.
+        internal Bounds WorldBox(Bounds local)
+        {
+            Vector3 c = local.center, e = local.extents;
+            var b = new Bounds(TransformPoint(c), Vector3.zero);
+            for (int i = 0; i < 8; i++)
+                b.Encapsulate(TransformPoint(c + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
+            return b;
+        }
         public Vector3 InverseTransformPoint(Vector3 position)
         {
             if (m_parent != null) position = m_parent.InverseTransformPoint(position);
@@ -67,7 +75,6 @@ namespace UnityEngine
                 localRotation = p == null ? wr : Quaternion.Inverse(p.rotation) * wr;
                 localScale = p == null ? ws : Div(ws, p.lossyScale);
             }
-            hasChanged = true;
             if (!m_go.m_dead) Engine.Refresh(m_go);
         }
         internal void Detach() { m_parent?.m_children.Remove(this); m_parent = null; }

@@ -1,6 +1,4 @@
 // Stand-in for the Unity engine (UnityEngine.dll, UnityEngine.UI.dll): canvases, rect transforms, fonts and UI text that hold their values.
-using System.Linq;
-
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
@@ -16,26 +14,13 @@ namespace UnityEngine
     {
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
-        public Vector2 anchoredPosition { get => localPosition; set => localPosition = new Vector3(value.x, value.y, localPosition.z); }
-        // The rectangle in local space, for a parent as big as the screen when it is no RectTransform.
-        public Rect rect
-        {
-            get
-            {
-                var ps = m_parent is RectTransform pr ? pr.rect.size : new Vector2(Screen.width, Screen.height);
-                var size = new Vector2((anchorMax.x - anchorMin.x) * ps.x + sizeDelta.x, (anchorMax.y - anchorMin.y) * ps.y + sizeDelta.y);
-                return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
-            }
-        }
+        public Vector2 anchoredPosition { get => new Vector2(localPosition.x, localPosition.y); set => localPosition = new Vector3(value.x, value.y, localPosition.z); }
     }
 
     public class Font : Object
     {
-        public Font() { }
         public Font(string name) { this.name = name; }
-        public int fontSize { get; set; } = 14;
     }
 }
 
@@ -45,11 +30,8 @@ namespace UnityEngine.UI
     {
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public Canvas canvas => GetComponentInParent<Canvas>(true);
     }
-    public class MaskableGraphic : Graphic
-    {
-    }
+    public class MaskableGraphic : Graphic { }
     public class Text : MaskableGraphic
     {
         public virtual string text { get; set; } = "";
@@ -57,10 +39,6 @@ namespace UnityEngine.UI
         public int fontSize { get; set; } = 14;
         public TextAnchor alignment { get; set; }
         public bool supportRichText { get; set; } = true;
-    }
-    public class Image : MaskableGraphic
-    {
-        public Sprite sprite { get; set; }
     }
     public class Shadow : MonoBehaviour
     {

@@ -115,27 +115,38 @@ public class MonsterAI : BaseAI
     public override bool UpdateAI(float dt)
     {
         if (m_tameable != null && m_tameable.m_saddle != null && m_tameable.m_saddle.HaveValidUser()) return true;
+        Think(dt);
+        // In the air it keeps between its lowest and highest flight altitude over the ground.
+        if (m_character.IsFlying() && ZoneSystem.instance != null)
+        {
+            float alt = transform.position.y - ZoneSystem.instance.GetGroundHeight(transform.position);
+            m_character.m_moveDir.y = alt < m_flyAltitudeMin ? 1f : alt > m_flyAltitudeMax ? -1f : 0f;
+        }
+        return true;
+    }
+
+    void Think(float dt)
+    {
         bool tamed = m_character.IsTamed();
         if (tamed && m_follow == null)
         {
             string name = m_nview.GetZDO().GetString(ZDOVars.s_follow);
             if (name.Length > 0) m_follow = Player.GetAllPlayers().Find(p => p.GetPlayerName() == name)?.gameObject;
         }
-        if (UpdateConsume(dt)) return true;
+        if (UpdateConsume(dt)) return;
         if (m_follow != null)
         {
             float near = 3f + m_character.GetRadius();
             MoveTo(m_follow.transform.position, near, Utils.DistanceXZ(m_follow.transform.position, transform.position) > near + 10f);
-            return true;
+            return;
         }
         m_targetCreature = tamed ? null : FindEnemy();
         if (m_targetCreature != null)
         {
             SetAlerted(true);
-            if (m_huntPlayer) { MoveTo(m_targetCreature.transform.position, 1.5f + m_character.GetRadius() + m_targetCreature.GetRadius(), true); return true; }
+            if (m_huntPlayer) { MoveTo(m_targetCreature.transform.position, 1.5f + m_character.GetRadius() + m_targetCreature.GetRadius(), true); return; }
         }
         RandomMove(dt);
-        return true;
     }
 
     Character FindEnemy()

@@ -159,7 +159,6 @@ public class FejdStartup : MonoBehaviour
         m_startingWorld = true;
         m_mainMenu.SetActive(false);
 
-        new WorldGenerator();
         var main = new GameObject("_World");
         main.AddComponent<ZNet>();
         main.AddComponent<ZoneSystem>();

@@ -34,7 +34,7 @@ public static class Utils
     public static void SetSaveDataPath(string path) => s_saveDataPath = path;
     public static string GetSaveDataPath(FileHelpers.FileSource source) => s_saveDataPath ?? Path.Combine(Directory.GetCurrentDirectory(), "save");
     public static Camera GetMainCamera() => Camera.main;
-    public static float DistanceXZ(Vector3 v0, Vector3 v1) => new Vector2(v1.x - v0.x, v1.z - v0.z).magnitude;
+    public static float DistanceXZ(Vector3 v0, Vector3 v1) => Mathf.Sqrt((v1.x - v0.x) * (v1.x - v0.x) + (v1.z - v0.z) * (v1.z - v0.z));
 }
 
 public struct ZDOID : IEquatable<ZDOID>

@@ -27,7 +27,7 @@ public class WorldGenerator
     public Heightmap.Biome GetBiome(Vector3 point) => IsLand(point.x, point.z) ? Heightmap.Biome.Meadows : Heightmap.Biome.Ocean;
 }
 
-// Loads the zones around the local player: each loaded zone is one box collider on layer "terrain".
+// Loads the zones around the local player (and each creature's own): a loaded zone is one box collider on layer "terrain".
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
@@ -40,7 +40,7 @@ public class ZoneSystem : MonoBehaviour
     {
         instance = this;
         if (WorldGenerator.instance == null) new WorldGenerator();
-        LoadAround(Vector3.zero);
+        LoadAround(Vector3.zero, m_activeArea);
     }
 
     void OnDestroy()
@@ -52,17 +52,19 @@ public class ZoneSystem : MonoBehaviour
 
     void Update()
     {
-        if (Player.m_localPlayer != null) LoadAround(Player.m_localPlayer.transform.position);
+        if (Player.m_localPlayer != null) LoadAround(Player.m_localPlayer.transform.position, m_activeArea);
+        // A creature never stands where the ground is missing: its own zone loads with it.
+        foreach (var c in Character.GetAllCharacters()) LoadAround(c.transform.position, 0);
     }
 
     public Vector2Int GetZone(Vector3 point) =>
         new Vector2Int(Mathf.FloorToInt(point.x / m_zoneSize + 0.5f), Mathf.FloorToInt(point.z / m_zoneSize + 0.5f));
 
-    public void LoadAround(Vector3 point)
+    void LoadAround(Vector3 point, int area)
     {
         var c = GetZone(point);
-        for (int x = -m_activeArea; x <= m_activeArea; x++)
-            for (int z = -m_activeArea; z <= m_activeArea; z++)
+        for (int x = -area; x <= area; x++)
+            for (int z = -area; z <= area; z++)
             {
                 var zone = new Vector2Int(c.x + x, c.y + z);
                 if (!m_zones.ContainsKey(zone)) m_zones[zone] = LoadZone(zone);
