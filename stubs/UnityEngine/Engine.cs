@@ -293,10 +293,11 @@ namespace UnityEngine
             s_deltaTime = dt * timeScale;
             s_time += s_deltaTime;
         }
+        // The clock runs on across a reset, as it does when a game goes back to its menu.
         internal static void Clear()
         {
-            s_time = s_fixedTime = s_unscaled = 0; s_deltaTime = unscaledDeltaTime = 0f;
-            fixedDeltaTime = 0.02f; timeScale = 1f; frameCount = 0; inFixedTimeStep = false;
+            s_deltaTime = unscaledDeltaTime = 0f;
+            fixedDeltaTime = 0.02f; timeScale = 1f; inFixedTimeStep = false;
         }
     }
 }

@@ -53,7 +53,6 @@ public class SEMan
         m_statusEffects.RemoveAll(x => x.m_name == se.m_name);
         m_statusEffects.Add(se);
     }
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
     public void RemoveAllStatusEffects(bool quiet = false) => m_statusEffects.Clear();
 
     public void Update(float dt)
@@ -128,7 +127,10 @@ public class Character : MonoBehaviour
 
     public virtual void FixedUpdate()
     {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
+        if (m_nview == null || !m_nview.IsValid()) return;
+        // The owner's body is drawn eased between its physics steps; another's follows its ZDO.
+        if (m_body != null) m_body.interpolation = m_nview.IsOwner() ? RigidbodyInterpolation.Interpolate : RigidbodyInterpolation.None;
+        if (!m_nview.IsOwner()) return;
         CustomFixedUpdate(Time.fixedDeltaTime);
     }
 
@@ -245,7 +247,7 @@ public class Character : MonoBehaviour
         return false;
     }
 
-    public float GetLiquidLevel() => ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : float.NegativeInfinity;
+    float GetLiquidLevel() => ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : float.NegativeInfinity;
     public bool InLiquid() => Bottom() < GetLiquidLevel();
     public bool IsSwimming() => !m_flying && GetLiquidLevel() - Bottom() > m_swimDepth * 0.9f;
 

@@ -5,6 +5,7 @@ using UnityEngine;
 
 // Sits on the main camera: each LateUpdate it puts the camera m_distance behind the local player's eye,
 // pulled in front of whatever m_blockCameraMask hits, and shaken while a shake lasts.
+[DefaultExecutionOrder(1000)]
 public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;

@@ -22,9 +22,6 @@ public class ItemDrop : MonoBehaviour
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
         public int m_quality = 1;
-        public int m_variant;
-        public long m_crafterID;
-        public string m_crafterName = "";
         public bool m_equipped;
         public GameObject m_dropPrefab;
 
@@ -63,7 +60,6 @@ public class Inventory
 
     public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_width = w; m_height = h; }
 
-    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
 
     // An item by its prefab name, made from the item database.
@@ -76,9 +72,6 @@ public class Inventory
         item.m_dropPrefab = prefab;
         item.m_stack = Mathf.Min(stack, Mathf.Max(1, item.m_shared.m_maxStackSize));
         item.m_quality = quality;
-        item.m_variant = variant;
-        item.m_crafterID = crafterID;
-        item.m_crafterName = crafterName ?? "";
         if (!HaveEmptySlot()) return null;
         m_inventory.Add(item);
         return item;

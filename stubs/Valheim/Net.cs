@@ -82,8 +82,6 @@ public class ZDO
     public enum ObjectType { Default, Prioritized, Solid, Terrain }
     public ZDOID m_uid;
     public int m_prefab;
-    public bool m_persistent;
-    public ObjectType m_type;
     internal bool m_destroyed;
     long m_owner;
     Vector3 m_position;
@@ -97,10 +95,8 @@ public class ZDO
     public ZDO(ZDOID uid, Vector3 position) { m_uid = uid; m_position = position; }
 
     public bool IsValid() => !m_destroyed;
-    public int GetPrefab() => m_prefab;
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos) => m_position = pos;
@@ -308,13 +304,11 @@ public class ZPackage
     }
 
     public byte[] GetArray() => m_stream.ToArray();
-    public int Size() => (int)m_stream.Length;
     void End() => m_stream.Position = m_stream.Length;
 
     public void Write(int data) { End(); m_writer.Write(data); }
     public void Write(long data) { End(); m_writer.Write(data); }
     public void Write(float data) { End(); m_writer.Write(data); }
-    public void Write(bool data) { End(); m_writer.Write(data); }
     public void Write(string data) { End(); m_writer.Write(data ?? ""); }
     public void Write(Vector3 v) { Write(v.x); Write(v.y); Write(v.z); }
     public void Write(Quaternion q) { Write(q.x); Write(q.y); Write(q.z); Write(q.w); }
@@ -326,7 +320,6 @@ public class ZPackage
     public int ReadInt() => Read(m_reader.ReadInt32);
     public long ReadLong() => Read(m_reader.ReadInt64);
     public float ReadSingle() => Read(m_reader.ReadSingle);
-    public bool ReadBool() => Read(m_reader.ReadBoolean);
     public string ReadString() => Read(m_reader.ReadString);
     public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
     public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
@@ -349,8 +342,6 @@ public class ZNetView : MonoBehaviour
         if (m_forceDisableInit || ZDOMan.instance == null || ZNetScene.instance == null) return;
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
         m_zdo.SetRotation(transform.rotation);
-        m_zdo.m_persistent = m_persistent;
-        m_zdo.m_type = m_type;
         ZNetScene.instance.AddInstance(m_zdo, this);
     }
 
@@ -390,14 +381,13 @@ public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
-    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     [NonSerialized] public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
     void Awake()
     {
         instance = this;
-        foreach (var p in m_prefabs.Concat(m_nonNetViewPrefabs)) if (p != null) m_namedPrefabs[p.name.GetStableHashCode()] = p;
+        foreach (var p in m_prefabs) if (p != null) m_namedPrefabs[p.name.GetStableHashCode()] = p;
     }
 
     void OnDestroy() { if (instance == this) instance = null; }
@@ -417,7 +407,7 @@ public class ZNetScene : MonoBehaviour
     {
         var found = GetPrefab(name.GetStableHashCode());
         if (found != null) return found;
-        found = m_prefabs.Concat(m_nonNetViewPrefabs).FirstOrDefault(p => p != null && p.name == name);
+        found = m_prefabs.FirstOrDefault(p => p != null && p.name == name);
         if (found != null) m_namedPrefabs[name.GetStableHashCode()] = found;
         return found;
     }

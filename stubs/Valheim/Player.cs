@@ -235,7 +235,12 @@ public class Player : Humanoid
         base.FixedUpdate();
     }
 
-    void LateUpdate() => FollowAttachPoint();
+    // The eye looks where the player looks, whatever he sits on.
+    void LateUpdate()
+    {
+        FollowAttachPoint();
+        if (this == m_localPlayer) UpdateEyeRotation();
+    }
 
     // ---- building with the hammer
 
