@@ -90,7 +90,7 @@ namespace ElderDragons.Tests
             var others = Host.SpawnElder("Dragon_Lightning_4", new Vector3(150, 0, 150));
             others.NView.GetZDO().Set(Keys.Owner, 999L);
             var young = Host.Spawn("Dragon_Fire_4", new Vector3(100, 0, -100), age: 60);
-            var unloaded = ZDOMan.instance.CreateNewZDO(new Vector3(900, 31, 900), "Dragon_BigblackD_4".GetStableHashCode());
+            var unloaded = ZDOMan.instance.CreateNewZDO(new Vector3(900, 34, 900), "Dragon_BigblackD_4".GetStableHashCode());
             unloaded.Set(ZDOVars.s_tamed, true);
             unloaded.Set(Keys.Elder, true);
             unloaded.Set(Keys.Owner, me.GetPlayerID());

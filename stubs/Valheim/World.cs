@@ -7,12 +7,12 @@ public class Heightmap
     public enum Biome { None = 0, Meadows = 1, Ocean = 256 }
 }
 
-// A flat meadow (ground top at 31) on every zone whose centre lies within m_landRadius of the world's
+// A flat meadow (ground top at 34, 4 m above the sea) on every zone whose centre lies within m_landRadius of the world's
 // centre, sea floor (10) beyond it; heights follow the zones, so the ground colliders match them exactly.
 public class WorldGenerator
 {
     public static WorldGenerator instance;
-    public float m_landRadius = 800f, m_landHeight = 31f, m_seaFloor = 10f, m_zoneSize = 64f;
+    public float m_landRadius = 800f, m_landHeight = 34f, m_seaFloor = 10f, m_zoneSize = 64f;
 
     public WorldGenerator() { instance = this; }
 
