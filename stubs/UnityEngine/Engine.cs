@@ -277,7 +277,6 @@ namespace UnityEngine
         static float s_deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime => (float)s_fixedTime;
-        public static float unscaledTime => (float)s_unscaled;
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup => (float)s_unscaled;
         public static double realtimeSinceStartupAsDouble => s_unscaled;

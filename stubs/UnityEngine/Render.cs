@@ -32,9 +32,7 @@ namespace UnityEngine
         internal override Object CopyAsset() => new Material(this);
         public Shader shader { get; set; }
         public bool HasProperty(string name) => m_floats.ContainsKey(name);
-        public void SetFloat(string name, float value) => m_floats[name] = value;
         public float GetFloat(string name) => m_floats.TryGetValue(name, out var f) ? f : 0f;
-        public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
         public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
     }
 

@@ -148,7 +148,6 @@ namespace UnityEngine
         internal static void Clear() { s_now.Clear(); s_before.Clear(); s_held.Clear(); s_tap.Clear(); }
         public static bool GetKey(KeyCode key) => s_now.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_now.Contains(key) && !s_before.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => !s_now.Contains(key) && s_before.Contains(key);
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
