@@ -104,6 +104,16 @@ namespace ElderDragons.Tests
             Host.Hit(e.Character, 1e9f);
             Host.Run(1.2f);
             Assert.False(e.Carrying);
+
+            var rideable = Ride("Dragon_Frost_4");
+            Near(rideable, "Boar");
+            Host.Run(0.3f);
+            Press(KeyCode.B);
+            Host.Run(0.3f);
+            Assert.True(rideable.Carrying);
+            rideable.Tame.m_saddle.OnUseStop(Host.Me);
+            Host.Run(1.2f);
+            Assert.False(rideable.Carrying);
         }
 
         [Fact]
@@ -259,6 +269,8 @@ namespace ElderDragons.Tests
             Assert.True(e.Carrying);
             Assert.False(BetterRiding.Behaviour.MountController.IsInAir(saddle));
             Fly(e, new Vector3(0, 8, 0));
+            // The load hangs within the reach of Better Riding's own ray, which alone would call it ground.
+            Assert.True(e.transform.position.y + 0.5f - boar.GetComponent<Character>().m_collider.bounds.max.y < 3.5f);
             Assert.True(BetterRiding.Behaviour.MountController.IsInAir(saddle));
         }
     }

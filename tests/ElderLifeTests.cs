@@ -31,6 +31,8 @@ namespace ElderDragons.Tests
             var due = Host.Spawn("Dragon_Fire_4", new Vector3(0, 0, 15), age: Elder.NeededSeconds + 30);
             var wild = Host.Spawn("Dragon_Fire_4", new Vector3(30, 0, 15), tame: false, age: Elder.NeededSeconds + 30);
             var stage3 = Host.Spawn("Dragon_Fire_3", new Vector3(-30, 0, 15), age: Elder.NeededSeconds + 30);
+            var ridersOwn = Host.Spawn("Dragon_Frost_4", new Vector3(0, 0, 45), age: Elder.NeededSeconds + 30);
+            ridersOwn.m_nview.GetZDO().Set(Keys.BetterRidingOwner, 777L);
             float before = due.GetMaxHealth(), size = due.transform.localScale.x;
             Host.Run(2.5f);
             var e = Elder.For(due);
@@ -38,6 +40,7 @@ namespace ElderDragons.Tests
             Assert.False(Elder.For(wild).Awakened);
             Assert.False(Elder.For(stage3).Awakened);
             Assert.Equal(Host.Me.GetPlayerID(), e.OwnerId);
+            Assert.Equal(777L, ridersOwn.m_nview.GetZDO().GetLong(Keys.Owner));
             Assert.Equal(before * Cfg.HealthFactor.Value, due.GetMaxHealth(), 3);
             Assert.Equal(due.GetMaxHealth(), due.GetHealth(), 3);
             Assert.Contains("Elder Fire Dragon awakens", Host.Messages);
@@ -62,6 +65,7 @@ namespace ElderDragons.Tests
         {
             Host.Boot();
             var e = Host.SpawnElder("Dragon_Frost_4", new Vector3(0, 0, 15));
+            Assert.Equal(Cfg.ElderScale.Value, e.transform.localScale.x / e.BaseScale.x, 3);
             var young = Host.Spawn("Dragon_Frost_3", new Vector3(15, 0, 15));
             var boar = Host.Spawn("Boar", new Vector3(-15, 0, 15), tame: false);
             float full = boar.GetHealth();
