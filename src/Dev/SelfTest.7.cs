@@ -198,7 +198,7 @@ namespace ElderDragons.Dev
                 yield return new WaitForSecondsRealtime(1f);
                 Dictionary<string, int> d2 = DropsNear(at2, names);
                 string back = string.Join(", ", totem.m_resources.Select(r => r.m_resItem.name + " " + r.m_amount));
-                bool materials = totem.m_resources.All(r => got[r.m_resItem.name] == 0 && d2.TryGetValue(r.m_resItem.name, out int a) && a >= r.m_amount);
+                bool materials = totem.m_resources.All(r => d2.TryGetValue(r.m_resItem.name, out int a) && a - got[r.m_resItem.name] >= r.m_amount);
                 // A destroyed Unity object compares equal to null, so t == null means it was taken
                 // down.
                 Check(taken && t == null && materials, "piece: the hammer takes the " + (t == second ? "upper" : "lower") + " totem down, materials back: " + back);

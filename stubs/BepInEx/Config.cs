@@ -26,12 +26,12 @@ namespace BepInEx.Configuration
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
+        // The tags are for a configuration manager and Jotunn's sync; neither runs here (the world
+        // is its own server), so nothing reads them and they are not kept.
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
     }
 
@@ -146,14 +146,14 @@ namespace BepInEx.Configuration
         private bool _loading;
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
+        // An existing file is read; a missing one is written at once.
+        public ConfigFile(string configPath, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
             _owner = ownerMetadata;
             if (File.Exists(ConfigFilePath)) Reload();
-            else if (saveOnInit) Save();
+            else Save();
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
@@ -170,7 +170,7 @@ namespace BepInEx.Configuration
                 _loading = true;
                 try { entry.SetSerializedValue(text); } finally { _loading = false; }
             }
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
@@ -201,12 +201,9 @@ namespace BepInEx.Configuration
         public void Save()
         {
             var sb = new StringBuilder();
-            if (_owner != null)
-            {
-                sb.AppendLine($"## Settings file was created by plugin {_owner.Name} v{_owner.Version}");
-                sb.AppendLine("## Plugin GUID: " + _owner.GUID);
-                sb.AppendLine();
-            }
+            sb.AppendLine($"## Settings file was created by plugin {_owner.Name} v{_owner.Version}");
+            sb.AppendLine("## Plugin GUID: " + _owner.GUID);
+            sb.AppendLine();
             var sections = _entries.Keys.Concat(_orphans.Keys).Select(d => d.Section).Distinct().OrderBy(s => s, StringComparer.Ordinal);
             foreach (var section in sections)
             {
@@ -223,9 +220,10 @@ namespace BepInEx.Configuration
             File.WriteAllText(ConfigFilePath, sb.ToString());
         }
 
+        // A value read from the file is not written back while the file is being read.
         internal void OnSettingChanged()
         {
-            if (SaveOnConfigSet && !_loading) Save();
+            if (!_loading) Save();
         }
 
         public IEnumerator<KeyValuePair<ConfigDefinition, ConfigEntryBase>> GetEnumerator() => _entries.ToList().GetEnumerator();
@@ -235,7 +233,7 @@ namespace BepInEx.Configuration
         {
             null => "",
             bool b => b ? "true" : "false",
-            IFormattable f when !(value is Enum) => f.ToString(null, CultureInfo.InvariantCulture),
+            IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
             _ => value.ToString()
         };
 
@@ -243,7 +241,6 @@ namespace BepInEx.Configuration
         {
             if (type == typeof(string)) return text;
             if (type == typeof(KeyboardShortcut)) return KeyboardShortcut.Deserialize(text);
-            if (type.IsEnum) return Enum.Parse(type, text, true);
             return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
     }
@@ -257,7 +254,7 @@ namespace BepInEx.Configuration
         public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers)
         {
             MainKey = mainKey;
-            _modifiers = modifiers ?? new KeyCode[0];
+            _modifiers = modifiers;
         }
 
         // The text form: the main key, then each modifier, joined by " + " ("B", "B + LeftShift").

@@ -59,22 +59,10 @@ namespace BepInEx
         private ManualLogSource _logger;
         private ConfigFile _config;
 
-        // The Chainloader registers the info before it adds the component; a plugin added by
-        // other means describes itself from its own attributes.
-        public PluginInfo Info
-        {
-            get
-            {
-                if (_info != null) return _info;
-                var own = PluginInfo.Of(GetType());
-                if (own.Metadata != null && Chainloader.PluginInfos.TryGetValue(own.Metadata.GUID, out var known)
-                    && (known.Instance == null || known.Instance == this)) return _info = known;
-                own.Instance = this;
-                return _info = own;
-            }
-        }
-        public ManualLogSource Logger => _logger ??= new ManualLogSource(Info.Metadata?.Name ?? GetType().Name);
-        public ConfigFile Config => _config ??= new ConfigFile(Path.Combine(Paths.ConfigPath, (Info.Metadata?.GUID ?? GetType().Name) + ".cfg"), true, Info.Metadata);
+        // The Chainloader registers the info under the plugin's GUID before it adds the component.
+        public PluginInfo Info => _info ??= Chainloader.PluginInfos[PluginInfo.Of(GetType()).Metadata.GUID];
+        public ManualLogSource Logger => _logger ??= new ManualLogSource(Info.Metadata.Name);
+        public ConfigFile Config => _config ??= new ConfigFile(Path.Combine(Paths.ConfigPath, Info.Metadata.GUID + ".cfg"), Info.Metadata);
     }
 
     public static class Paths

@@ -166,7 +166,7 @@ namespace UnityEngine
             {
                 if (Time.s_time < inv.due - 1e-7 || !s_invokes.Contains(inv)) continue;
                 s_invokes.Remove(inv);
-                if (inv.owner.m_dead) { s_invokes.Remove(inv); continue; }
+                if (inv.owner.m_dead) continue;
                 var m = inv.owner.GetType().GetMethod(inv.method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
                 if (m == null) Debug.LogError("Trying to Invoke method: " + inv.owner.GetType().Name + "." + inv.method + " couldn't be called.");
                 else Call(inv.owner, m, null);
@@ -277,7 +277,6 @@ namespace UnityEngine
         static float s_deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime => (float)s_fixedTime;
-        public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup => (float)s_unscaled;
         public static double realtimeSinceStartupAsDouble => s_unscaled;
         public static float timeScale { get; set; } = 1f;
@@ -287,7 +286,6 @@ namespace UnityEngine
         internal static void Advance(float dt)
         {
             frameCount++;
-            unscaledDeltaTime = dt;
             s_unscaled += dt;
             s_deltaTime = dt * timeScale;
             s_time += s_deltaTime;
@@ -295,7 +293,7 @@ namespace UnityEngine
         // The clock runs on across a reset, as it does when a game goes back to its menu.
         internal static void Clear()
         {
-            s_deltaTime = unscaledDeltaTime = 0f;
+            s_deltaTime = 0f;
             fixedDeltaTime = 0.02f; timeScale = 1f; inFixedTimeStep = false;
         }
     }

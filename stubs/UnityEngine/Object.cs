@@ -17,7 +17,6 @@ namespace UnityEngine
         internal bool m_dead;
         string m_name = "";
         public virtual string name { get => m_name; set => m_name = value ?? ""; }
-        public override string ToString() => name + " (" + GetType().FullName + ")";
         public override bool Equals(object other) => other is Object o ? ReferenceEquals(this, o) : other == null && m_dead;
         public override int GetHashCode() => m_id;
         internal virtual Object CopyAsset() => (Object)MemberwiseClone();
@@ -30,16 +29,10 @@ namespace UnityEngine
         public static void Destroy(Object obj) => Destroy(obj, 0f);
         public static void Destroy(Object obj, float t) { if (!Gone(obj)) Engine.QueueDestroy(obj, t); }
         public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Engine.DestroyNow(obj);
-        public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, null);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Clone(original, parent, instantiateInWorldSpace, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, false, new Pose(position, rotation));
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Clone(original, parent, false, new Pose(position, rotation));
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, worldPositionStays, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, false, new Pose(position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, false, new Pose(position, rotation));
 
         public static T[] FindObjectsOfType<T>() where T : Object => FindAll(typeof(T), false).OfType<T>().ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
@@ -178,7 +171,6 @@ namespace UnityEngine
         internal int m_layer;
         internal string m_tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, false) { Engine.Register(this); Engine.Refresh(this); }
         public GameObject(string name, params Type[] components) : this(name) { foreach (var t in components) AddComponent(t); }
         internal GameObject(string name, bool _)
@@ -188,7 +180,6 @@ namespace UnityEngine
             m_comps.Add(m_transform);
         }
 
-        public GameObject gameObject => this;
         public Transform transform => m_transform;
         public int layer { get => m_layer; set => m_layer = value; }
         public string tag { get => m_tag; set => m_tag = value; }
@@ -226,10 +217,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) { foreach (var c in m_comps) if (type.IsInstanceOfType(c)) return c; return null; }
-        public Component GetComponent(string type) { foreach (var c in m_comps) if (c.GetType().Name == type) return c; return null; }
         public T[] GetComponents<T>() => m_comps.OfType<T>().ToArray();
-        public Component[] GetComponents(Type type) => m_comps.Where(type.IsInstanceOfType).ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(m_comps.OfType<T>()); }
 
         // Without includeInactive only the activeSelf flags inside the searched part of the hierarchy count (not
         // those above it), so a prefab kept under an inactive holder answers as a prefab asset does in Unity.
@@ -247,14 +235,9 @@ namespace UnityEngine
         }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => Down(includeInactive).SelectMany(g => g.m_comps).OfType<T>().FirstOrDefault();
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => Down(includeInactive).SelectMany(g => g.m_comps).FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Down(includeInactive).SelectMany(g => g.m_comps).OfType<T>().ToArray();
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { result.Clear(); result.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Down(includeInactive).SelectMany(g => g.m_comps).Where(type.IsInstanceOfType).ToArray();
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => Up(includeInactive).SelectMany(g => g.m_comps).OfType<T>().FirstOrDefault();
-        public Component GetComponentInParent(Type type, bool includeInactive = false) => Up(includeInactive).SelectMany(g => g.m_comps).FirstOrDefault(type.IsInstanceOfType);
 
         public static GameObject Find(string name)
         {
@@ -280,23 +263,12 @@ namespace UnityEngine
         public GameObject gameObject => m_go;
         public Transform transform => m_go?.m_transform;
         public override string name { get => m_go != null ? m_go.name : base.name; set { if (m_go != null) m_go.name = value; else base.name = value; } }
-        public string tag { get => m_go.tag; set => m_go.tag = value; }
         public T GetComponent<T>() => m_go.GetComponent<T>();
-        public Component GetComponent(Type type) => m_go.GetComponent(type);
-        public Component GetComponent(string type) => m_go.GetComponent(type);
-        public T[] GetComponents<T>() => m_go.GetComponents<T>();
-        public Component[] GetComponents(Type type) => m_go.GetComponents(type);
-        public void GetComponents<T>(List<T> results) => m_go.GetComponents(results);
         public T GetComponentInChildren<T>() => m_go.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_go.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => m_go.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => m_go.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_go.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => m_go.GetComponentsInChildren(includeInactive, result);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => m_go.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => m_go.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => m_go.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type type, bool includeInactive = false) => m_go.GetComponentInParent(type, includeInactive);
     }
 
     public class Behaviour : Component
@@ -324,11 +296,8 @@ namespace UnityEngine
             }
             return Coroutine.Start(this, routine);
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null && routine.m_owner == this) routine.Stop(); }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in Coroutine.s_all.ToArray()) if (c.m_owner == this && c.m_root == routine) c.Stop(); }
 
         public void Invoke(string methodName, float time) => Engine.s_invokes.Add(new Engine.Invocation { owner = this, method = methodName, due = Time.timeAsDouble + time });
-        public void CancelInvoke() => Engine.s_invokes.RemoveAll(i => i.owner == this);
         public void CancelInvoke(string methodName) => Engine.s_invokes.RemoveAll(i => i.owner == this && i.method == methodName);
     }
 

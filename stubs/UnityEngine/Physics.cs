@@ -18,7 +18,6 @@ namespace UnityEngine
     public struct LayerMask
     {
         int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
         // The game's layers, fixed.
@@ -83,12 +82,6 @@ namespace UnityEngine
         public Vector3 size { get; set; } = Vector3.one;
         internal override Bounds LocalBox => new Bounds(center, size);
     }
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        internal override Bounds LocalBox => new Bounds(center, Vector3.one * (2f * radius));
-    }
     public class CapsuleCollider : Collider
     {
         public Vector3 center { get; set; }
@@ -99,11 +92,6 @@ namespace UnityEngine
         {
             get { var s = Vector3.one * (2f * radius); s[direction] = Mathf.Max(height, 2f * radius); return new Bounds(center, s); }
         }
-    }
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-        internal override Bounds LocalBox => sharedMesh != null ? sharedMesh.bounds : base.LocalBox;
     }
 
     public class Rigidbody : Component

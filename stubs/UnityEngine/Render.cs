@@ -66,7 +66,7 @@ namespace UnityEngine
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public Material material { get => m_materials.Length > 0 ? m_materials[0] : null; set => m_materials = new[] { value }; }
-        public Material[] sharedMaterials { get => (Material[])m_materials.Clone(); set => m_materials = (Material[])value.Clone(); }
+        public Material[] sharedMaterials => (Material[])m_materials.Clone();
         // The box of the drawn shape: the mesh's box where there is one, else a point at the transform.
         public Bounds bounds => transform.WorldBox(LocalBox());
         internal virtual Bounds LocalBox()
@@ -144,7 +144,6 @@ namespace UnityEngine
         public string name { get; set; }
         public AnimatorControllerParameterType type { get; set; }
         public int nameHash => Animator.StringToHash(name);
-        public bool defaultBool { get; set; }
     }
     public class RuntimeAnimatorController : Object
     {
@@ -152,7 +151,7 @@ namespace UnityEngine
         public AnimatorControllerParameter[] parameters { get; set; } = new AnimatorControllerParameter[0];
     }
 
-    // Parameters are the controller's (with their defaults) plus any other that was set, kept by name hash.
+    // Parameters are the controller's plus any other that was set, kept by name hash; a bool never set is false.
     public sealed class Animator : Behaviour
     {
         readonly Dictionary<int, (string name, AnimatorControllerParameterType type, bool value)> m_params = new Dictionary<int, (string, AnimatorControllerParameterType, bool)>();
@@ -174,11 +173,7 @@ namespace UnityEngine
             .Select(kv => new AnimatorControllerParameter { name = kv.Value.name, type = kv.Value.type })).ToArray();
         void Set(string name, AnimatorControllerParameterType type, bool v) => m_params[StringToHash(name)] = (name, type, v);
         public void SetBool(string name, bool value) => Set(name, AnimatorControllerParameterType.Bool, value);
-        public bool GetBool(string name)
-        {
-            int id = StringToHash(name);
-            return m_params.TryGetValue(id, out var p) ? p.value : Declared.FirstOrDefault(x => x.nameHash == id)?.defaultBool ?? false;
-        }
+        public bool GetBool(string name) => m_params.TryGetValue(StringToHash(name), out var p) && p.value;
         public void SetTrigger(string name) => Set(name, AnimatorControllerParameterType.Trigger, true);
     }
 
@@ -239,13 +234,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.SceneManagement
 {
-    // There is one scene here, and nothing in the plugin loads another.
-    public struct Scene
-    {
-        public string name => "main";
-    }
-    public static class SceneManager
-    {
-        public static Scene GetActiveScene() => new Scene();
-    }
+    // The plugin imports this namespace (using UnityEngine.SceneManagement) but calls nothing in it; this type
+    // keeps the namespace in the assembly so that the import resolves.
+    public static class SceneManager { }
 }

@@ -20,7 +20,7 @@ namespace UnityEngine
         public abstract bool keepWaiting { get; }
         public object Current => null;
         public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
+        public void Reset() { }
     }
     public class WaitForSecondsRealtime : CustomYieldInstruction
     {
@@ -37,7 +37,6 @@ namespace UnityEngine
                 return false;
             }
         }
-        public override void Reset() => m_until = -1;
     }
 
     // A running coroutine: a stack of iterators (nested IEnumerators run inside their parent) and what it waits for.
@@ -46,7 +45,6 @@ namespace UnityEngine
         internal enum Wait { None, Frame, Seconds, Fixed, EndOfFrame, Routine }
         internal static readonly List<Coroutine> s_all = new List<Coroutine>();
         internal MonoBehaviour m_owner;
-        internal IEnumerator m_root;
         readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         Wait m_wait;
         int m_frame;
@@ -56,14 +54,13 @@ namespace UnityEngine
 
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
-            var co = new Coroutine { m_owner = owner, m_root = routine };
+            var co = new Coroutine { m_owner = owner };
             co.m_stack.Push(routine);
             s_all.Add(co);
             co.Step();
             return co;
         }
-        internal void Stop() { if (!m_done) Finish(); }
-        internal static void StopAll(MonoBehaviour owner) { foreach (var c in s_all.ToArray()) if (c.m_owner == owner) c.Stop(); }
+        internal static void StopAll(MonoBehaviour owner) { foreach (var c in s_all.ToArray()) if (c.m_owner == owner && !c.m_done) c.Finish(); }
         void Finish()
         {
             m_done = true; m_stack.Clear(); s_all.Remove(this);

@@ -9,12 +9,11 @@ public class HitData
     [Serializable]
     public struct DamageTypes
     {
-        public float m_damage, m_blunt, m_slash, m_pierce, m_fire, m_frost, m_lightning, m_poison, m_spirit;
-        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+        public float m_damage, m_fire, m_poison;
+        public float GetTotalDamage() => m_damage + m_fire + m_poison;
         public void Modify(float multiplier)
         {
-            m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier; m_fire *= multiplier;
-            m_frost *= multiplier; m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier;
+            m_damage *= multiplier; m_fire *= multiplier; m_poison *= multiplier;
         }
     }
     public enum HitType { Undefined, Fall }
@@ -53,7 +52,7 @@ public class SEMan
         m_statusEffects.RemoveAll(x => x.m_name == se.m_name);
         m_statusEffects.Add(se);
     }
-    public void RemoveAllStatusEffects(bool quiet = false) => m_statusEffects.Clear();
+    public void RemoveAllStatusEffects() => m_statusEffects.Clear();
 
     public void Update(float dt)
     {
@@ -69,7 +68,7 @@ public class SEMan
 
 public class Character : MonoBehaviour
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Boss }
+    public enum Faction { Players, ForestMonsters }
     static readonly List<Character> s_characters = new List<Character>();
     static readonly int s_groundMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "vehicle");
 
@@ -94,7 +93,7 @@ public class Character : MonoBehaviour
     [NonSerialized] public bool m_aiSkipTarget;
     [NonSerialized] public float m_maxAirAltitude;
     [NonSerialized] public Quaternion m_lookYaw = Quaternion.identity;
-    [NonSerialized] public Vector3 m_moveDir, m_lookDir, m_currentVel;
+    [NonSerialized] public Vector3 m_moveDir, m_currentVel;
     [NonSerialized] public bool m_run;
     protected BaseAI m_baseAI;
     protected Tameable m_tameable;
@@ -114,7 +113,6 @@ public class Character : MonoBehaviour
         if (m_visual == null && transform.Find("Visual") is Transform vis) m_visual = vis.gameObject;
         m_seman = new SEMan(this);
         m_lookYaw = Quaternion.Euler(0f, transform.eulerAngles.y, 0f);
-        m_lookDir = m_lookYaw * Vector3.forward;
         m_maxAirAltitude = transform.position.y;
         if (m_nview == null || !m_nview.IsValid()) return;
         m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
@@ -214,7 +212,6 @@ public class Character : MonoBehaviour
     public virtual void SetLookDir(Vector3 dir, float transitionTime = 0f)
     {
         if (dir.sqrMagnitude < 1e-8f) return;
-        m_lookDir = dir.normalized;
         var flat = new Vector3(dir.x, 0f, dir.z);
         if (flat.sqrMagnitude > 1e-8f) m_lookYaw = Quaternion.LookRotation(flat);
     }
@@ -299,7 +296,7 @@ public class Character : MonoBehaviour
         var d = hit.m_damage;
         if (d.m_fire > 0f) m_seman.AddStatusEffect(new StatusEffect("Burning", 3f, d.m_fire));
         if (d.m_poison > 0f) m_seman.AddStatusEffect(new StatusEffect("Poison", 6f, d.m_poison));
-        m_hitEffects.Create(hit.m_point, Quaternion.identity, transform);
+        m_hitEffects.Create(hit.m_point, Quaternion.identity);
         if (m_baseAI != null && !IsTamed()) m_baseAI.SetAlerted(true);
         ApplyDamage(hit.GetTotalDamage() - d.m_fire - d.m_poison);
     }
@@ -322,7 +319,7 @@ public class Character : MonoBehaviour
     public virtual void OnDeath()
     {
         m_dead = true;
-        m_deathEffects.Create(transform.position, transform.rotation, null);
+        m_deathEffects.Create(transform.position, transform.rotation);
         if (m_tameable != null) m_tameable.OnDeath();
         ZNetScene.instance.Destroy(gameObject);
     }
@@ -332,32 +329,28 @@ public class Humanoid : Character
 {
     public GameObject[] m_defaultItems = new GameObject[0];
     [NonSerialized] public Inventory m_inventory;
-    [NonSerialized] public ItemDrop.ItemData m_rightItem, m_leftItem;
+    [NonSerialized] public ItemDrop.ItemData m_rightItem;
 
     public override void Awake()
     {
         base.Awake();
-        m_inventory = new Inventory("Inventory", null, 8, 4);
+        m_inventory = new Inventory(8, 4);
     }
 
     public Inventory GetInventory() => m_inventory;
-    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem;
+    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
 
-    public virtual bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    // An item from the bag goes into the hand.
+    public virtual bool EquipItem(ItemDrop.ItemData item)
     {
         if (item == null || !m_inventory.ContainsItem(item)) return false;
-        if (m_rightItem != null) m_rightItem.m_equipped = false;
         m_rightItem = item;
-        item.m_equipped = true;
         return true;
     }
 
-    public virtual void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    public virtual void UnequipItem(ItemDrop.ItemData item)
     {
-        if (item == null) return;
-        if (m_rightItem == item) m_rightItem = null;
-        if (m_leftItem == item) m_leftItem = null;
-        item.m_equipped = false;
+        if (item != null && m_rightItem == item) m_rightItem = null;
     }
 }
 

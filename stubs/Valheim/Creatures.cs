@@ -8,7 +8,7 @@ using Random = UnityEngine.Random;
 
 public static class Pathfinding
 {
-    public enum AgentType { Humanoid, TrollSize, HugeSize, Wolf }
+    public enum AgentType { Humanoid }
 }
 
 // Runs UpdateAI each frame on the object's owner; wanders around its spawn point.
@@ -83,7 +83,6 @@ public class BaseAI : MonoBehaviour
         if (m_alerted == alert) return;
         m_alerted = alert;
         if (alert) m_alertedEffects.Create(transform.position, Quaternion.identity);
-        if (m_nview != null && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_alert, alert);
     }
     public bool IsAlerted() => m_alerted;
 
@@ -356,7 +355,7 @@ public class Sadle : MonoBehaviour, IDoodadController
         if (HaveValidUser()) { player.Message(MessageHud.MessageType.Center, "$msg_inuse"); return false; }
         m_nview.ClaimOwnership();
         m_nview.GetZDO().Set(ZDOVars.s_user, player.GetZDOID().UserID);
-        player.AttachStart(m_attachPoint, m_character.gameObject, false, false, false, m_attachAnimation, m_detachOffset);
+        player.AttachStart(m_attachPoint, m_character.gameObject, false, m_attachAnimation, m_detachOffset);
         player.m_doodadController = this;
         return true;
     }

@@ -22,8 +22,6 @@ public class ItemDrop : MonoBehaviour
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
         public int m_quality = 1;
-        public bool m_equipped;
-        public GameObject m_dropPrefab;
 
         // A copy for another bag or stack; the item's kind (shared data) stays the same object.
         public ItemData Clone() => (ItemData)MemberwiseClone();
@@ -36,7 +34,6 @@ public class ItemDrop : MonoBehaviour
     void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null) m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject));
         if (m_nview == null || !m_nview.IsValid()) return;
         // The stack lives on the ZDO.
         var zdo = m_nview.GetZDO();
@@ -54,11 +51,10 @@ public class ItemDrop : MonoBehaviour
 // A bag of item stacks, m_width x m_height slots.
 public class Inventory
 {
-    public string m_name;
     public int m_width, m_height;
     readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
-    public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_width = w; m_height = h; }
+    public Inventory(int w, int h) { m_width = w; m_height = h; }
 
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
 
@@ -68,9 +64,7 @@ public class Inventory
         var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
         var drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
         if (drop == null) return null;
-        var item = drop.m_itemData.Clone();
-        item.m_dropPrefab = prefab;
-        item.m_stack = Mathf.Min(stack, Mathf.Max(1, item.m_shared.m_maxStackSize));
+        var item = NewStack(drop, stack);
         item.m_quality = quality;
         if (!HaveEmptySlot()) return null;
         m_inventory.Add(item);
@@ -85,14 +79,20 @@ public class Inventory
         ItemDrop.ItemData last = null;
         while (amount > 0)
         {
-            var item = drop.m_itemData.Clone();
-            item.m_dropPrefab = prefab;
-            item.m_stack = Mathf.Min(amount, Mathf.Max(1, item.m_shared.m_maxStackSize));
+            var item = NewStack(drop, amount);
             amount -= item.m_stack;
             if (!AddItem(item)) break;
             last = m_inventory.Contains(item) ? item : m_inventory.LastOrDefault(s => s.m_shared.m_name == item.m_shared.m_name);
         }
         return last;
+    }
+
+    // A new stack of the item, no larger than the item allows.
+    static ItemDrop.ItemData NewStack(ItemDrop drop, int amount)
+    {
+        var item = drop.m_itemData.Clone();
+        item.m_stack = Mathf.Min(amount, Mathf.Max(1, item.m_shared.m_maxStackSize));
+        return item;
     }
 
     // Fills the stacks of the same item first, then a free slot.
@@ -115,17 +115,16 @@ public class Inventory
 
     bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
 
-    public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false) =>
-        m_inventory.FirstOrDefault(i => Is(i, name, quality, isPrefabName));
+    public ItemDrop.ItemData GetItem(string name, int quality = -1) => m_inventory.FirstOrDefault(i => Is(i, name, quality));
 
-    public int CountItems(string name, int quality = -1) => m_inventory.Where(i => Is(i, name, quality, false)).Sum(i => i.m_stack);
+    public int CountItems(string name) => m_inventory.Where(i => Is(i, name)).Sum(i => i.m_stack);
 
-    static bool Is(ItemDrop.ItemData i, string name, int quality, bool isPrefabName) =>
-        (isPrefabName ? i.m_dropPrefab != null && i.m_dropPrefab.name == name : i.m_shared.m_name == name) && (quality < 0 || i.m_quality == quality);
+    // An item is named by its token (m_shared.m_name); quality -1 is any quality.
+    static bool Is(ItemDrop.ItemData i, string name, int quality = -1) => i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality);
 
-    public void RemoveItem(string name, int amount, int itemQuality = -1)
+    public void RemoveItem(string name, int amount)
     {
-        foreach (var i in m_inventory.Where(x => Is(x, name, itemQuality, false)).OrderBy(x => x.m_stack).ToList())
+        foreach (var i in m_inventory.Where(x => Is(x, name)).OrderBy(x => x.m_stack).ToList())
         {
             if (amount <= 0) break;
             int take = Mathf.Min(amount, i.m_stack);
@@ -164,22 +163,9 @@ public class EffectList
     public class EffectData
     {
         public GameObject m_prefab;
-        public bool m_enabled = true;
-        public bool m_attach;
     }
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
-    {
-        var made = new List<GameObject>();
-        foreach (var e in m_effectPrefabs)
-        {
-            if (e == null || !e.m_enabled || e.m_prefab == null) continue;
-            var go = Object.Instantiate(e.m_prefab, basePos, baseRot);
-            if (scale != 1f) go.transform.localScale *= scale;
-            if (e.m_attach && baseParent != null) go.transform.SetParent(baseParent, true);
-            made.Add(go);
-        }
-        return made.ToArray();
-    }
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot) =>
+        m_effectPrefabs.Where(e => e != null && e.m_prefab != null).Select(e => Object.Instantiate(e.m_prefab, basePos, baseRot)).ToArray();
 }

@@ -187,14 +187,10 @@ public class FejdStartup : MonoBehaviour
 // world's centre whenever there is none.
 public class Game : MonoBehaviour
 {
-    public static Game instance;
     static string s_profileFilename;
     static FileHelpers.FileSource s_profileFileSource = FileHelpers.FileSource.Local;
     public PlayerProfile m_playerProfile;
     public Vector3 m_spawnPoint;
-
-    void Awake() { instance = this; }
-    void OnDestroy() { if (instance == this) instance = null; }
 
     public static void SetProfile(string filename, FileHelpers.FileSource fileSource)
     {

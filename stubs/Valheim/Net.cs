@@ -25,9 +25,9 @@ public static class Utils
     static string s_saveDataPath;
 
     // "Boar(Clone)" and "Boar (1)" are both instances of the prefab "Boar".
-    public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
-    public static string GetPrefabName(string name)
+    public static string GetPrefabName(GameObject gameObject)
     {
+        string name = gameObject.name;
         int cut = name.IndexOf('(');
         return (cut < 0 ? name : name.Substring(0, cut)).TrimEnd();
     }
@@ -49,7 +49,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID;
     public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
     public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
-    public override string ToString() => UserID + ":" + ID;
 }
 
 // The keys of the values the game keeps on ZDOs.
@@ -71,7 +70,6 @@ public static class ZDOVars
     public static readonly int s_pvp = "pvp".GetStableHashCode();
     public static readonly int s_level = "level".GetStableHashCode();
     public static readonly int s_stack = "stack".GetStableHashCode();
-    public static readonly int s_alert = "alert".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
     public static readonly int s_enabled = "enabled".GetStableHashCode();
 }
@@ -79,7 +77,7 @@ public static class ZDOVars
 // One networked object's data: where it is, who owns it, and its typed values by key.
 public class ZDO
 {
-    public enum ObjectType { Default, Prioritized, Solid, Terrain }
+    public enum ObjectType { Default }
     public ZDOID m_uid;
     public int m_prefab;
     internal bool m_destroyed;
@@ -108,11 +106,7 @@ public class ZDO
     public void Set(int hash, long value) => m_longs[hash] = value;
     public void Set(int hash, bool value) => m_ints[hash] = value ? 1 : 0;
     public void Set(int hash, string value) => m_strings[hash] = value ?? "";
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, ZDOID id) => m_zdoids[name.GetStableHashCode()] = id;
 
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out var v) ? v : defaultValue;
@@ -120,11 +114,7 @@ public class ZDO
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out var v) ? v : defaultValue;
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out var v) ? v != 0 : defaultValue;
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out var v) ? v : defaultValue;
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
-    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
-    public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public ZDOID GetZDOID(string name) => m_zdoids.TryGetValue(name.GetStableHashCode(), out var v) ? v : ZDOID.None;
 }
 
@@ -185,7 +175,6 @@ public class ZNetPeer
 {
     public long m_uid;
     public ZDOID m_characterID;
-    public string m_playerName = "";
     public bool m_server;
 }
 
@@ -196,8 +185,8 @@ public class ZNet : MonoBehaviour
     public const double StartTime = 10 * 1800.0;
     public static ZNet instance;
     public static World m_world;
-    static bool s_isServer = true, s_openServer, s_publicServer;
-    static string s_serverName = "", s_serverPassword = "", s_serverHost = "";
+    static bool s_isServer = true;
+    static string s_serverHost = "";
     public double m_netTime = StartTime;
     public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
 
@@ -218,10 +207,10 @@ public class ZNet : MonoBehaviour
         ZRoutedRpc.instance = null;
     }
 
+    // Only whether this process is the server, and its world, count here: there is no network to open, list or protect.
     public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world)
     {
-        s_isServer = server; s_openServer = openServer; s_publicServer = publicServer;
-        s_serverName = serverName ?? ""; s_serverPassword = password ?? "";
+        s_isServer = server;
         m_world = world;
     }
     public static void ResetServerHost() => s_serverHost = "";
@@ -252,7 +241,6 @@ public class ZRoutedRpc
 
     public ZRoutedRpc() { instance = this; }
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = (s, a) => f(s);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = (s, a) => f(s, Arg<T>(a, 0));
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = (s, a) => f(s, Arg<T>(a, 0), Arg<U>(a, 1));
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = (s, a) => f(s, Arg<T>(a, 0), Arg<U>(a, 1), Arg<V>(a, 2));
@@ -358,16 +346,11 @@ public class ZNetView : MonoBehaviour
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = (s, a) => f(s);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = (s, a) => f(s, ZRoutedRpc.Arg<T>(a, 0));
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = (s, a) => f(s, ZRoutedRpc.Arg<T>(a, 0), ZRoutedRpc.Arg<U>(a, 1));
 
     // To the object's owner.
     public void InvokeRPC(string method, params object[] parameters)
     {
         if (IsValid() && ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(m_zdo.GetOwner(), m_zdo.m_uid, method, parameters);
-    }
-    public void InvokeRPC(long targetID, string method, params object[] parameters)
-    {
-        if (IsValid() && ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(targetID, m_zdo.m_uid, method, parameters);
     }
 
     internal void HandleRoutedRPC(long sender, string method, object[] parameters)
@@ -403,15 +386,15 @@ public class ZNetScene : MonoBehaviour
             }
     }
 
+    // By the name's hash; a prefab added to m_prefabs later is found by its name and remembered.
     public GameObject GetPrefab(string name)
     {
-        var found = GetPrefab(name.GetStableHashCode());
-        if (found != null) return found;
+        int hash = name.GetStableHashCode();
+        if (m_namedPrefabs.TryGetValue(hash, out var found) && found != null) return found;
         found = m_prefabs.FirstOrDefault(p => p != null && p.name == name);
-        if (found != null) m_namedPrefabs[name.GetStableHashCode()] = found;
+        if (found != null) m_namedPrefabs[hash] = found;
         return found;
     }
-    public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var p) && p != null ? p : null;
 
     public GameObject FindInstance(ZDOID id)
     {

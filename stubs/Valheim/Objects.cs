@@ -23,19 +23,17 @@ public class Chair : MonoBehaviour
     public string m_attachAnimation = "attach_chair";
     public Vector3 m_detachOffset = new Vector3(0f, 0.5f, 0f);
 
+    Transform Seat() => m_attachPoint != null ? m_attachPoint : transform;
+
     public bool Interact(Humanoid human, bool hold, bool alt)
     {
-        var seat = m_attachPoint != null ? m_attachPoint : transform;
+        var seat = Seat();
         if (hold || !(human is Player player) || IsInUse() || Vector3.Distance(player.transform.position, seat.position) > m_useDistance) return false;
-        player.AttachStart(seat, null, false, false, false, m_attachAnimation, m_detachOffset);
+        player.AttachStart(seat, null, false, m_attachAnimation, m_detachOffset);
         return true;
     }
 
-    public bool IsInUse()
-    {
-        var seat = m_attachPoint != null ? m_attachPoint : transform;
-        return Player.GetAllPlayers().Exists(p => p.IsAttached() && p.m_attachPoint == seat);
-    }
+    public bool IsInUse() => Player.GetAllPlayers().Exists(p => p.IsAttached() && p.m_attachPoint == Seat());
 }
 
 // A cart: a player who uses it pulls it behind him (it is then in use) until he uses it again.

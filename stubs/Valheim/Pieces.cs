@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Max }
+    public enum PieceCategory { Misc, Crafting, BuildingStonecutter, Max }
 
     [System.Serializable]
     public class Requirement

@@ -185,7 +185,7 @@ public class Player : Humanoid
     public bool IsRiding() => m_doodadController != null && m_doodadController.IsValid() && m_doodadController is Sadle;
     public IDoodadController GetDoodadController() => m_doodadController;
 
-    public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset)
+    public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool isBed, string attachAnimation, Vector3 detachOffset)
     {
         if (m_attached) AttachStop();
         m_attached = true;
@@ -244,16 +244,16 @@ public class Player : Humanoid
 
     // ---- building with the hammer
 
-    public override bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    public override bool EquipItem(ItemDrop.ItemData item)
     {
-        if (!base.EquipItem(item, triggerEquipEffects)) return false;
+        if (!base.EquipItem(item)) return false;
         m_buildPieces = item.m_shared.m_buildPieces;
         return true;
     }
 
-    public override void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    public override void UnequipItem(ItemDrop.ItemData item)
     {
-        base.UnequipItem(item, triggerEquipEffects);
+        base.UnequipItem(item);
         if (item != null && m_buildPieces != null && item.m_shared.m_buildPieces == m_buildPieces) SetBuildPieces(null);
     }
 
@@ -374,10 +374,10 @@ public class Player : Humanoid
         return m_inventory.CountItems(name) >= Amount(req, qualityLevel);
     }
 
-    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1)
+    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel)
     {
         foreach (var req in requirements)
-            if (req.m_resItem != null) m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, Amount(req, qualityLevel), itemQuality);
+            if (req.m_resItem != null) m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, Amount(req, qualityLevel));
     }
 
     public void UpdateWearNTearHover() => m_hoveringPiece = LookAt(out var hit, m_maxInteractDistance, m_placementGhost) ? hit.collider.GetComponentInParent<Piece>() : null;

@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class Heightmap
 {
-    public enum Biome { None = 0, Meadows = 1, Ocean = 256 }
+    public enum Biome { Meadows = 1, Ocean = 256 }
 }
 
 // A flat meadow (ground top at 34, 4 m above the sea) on every zone whose centre lies within m_landRadius of the world's
@@ -86,23 +86,9 @@ public class ZoneSystem : MonoBehaviour
     public bool IsZoneLoaded(Vector3 point) => m_zones.ContainsKey(GetZone(point));
 
     // The loaded ground under a point; the generator's height where its zone is not loaded.
-    public bool GetGroundHeight(Vector3 p, out float height)
-    {
-        if (Physics.Raycast(new Vector3(p.x, 10000f, p.z), Vector3.down, out RaycastHit hit, 20000f,
-                LayerMask.GetMask("terrain"), QueryTriggerInteraction.Ignore))
-        {
-            height = hit.point.y;
-            return true;
-        }
-        height = WorldGenerator.instance.GetHeight(p.x, p.z);
-        return false;
-    }
-
-    public float GetGroundHeight(Vector3 p)
-    {
-        GetGroundHeight(p, out float height);
-        return height;
-    }
+    public float GetGroundHeight(Vector3 p) =>
+        Physics.Raycast(new Vector3(p.x, 10000f, p.z), Vector3.down, out RaycastHit hit, 20000f, LayerMask.GetMask("terrain"), QueryTriggerInteraction.Ignore)
+            ? hit.point.y : WorldGenerator.instance.GetHeight(p.x, p.z);
 
     // The first solid surface below a point: ground, pieces or static objects.
     public bool FindFloor(Vector3 p, out float height)
@@ -118,7 +104,8 @@ public class ZoneSystem : MonoBehaviour
     }
 }
 
-// Time of day and weather: the sun light follows the day fraction of the network clock, or the debug time.
+// Time of day: the sun light follows the day fraction of the network clock, or the debug time. There is no weather
+// here; a forced one (m_debugEnv) is only held.
 public class EnvMan : MonoBehaviour
 {
     public static EnvMan instance;
@@ -127,7 +114,6 @@ public class EnvMan : MonoBehaviour
     public string m_debugEnv = "";
     public double m_dayLengthSec = 1800.0;
     public float m_dayFraction;
-    public string m_currentEnv = "Clear";
     public Light m_dirLight;
 
     void Awake()
@@ -145,7 +131,6 @@ public class EnvMan : MonoBehaviour
     {
         double now = ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
         m_dayFraction = m_debugTimeOfDay ? m_debugTime : (float)(now / m_dayLengthSec % 1.0);
-        m_currentEnv = string.IsNullOrEmpty(m_debugEnv) ? "Clear" : m_debugEnv;
         // Noon (0.5) puts the sun straight overhead, midnight below the horizon.
         m_dirLight.transform.rotation = Quaternion.Euler(m_dayFraction * 360f - 90f, 30f, 0f);
         m_dirLight.intensity = Mathf.Max(0f, Mathf.Sin((m_dayFraction - 0.25f) * 2f * Mathf.PI));
@@ -155,7 +140,7 @@ public class EnvMan : MonoBehaviour
 // Grass on the loaded meadow zones, as many tufts per zone as the quality asks; ClearAll lets it grow anew.
 public class ClutterSystem : MonoBehaviour
 {
-    public enum Quality { Low, Med, High }
+    public enum Quality { Low, High }
     public static ClutterSystem instance;
     public Quality m_quality = Quality.High;
     readonly Dictionary<Vector2Int, List<GameObject>> m_patches = new Dictionary<Vector2Int, List<GameObject>>();
@@ -173,7 +158,7 @@ public class ClutterSystem : MonoBehaviour
             var tufts = new List<GameObject>();
             Vector3 c = new Vector3(zone.x * zs.m_zoneSize, 0f, zone.y * zs.m_zoneSize);
             if (WorldGenerator.instance.GetBiome(c) == Heightmap.Biome.Meadows)
-                for (int i = 0; i < ((int)m_quality + 1) * 2; i++)
+                for (int i = 0; i < (m_quality == Quality.Low ? 2 : 6); i++)
                 {
                     var t = new GameObject("grass");
                     t.transform.SetParent(transform, false);
