@@ -117,6 +117,29 @@ namespace ElderDragons.Tests
         }
 
         [Fact]
+        public void TheGrabKeyWantsItsModifiersAndNoOpenWindow()
+        {
+            Host.Boot();
+            var e = Ride();
+            Near(e, "Boar");
+            Host.Run(0.3f);
+            Cfg.GrabKey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.G, KeyCode.LeftShift);
+            Press(KeyCode.G);
+            Assert.False(e.Carrying);
+            Input.Press(KeyCode.Return);                    // opens the chat, which holds the input
+            Host.Run(0.1f);
+            Input.SetKey(KeyCode.LeftShift, true);
+            Press(KeyCode.G);
+            Assert.False(e.Carrying);
+            Input.Press(KeyCode.Return);
+            Host.Run(0.1f);
+            Press(KeyCode.G);
+            Input.SetKey(KeyCode.LeftShift, false);
+            Host.Run(0.3f);
+            Assert.True(e.Carrying);
+        }
+
+        [Fact]
         public void WhatTheClawsMayTake()
         {
             Host.Boot();

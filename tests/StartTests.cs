@@ -33,6 +33,18 @@ namespace ElderDragons.Tests
         }
 
         [Fact]
+        public void TextsFollowTheLanguageAndSurviveBadValues()
+        {
+            Host.Boot(world: false);
+            Assert.Equal("Your Elder Dragons answer: 2", Lang.T("ed_totem_called", 2));
+            // Too few values for the placeholders: the text comes back unfilled.
+            Assert.Equal("Your Elder Dragons answer: {0} · {1} carry a rider and stay", Lang.T("ed_totem_called_ridden", 2));
+            Localization.instance.SetupLanguage("German");
+            Assert.Equal("Elder-Totem", Lang.T("ed_totem"));
+            Localization.instance.SetupLanguage("English");
+        }
+
+        [Fact]
         public void BetterRidingIsPatchedWhenPresent()
         {
             Host.Boot(world: false, betterRiding: true);

@@ -9,7 +9,7 @@ namespace Jotunn
     {
         public const string ModGuid = "com.jotunn.jotunn";
         public const string ModName = "Jotunn";
-        public const string Version = "2.24.3";
+        public const string Version = "1.0.0";
 
         // A fresh start of Jotunn forgets what mods registered in a game that was torn down.
         private void Awake()
