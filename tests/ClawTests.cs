@@ -41,6 +41,17 @@ namespace ElderDragons.Tests
 
         static void Press(KeyCode key) { Input.Press(key); Host.Run(0.1f); }
 
+        /// <summary>Puts the prefab beside the claws and takes it with the grab key.</summary>
+        static GameObject Grab(Elder e, string prefab, float side = 1.5f)
+        {
+            var go = Near(e, prefab, side);
+            Host.Run(0.3f);
+            Press(KeyCode.B);
+            Host.Run(0.3f);
+            Assert.True(e.Carrying);
+            return go;
+        }
+
         static string Hint => GameObject.Find("ed_claw_hint")?.GetComponent<Text>().text;
 
         [Fact]
@@ -96,21 +107,13 @@ namespace ElderDragons.Tests
             Host.Run(1f);
             Assert.False(e.Carrying);
 
-            var boar = Near(e, "Boar");
-            Host.Run(0.3f);
-            Press(KeyCode.B);
-            Host.Run(0.3f);
-            Assert.True(e.Carrying);
+            Grab(e, "Boar");
             Host.Hit(e.Character, 1e9f);
             Host.Run(1.2f);
             Assert.False(e.Carrying);
 
             var rideable = Ride("Dragon_Frost_4");
-            Near(rideable, "Boar");
-            Host.Run(0.3f);
-            Press(KeyCode.B);
-            Host.Run(0.3f);
-            Assert.True(rideable.Carrying);
+            Grab(rideable, "Boar");
             rideable.Tame.m_saddle.OnUseStop(Host.Me);
             Host.Run(1.2f);
             Assert.False(rideable.Carrying);
@@ -195,11 +198,7 @@ namespace ElderDragons.Tests
             // The share of its health a boar loses when the claws let it go at that height.
             float Drop(float height, float east = 0f)
             {
-                var c = Near(e, "Boar").GetComponent<Character>();
-                Host.Run(0.3f);
-                Press(KeyCode.B);
-                Host.Run(0.3f);
-                Assert.True(e.Carrying);
+                var c = Grab(e, "Boar").GetComponent<Character>();
                 Fly(e, new Vector3(east, height, 0), 1f);
                 Press(KeyCode.B);
                 Host.Run(4f);
@@ -285,11 +284,7 @@ namespace ElderDragons.Tests
             Host.Boot(betterRiding: true);
             var e = Ride();
             var saddle = e.Tame.m_saddle;
-            var boar = Near(e, "Boar", 0f);
-            Host.Run(0.3f);
-            Press(KeyCode.B);
-            Host.Run(0.3f);
-            Assert.True(e.Carrying);
+            var boar = Grab(e, "Boar", 0f);
             Assert.False(BetterRiding.Behaviour.MountController.IsInAir(saddle));
             Fly(e, new Vector3(0, 8, 0));
             // The load hangs within the reach of Better Riding's own ray, which alone would call it ground.
