@@ -99,7 +99,7 @@ namespace ElderDragons.Dev
             _spawned.Add(first.gameObject);
             Check(Mathf.Abs(Mathf.DeltaAngle(first.transform.eulerAngles.y, 67.5f)) < 0.1f,
                 "piece: it stands turned as placed (" + first.transform.eulerAngles.y.ToString("0.0") + "°)");
-            Check(totem.m_resources.All(r => !p.HaveRequirementItems(r, false, 1)), "piece: building it took its materials");
+            Check(totem.m_resources.All(r => inv.CountItems(r.m_resItem.m_itemData.m_shared.m_name) == before[r.m_resItem.m_itemData.m_shared.m_name]), "piece: building it took its materials");
 
             // --- Stack a second totem on it.
             List<Transform> snaps = SnapPoints(first.gameObject);
@@ -189,8 +189,8 @@ namespace ElderDragons.Dev
             {
                 if (t == null) continue;
                 Vector3 at2 = t.transform.position;
-                // The materials count as returned only if none of them lay here before removal and
-                // enough do after.
+                // The materials count as returned if, of each, at least its amount more lies here
+                // after removal than before.
                 Dictionary<string, int> got = DropsNear(at2, names);
                 AimCamera(t.transform.position + Vector3.up * (t == second ? 0.4f : 0.8f));
                 yield return null;
