@@ -233,6 +233,8 @@ namespace ElderDragons
                 }
                 foreach (var particle in head.GetComponentsInChildren<ParticleSystem>(true))
                 {
+                    // One nested under another emitter's object is already gone with it.
+                    if (particle == null) continue;
                     Object.DestroyImmediate(particle.gameObject);
                 }
 

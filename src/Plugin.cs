@@ -277,6 +277,7 @@ namespace ElderDragons.Visual
     {
         private const int Segments = 64;
         private Transform[] _rings;
+        private readonly Material[] _materials = new Material[3];
         private Light _light;
         private Elder _elder;
         public static GameObject Create(Elder e)
@@ -317,7 +318,7 @@ namespace ElderDragons.Visual
                 lr.widthMultiplier = 0.12f * e.transform.lossyScale.x;
                 lr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 lr.receiveShadows = false;
-                if (shader != null) lr.material = new Material(shader);
+                if (shader != null) lr.material = _materials[i] = new Material(shader);
                 var g = new Gradient();
                 // Colour brightens and alpha rises from 0.15 to 0.75 halfway round; the ends match
                 // so the looped seam is invisible.
@@ -353,6 +354,12 @@ namespace ElderDragons.Visual
                 _rings[i].Rotate(new Vector3(0f, (18f + i * 9f) * Time.deltaTime, (i - 1) * 6f * Time.deltaTime), Space.Self);
             // Pulses between 0.7 and 1.7.
             if (_light != null) _light.intensity = 1.2f + 0.5f * Mathf.Sin(t * 2.2f);
+        }
+
+        // The rings' materials were made here and are not freed with them, so they go with the shield.
+        private void OnDestroy()
+        {
+            foreach (var m in _materials) if (m != null) Destroy(m);
         }
     }
 }

@@ -58,7 +58,7 @@ namespace ElderDragons.Dev
             p.UpdateAvailablePiecesList();
             bool inInventory = p.m_buildPieces != null && p.m_buildPieces.GetPieceIndex(totem, out Vector2Int tile, out Piece.PieceCategory cat);
             Check(inInventory, "piece: the totem is in the hammer");
-            if (!inInventory) yield break;
+            if (!inInventory) { p.UnequipItem(hammer); p.SetGodMode(true); yield break; }
             p.m_buildPieces.GetPieceIndex(totem, out tile, out cat);
             p.m_buildPieces.SetCategory(cat);
             p.SetSelectedPiece(tile);
@@ -95,7 +95,7 @@ namespace ElderDragons.Dev
 
             ElderTotem first = BuiltTotems().FirstOrDefault(t => !have.Contains(t));
             Check(placed && first != null, "piece: built with the hammer (" + p.m_placementStatus + ")");
-            if (first == null) yield break;
+            if (first == null) { GameCamera.instance.enabled = true; p.UnequipItem(hammer); p.SetGodMode(true); yield break; }
             _spawned.Add(first.gameObject);
             Check(Mathf.Abs(Mathf.DeltaAngle(first.transform.eulerAngles.y, 67.5f)) < 0.1f,
                 "piece: it stands turned as placed (" + first.transform.eulerAngles.y.ToString("0.0") + "°)");
@@ -200,8 +200,8 @@ namespace ElderDragons.Dev
                 string back = string.Join(", ", totem.m_resources.Select(r => r.m_resItem.name + " " + r.m_amount));
                 bool materials = totem.m_resources.All(r => d2.TryGetValue(r.m_resItem.name, out int a) && a - got[r.m_resItem.name] >= r.m_amount);
                 // A destroyed Unity object compares equal to null, so t == null means it was taken
-                // down.
-                Check(taken && t == null && materials, "piece: the hammer takes the " + (t == second ? "upper" : "lower") + " totem down, materials back: " + back);
+                // down; two destroyed ones compare equal too, so upper and lower go by reference.
+                Check(taken && t == null && materials, "piece: the hammer takes the " + (ReferenceEquals(t, second) ? "upper" : "lower") + " totem down, materials back: " + back);
             }
 
             GameCamera.instance.enabled = true;

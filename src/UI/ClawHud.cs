@@ -43,7 +43,7 @@ namespace ElderDragons.UI
             // A carry list holding only destroyed objects falls through to the grab prompt.
             if (e.Carrying && e.CarriedHere.Any(c => c != null))
             {
-                var carried = e.CarriedHere;
+                var carried = e.CarriedHere.Where(c => c != null).ToList();   // the live ones only
                 string what = carried.Count > 0 && carried[0] != null ? Name(carried[0].gameObject) : "";
                 // Names the first carried object and counts the rest, e.g. three carried gives
                 // "Wolf +2".

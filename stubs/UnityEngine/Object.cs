@@ -260,7 +260,8 @@ namespace UnityEngine
     public class Component : Object
     {
         internal GameObject m_go;
-        public GameObject gameObject => m_go;
+        // A destroyed component has no GameObject to give: asking for it throws, as in the engine.
+        public GameObject gameObject => m_dead ? throw new NullReferenceException("The object of type '" + GetType().Name + "' has been destroyed but you are still trying to access it.") : m_go;
         public Transform transform => m_go?.m_transform;
         public override string name { get => m_go != null ? m_go.name : base.name; set { if (m_go != null) m_go.name = value; else base.name = value; } }
         public T GetComponent<T>() => m_go.GetComponent<T>();

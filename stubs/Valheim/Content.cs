@@ -24,7 +24,7 @@ public static class VanillaPrefabs
         var knife = Item(items, "KnifeButcher", "$item_knife_butcher", 1, new Vector3(0.1f, 0.05f, 0.4f));
         knife.m_itemData.m_shared.m_tamedOnly = true;
         var trophy = Item(items, "TrophyDragonQueen", "$item_trophy_dragonqueen", 20, new Vector3(0.8f, 0.6f, 0.8f));
-        // The model Moder's trophy shows on a stand: a 2.6 m wide head with its own collider and sparks.
+        // The model Moder's trophy shows on a stand: a 2.6 m wide head with its own collider, and sparks with embers under them.
         var attach = new GameObject("attach");
         attach.transform.SetParent(trophy.transform, false);
         Model(attach, new Vector3(2.6f, 1.6f, 2f), new Vector3(0f, 0.8f, 0f));
@@ -32,6 +32,10 @@ public static class VanillaPrefabs
         var sparks = new GameObject("sparks");
         sparks.transform.SetParent(attach.transform, false);
         sparks.AddComponent<ParticleSystem>();
+        // Embers: a particle system under the sparks' own object.
+        var embers = new GameObject("embers");
+        embers.transform.SetParent(sparks.transform, false);
+        embers.AddComponent<ParticleSystem>();
 
         var cutter = PieceOf(others, "piece_stonecutter", "$piece_stonecutter", Piece.PieceCategory.Crafting, new Vector3(1.5f, 1f, 1f), 400f,
             Req(wood, 10), Req(stone, 4));
