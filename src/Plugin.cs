@@ -226,7 +226,7 @@ namespace ElderDragons.Visual
         /// Particle renderers are ignored; if no other renderer exists the result is a 1 m cube at
         /// the object's position.
         /// </summary>
-        private static UnityEngine.Bounds RenderBounds(GameObject go)
+        private static Bounds RenderBounds(GameObject go)
         {
             var b = new Bounds(go.transform.position, Vector3.one);
             bool first = false;
@@ -259,7 +259,7 @@ namespace ElderDragons.Visual
             Play(TotemFx, at + Vector3.up * 0.2f, Quaternion.identity, 1.5f);
         }
 
-        private class FollowCenter : UnityEngine.MonoBehaviour
+        private class FollowCenter : MonoBehaviour
         {
             public Character Body;
             private void LateUpdate()
@@ -273,7 +273,7 @@ namespace ElderDragons.Visual
     /// <summary>
     /// Fallback shield: three tilted glowing rings and a pulsing light around the elder's collider.
     /// </summary>
-    public class ShieldBubble : UnityEngine.MonoBehaviour
+    public class ShieldBubble : MonoBehaviour
     {
         private const int Segments = 64;
         private Transform[] _rings;

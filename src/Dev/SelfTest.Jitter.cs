@@ -6,9 +6,6 @@ using ElderDragons.Gameplay;
 using Jotunn.Entities;
 using UnityEngine;
 using UnityEngine.UI;
-using JModEntities = Jotunn.Entities;
-using JModManagers = Jotunn.Managers;
-using JModUtils = Jotunn.Utils;
 
 namespace ElderDragons.Dev
 {
@@ -252,15 +249,15 @@ namespace ElderDragons.Dev
             yield return StartCoroutine(FlyFrames(e, null, frames));
             RideReport("riding, nothing in the claws", frames);
 
-            foreach (var (label, mk) in loads)
+            foreach (var (label, make) in loads)
             {
-                GameObject go = mk();
+                GameObject go = make();
                 yield return new WaitForSecondsRealtime(1.5f);
                 if (go == null) { Check(false, "jitter " + label + ": no load"); continue; }
                 yield return StartCoroutine(AimClaws(e, go));
                 Vector3 over = d.transform.position;
-                Elder.Candidate t1 = e.FindTarget();
-                Note("jitter " + label + ": candidate " + t1.Kind + " '" + t1.Name + "' at " + t1.Distance.ToString("0.00") + " m");
+                Elder.Candidate candidate = e.FindTarget();
+                Note("jitter " + label + ": candidate " + candidate.Kind + " '" + candidate.Name + "' at " + candidate.Distance.ToString("0.00") + " m");
                 e.ToggleGrab();
                 float t0 = Time.time;
                 // The dragon is pinned over the grab spot on every physics step for up to 4 s, so

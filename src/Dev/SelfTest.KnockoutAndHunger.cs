@@ -82,8 +82,8 @@ public partial class SelfTest : MonoBehaviour
         yield return StartCoroutine(MainShot("k01_unconscious", Look(d.GetCenterPoint(), 200, 16, 3)));
         e.Tame.m_nview.InvokeRPC("AddSaddle");
         yield return new WaitForSecondsRealtime(0.5f);
-        var sadle = e.Tame.m_saddle;
-        var mounted = sadle != null && sadle.Interact(p, false, false);
+        var saddle = e.Tame.m_saddle;
+        var mounted = saddle != null && saddle.Interact(p, false, false);
         yield return new WaitForSecondsRealtime(0.5f);
         Check(!mounted && !p.IsRiding(), "nobody can mount an unconscious dragon");
 
@@ -110,12 +110,12 @@ public partial class SelfTest : MonoBehaviour
         if (knife is not null) p.EquipItem(knife);
         yield return new WaitForSecondsRealtime(0.5f);
 
-        var at2 = d.transform.position;
+        var releasedAt = d.transform.position;
         Hit(d, 5f, p);
         yield return new WaitForSecondsRealtime(3f);
         Check(!Alive(d), "the owner's butcher knife releases an unconscious Elder (it dies)");
         var drops = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
-            .Where(i => Vector3.Distance(i.transform.position, at2) < 15f).Select(i => i.name).ToList();
+            .Where(i => Vector3.Distance(i.transform.position, releasedAt) < 15f).Select(i => i.name).ToList();
         Note("drops after release: " + string.Join(", ", drops));
 
         var e2 = SpawnElder("Dragon_Fire_4", at + new Vector3(-20, 0, 20), 180f);
@@ -237,9 +237,9 @@ public partial class SelfTest : MonoBehaviour
 
         yield return WaitFor(() => !e.KnockedOut, 20f);
         yield return null;
-        var sadle = e.Tame.m_saddle;
-        Note($"woke: stamina {sadle.GetStamina():0}/{sadle.GetMaxStamina():0}");
-        Check(!e.KnockedOut && sadle.GetStamina() >= sadle.GetMaxStamina() - 1f,
+        var saddle = e.Tame.m_saddle;
+        Note($"woke: stamina {saddle.GetStamina():0}/{saddle.GetMaxStamina():0}");
+        Check(!e.KnockedOut && saddle.GetStamina() >= saddle.GetMaxStamina() - 1f,
             "it wakes rested (full saddle stamina), so it does not drown back to sleep");
         yield return new WaitForSecondsRealtime(8f);
         Check(!e.KnockedOut && Alive(d), "eight seconds later it is still awake");
@@ -398,11 +398,11 @@ public partial class SelfTest : MonoBehaviour
             var ai = eater.GetComponent<MonsterAI>();
             Note($"hunger ground: consume range {ai.m_consumeRange} m, search {ai.m_consumeSearchRange} m every {ai.m_consumeSearchInterval} s");
             // The food lands within half the consume range, and never more than 2 m ahead.
-            var at4 = eater.transform.position + eater.transform.forward * Mathf.Min(2f, ai.m_consumeRange * 0.5f);
+            var pileAt = eater.transform.position + eater.transform.forward * Mathf.Min(2f, ai.m_consumeRange * 0.5f);
             var pieces = new List<GameObject>();
             // Five pieces are laid 0.3 m apart, from -0.6 to +0.6 m sideways.
             for (var n = 0; n < 5; n++)
-                pieces.Add(Drop(FoodOf(eater).name, at4 + new Vector3((n - 2) * 0.3f, 0.2f, 0f)));
+                pieces.Add(Drop(FoodOf(eater).name, pileAt + new Vector3((n - 2) * 0.3f, 0.2f, 0f)));
 
             var tam = eater.GetComponent<Tameable>();
             var t0 = Time.realtimeSinceStartup;

@@ -50,10 +50,10 @@ namespace ElderDragons.Dev
             long me = ZDOMan.GetSessionID();
             // both values are ones only the server sets, so matching them proves the configsync
             // entries arrived.
-            Check(Mathf.Approximately(Cfg.MaturingDays.Value, 0f) && Mathf.Approximately(Cfg.KnockoutSeconds.Value, ServerKnockoutSeconds),
+            Check(Mathf.Approximately(Cfg.MaturingDays.Value, ServerMaturingDays) && Mathf.Approximately(Cfg.KnockoutSeconds.Value, ServerKnockoutSeconds),
                 $"the server's settings reached the client (maturing {Cfg.MaturingDays.Value}, knock-out {Cfg.KnockoutSeconds.Value} s)");
-            var sp = ZNetScene.instance.GetPrefab("piece_eldertotem")?.GetComponent<Piece>();
-            var recipe = sp == null ? "-" : string.Join(",", sp.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount));
+            var totemPiece = ZNetScene.instance.GetPrefab(Pieces.TotemPrefab)?.GetComponent<Piece>();
+            var recipe = totemPiece == null ? "-" : string.Join(",", totemPiece.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount));
             // the recipe is written as item:amount pairs joined by commas, in the piece's resource
             // order.
             Check(recipe == ServerTotemRecipe, "the server's totem recipe reached the client (must be Stone:3) = " + recipe);
@@ -108,7 +108,7 @@ namespace ElderDragons.Dev
 
             // the call
             ClearArea(c, 50f);
-            var totemPrefab = ZNetScene.instance.GetPrefab("piece_eldertotem");
+            var totemPrefab = ZNetScene.instance.GetPrefab(Pieces.TotemPrefab);
             var tp = c + new Vector3(-20, 0, 0);
             tp.y = ZoneSystem.instance.GetGroundHeight(tp);
             var totem = Instantiate(totemPrefab, tp, Quaternion.Euler(0, 180, 0));
@@ -169,8 +169,8 @@ namespace ElderDragons.Dev
             // the stranger starts 30 m across and 40 m along from the totem, so 50 m away;
             // anything under 40 means the call moved it.
             Check(ds > 40, $"someone else's Elder stays where it is ({ds:0.0} m)");
-            var lied = ZNetScene.instance.FindInstance(dueId);
-            Check(lied != null && Utils.DistanceXZ(lied.transform.position, tp) < LoadRadius && koClient != null && koClient.KnockedOut, $"an unconscious Elder is called too ({(lied != null ? Utils.DistanceXZ(lied.transform.position, tp) : -1):0.0} m)");
+            var lying = ZNetScene.instance.FindInstance(dueId);
+            Check(lying != null && Utils.DistanceXZ(lying.transform.position, tp) < LoadRadius && koClient != null && koClient.KnockedOut, $"an unconscious Elder is called too ({(lying != null ? Utils.DistanceXZ(lying.transform.position, tp) : -1):0.0} m)");
             Flush();
         }
 

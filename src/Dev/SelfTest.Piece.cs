@@ -23,7 +23,7 @@ namespace ElderDragons.Dev
             p.SetGodMode(false);
             p.m_noPlacementCost = false;
             // A station to attach to, and the totem to hammer on top of it.
-            GameObject prefab = ZNetScene.instance.GetPrefab("piece_eldertotem");
+            GameObject prefab = ZNetScene.instance.GetPrefab(Pieces.TotemPrefab);
             Piece totem = prefab.GetComponent<Piece>();
             Inventory inv;
 
@@ -109,10 +109,10 @@ namespace ElderDragons.Dev
             List<Transform> top = snaps.Where(t => t.position.y > topY - 0.05f).ToList();
             Vector3 centre = top.Aggregate(Vector3.zero, (s, t) => s + t.position) / top.Count + Vector3.down * 0.1f;
             Vector3 eyeNow = p.m_eye.position;
-            Transform first_ = top.OrderBy(t => Vector3.Distance(t.position, eyeNow)).First();
+            Transform nearest = top.OrderBy(t => Vector3.Distance(t.position, eyeNow)).First();
             // The aim lies 20% of the way from the nearest top snap point toward the centre, 5 cm
             // low.
-            Vector3 camAt = Vector3.Lerp(first_.position, centre + Vector3.up * 0.1f, 0.2f) + Vector3.down * 0.05f;
+            Vector3 camAt = Vector3.Lerp(nearest.position, centre + Vector3.up * 0.1f, 0.2f) + Vector3.down * 0.05f;
             p.m_placeRotation = 0;
 
             // Step through the ghost's snap points, as Q/E does.
@@ -188,17 +188,17 @@ namespace ElderDragons.Dev
             foreach (ElderTotem t in new[] { second, first })
             {
                 if (t == null) continue;
-                Vector3 at2 = t.transform.position;
+                Vector3 spot = t.transform.position;
                 // The materials count as returned if, of each, at least its amount more lies here
                 // after removal than before.
-                Dictionary<string, int> got = DropsNear(at2, names);
+                Dictionary<string, int> dropsBefore = DropsNear(spot, names);
                 AimCamera(t.transform.position + Vector3.up * (t == second ? 0.4f : 0.8f));
                 yield return null;
                 bool taken = p.RemovePiece();
                 yield return new WaitForSecondsRealtime(1f);
-                Dictionary<string, int> d2 = DropsNear(at2, names);
+                Dictionary<string, int> dropsAfter = DropsNear(spot, names);
                 string back = string.Join(", ", totem.m_resources.Select(r => r.m_resItem.name + " " + r.m_amount));
-                bool materials = totem.m_resources.All(r => d2.TryGetValue(r.m_resItem.name, out int a) && a - got[r.m_resItem.name] >= r.m_amount);
+                bool materials = totem.m_resources.All(r => dropsAfter.TryGetValue(r.m_resItem.name, out int a) && a - dropsBefore[r.m_resItem.name] >= r.m_amount);
                 // A destroyed Unity object compares equal to null, so t == null means it was taken
                 // down; two destroyed ones compare equal too, so upper and lower go by reference.
                 Check(taken && t == null && materials, "piece: the hammer takes the " + (ReferenceEquals(t, second) ? "upper" : "lower") + " totem down, materials back: " + back);

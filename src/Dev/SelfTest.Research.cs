@@ -113,21 +113,21 @@ namespace ElderDragons.Dev
             p.m_zanim.SetBool("intro", false);
             yield return new WaitForSecondsRealtime(1f);
 
-            // Test1: saddle seat
+            // The saddle seat
             if (fire != null)
             {
                 // Passing true also finds the saddle while its object is inactive, so it can be
                 // logged before SetSaddle.
-                Sadle sadle = fire.GetComponentInChildren<Sadle>(true);
+                Sadle saddle = fire.GetComponentInChildren<Sadle>(true);
                 Tameable t = fire.GetComponent<Tameable>();
-                Note($"SADDLE fire: sadle {sadle?.name ?? "none"} active {sadle != null && sadle.gameObject.activeInHierarchy} attach {(sadle != null && sadle.m_attachPoint != null ? (sadle.m_attachPoint.position - fire.transform.position).ToString() : "-")} range {sadle?.m_maxUseRange} anim {sadle?.m_attachAnimation} haveSaddle {t.HaveSaddle()} saddleItem {t.m_saddleItem?.name}");
+                Note($"SADDLE fire: sadle {saddle?.name ?? "none"} active {saddle != null && saddle.gameObject.activeInHierarchy} attach {(saddle != null && saddle.m_attachPoint != null ? (saddle.m_attachPoint.position - fire.transform.position).ToString() : "-")} range {saddle?.m_maxUseRange} anim {saddle?.m_attachAnimation} haveSaddle {t.HaveSaddle()} saddleItem {t.m_saddleItem?.name}");
                 t.SetSaddle(true);
                 yield return new WaitForSecondsRealtime(1f);
                 // The same saddle object is checked again to see whether SetSaddle activated it.
-                Note($"SADDLE fire after SetSaddle: haveSaddle {t.HaveSaddle()} active {sadle != null && sadle.gameObject.activeInHierarchy}");
+                Note($"SADDLE fire after SetSaddle: haveSaddle {t.HaveSaddle()} active {saddle != null && saddle.gameObject.activeInHierarchy}");
             }
 
-            // Test4: lethal damage through the real damage path
+            // Lethal damage through the real damage path
             Character frost = SpawnTame("Dragon_Frost_4", at + new Vector3(0, 0, -20), 0, 0, true);
             yield return new WaitForSecondsRealtime(3f);
             if (frost != null)
@@ -149,7 +149,7 @@ namespace ElderDragons.Dev
                     if (Vector3.Distance(d.transform.position, deathAt) < 12f) Note($"FROST drop {d.name} x{d.m_itemData.m_stack}");
             }
 
-            // Test3: young dragon that should grow
+            // A young dragon that should grow
             Character young = SpawnTame("Dragon_Fire_3", at + new Vector3(18, 0, -16), 0, 9100, true);
             Note("YOUNG spawned, waiting for growth");
             // This ends when the young dragon is destroyed, when it gains a Growup, or after 40

@@ -40,11 +40,11 @@ namespace ElderDragons.Dev
             yield return StartCoroutine(MainShot("02_elder_fire", Look(due.transform.position + Vector3.up * 3f, 150, 19, 2.5f)));
 
             // 03/04: a totem with a frost and a lightning elder beside it
-            var tprefab = ZNetScene.instance.GetPrefab("piece_eldertotem");
+            var tprefab = ZNetScene.instance.GetPrefab(Pieces.TotemPrefab);
             Vector3 tp = c + new Vector3(-26f, 0, -4f);
             tp.y = ZoneSystem.instance.GetGroundHeight(tp);
-            GameObject tower = UnityEngine.Object.Instantiate(tprefab, tp, Quaternion.Euler(0f, 160, 0f));
-            _spawned.Add(tower);
+            GameObject totem = UnityEngine.Object.Instantiate(tprefab, tp, Quaternion.Euler(0f, 160, 0f));
+            _spawned.Add(totem);
             SpawnElder("Dragon_Frost_4", tp + new Vector3(-10f, 0, 9f), 150, true);
             SpawnElder("Dragon_Lightning_4", tp + new Vector3(9f, 0, 11f), 210, true);
             yield return new WaitForSecondsRealtime(6);
@@ -221,10 +221,10 @@ namespace ElderDragons.Dev
         // placed on the map's ground; age is set by moving the spawn time in its save data back
         Character SpawnTame(string prefab, Vector3 at, float yaw = 0, double age = 0, bool full = true)
         {
-            GameObject prefab2 = ZNetScene.instance.GetPrefab(prefab);
-            if (prefab2 == null) { Note($"spawn: no prefab {prefab}"); return null; }
+            GameObject template = ZNetScene.instance.GetPrefab(prefab);
+            if (template == null) { Note($"spawn: no prefab {prefab}"); return null; }
             at.y = ZoneSystem.instance.GetGroundHeight(at) + 0.3f;
-            GameObject g = UnityEngine.Object.Instantiate(prefab2, at, Quaternion.Euler(0f, yaw, 0f));
+            GameObject g = UnityEngine.Object.Instantiate(template, at, Quaternion.Euler(0f, yaw, 0f));
             _spawned.Add(g);
             Character c = g.GetComponent<Character>();
             ZNetView n = g.GetComponent<ZNetView>();

@@ -46,7 +46,7 @@ namespace ElderDragons.Dev
                 healthBefore,
                 dueElder?.LivedSeconds, Elder.NeededSeconds));
 
-            // Part 1. A stage-4 dragon still too young to reign stays a normal dragon. Hover
+            // A stage-4 dragon still too young to reign stays a normal dragon. Hover
             // text says how much longer it needs, so it's no mystery what it is waiting for.
             yield return new WaitForSecondsRealtime(0.5f);
             string youngHover = young.GetComponent<Tameable>().GetHoverText();
@@ -93,7 +93,7 @@ namespace ElderDragons.Dev
             Check(oldDue != null && Mathf.Abs(oldDue.transform.localScale.x - oldDue.BaseScale.x * Cfg.ElderScale.Value) < 0.01f,
                 "an Elder that awoke long ago loads at full size");
 
-            // Part 2 damage: the Elder hits harder, a young one exactly as hard as before.
+            // Damage: the Elder hits harder, a young one exactly as hard as before.
             Character dealer = SpawnTame("Lox", s + new Vector3(0, 0, -6), 0, 0);
             yield return new WaitForSecondsRealtime(0.5f);
             Hit(dealer, 100, due);

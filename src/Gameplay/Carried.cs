@@ -278,7 +278,7 @@ namespace ElderDragons.Gameplay
             // Only the dragon's owner can drop it from the claws; any other client asks the owner
             // by RPC. Either way it is released locally right away.
             if (By.NView.IsOwner()) By.ReleaseOne(Id);
-            else By.NView.InvokeRPC("ED_LetGo", Id);
+            else By.NView.InvokeRPC(Keys.RpcLetGo, Id);
             Release("broke free");
         }
 

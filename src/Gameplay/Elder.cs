@@ -41,7 +41,7 @@ namespace ElderDragons.Gameplay
         private float _carryAirTime;
 
         private static int[] s_attachBools;
-        private UnityEngine.Collider[] _colliders;
+        private Collider[] _colliders;
 
         private void FindClawBones()
         {
@@ -107,7 +107,7 @@ namespace ElderDragons.Gameplay
         {
             if (!Valid) return new List<ZDOID>();
             if (!ListIsCurrent()) return _carried.Count == 0 ? s_none : new List<ZDOID>();
-            int n = Mathf.Clamp(Zdo.GetInt(Keys.CarryCount), 0, 8);
+            int n = Mathf.Clamp(Zdo.GetInt(Keys.CarryCount), 0, Keys.MaxCarry);
             if (n == 0 && _carried.Count == 0) return s_none;
             var ids = new List<ZDOID>(n);
             for (int i = 0; i < n; i++)
@@ -120,13 +120,13 @@ namespace ElderDragons.Gameplay
 
         public bool Carrying => Valid && Zdo.GetInt(Keys.CarryCount) > 0 && ListIsCurrent();
 
-        private bool ListIsCurrent() => Zdo.GetZDOID("ed_carry_self") == Zdo.m_uid;
+        private bool ListIsCurrent() => Zdo.GetZDOID(Keys.CarrySelf) == Zdo.m_uid;
         internal void WriteCarry(List<ZDOID> ids)
         {
-            int n = Mathf.Min(ids.Count, 8);
-            for (int i = 0; i < 8; i++) Zdo.Set(Keys.Carry[i], i < n ? ids[i] : ZDOID.None);
+            int n = Mathf.Min(ids.Count, Keys.MaxCarry);
+            for (int i = 0; i < Keys.MaxCarry; i++) Zdo.Set(Keys.Carry[i], i < n ? ids[i] : ZDOID.None);
             Zdo.Set(Keys.CarryCount, n);
-            Zdo.Set("ed_carry_self", n > 0 ? Zdo.m_uid : ZDOID.None);
+            Zdo.Set(Keys.CarrySelf, n > 0 ? Zdo.m_uid : ZDOID.None);
         }
 
         // Releasing has to write the ZDO, which only the owner may do.
@@ -154,8 +154,7 @@ namespace ElderDragons.Gameplay
                 ElderDragonsPlugin.Log.LogInfo($"{name}: a load is gone from the world.");
                 WriteCarry(list);
             }
-            bool dev = Dev.SelfTest.KeepCarry;
-            if (dev && !KnockedOut) return;
+            if (Dev.SelfTest.KeepCarry && !KnockedOut) return;
             if (KnockedOut || !RiddenByLocal()) ReleaseAll(KnockedOut ? "unconscious" : "no rider");
         }
 
@@ -343,15 +342,15 @@ namespace ElderDragons.Gameplay
                         ItemDrop it = col.GetComponentInParent<ItemDrop>();
                         ZNetView v = it != null ? it.GetComponent<ZNetView>() : null;
                         if (v != null && v.IsValid() && !views.Contains(v)
-                            && v.GetComponent<Carried>() == null && views.Count < 8)
+                            && v.GetComponent<Carried>() == null && views.Count < Keys.MaxCarry)
                             views.Add(v);
                     }
 
                 // Everything but a player is taken over first; a player stays with its own client.
                 if (c.Kind != Hold.Player) foreach (ZNetView v in views) TakeOver(v);
 
-                float limit = UnityEngine.Time.time + 3f;
-                while (c.Kind != Hold.Player && UnityEngine.Time.time < limit
+                float limit = Time.time + 3f;
+                while (c.Kind != Hold.Player && Time.time < limit
                        && views.Any(v => v != null && v.IsValid() && !v.IsOwner())) yield return null;
                 if (!(Valid && NView.IsOwner() && CanGrab)) yield break;
 
@@ -378,7 +377,7 @@ namespace ElderDragons.Gameplay
             // Otherwise the current owner is asked to hand it over.
             if (owner == 0 || (ZNet.instance.IsServer() && ZNet.instance.GetPeer(owner) == null && owner != ZDOMan.GetSessionID()))
             { v.ClaimOwnership(); return; }
-            ZRoutedRpc.instance.InvokeRoutedRPC(owner, "ED_HandOver", zdo.m_uid, ZDOMan.GetSessionID());
+            ZRoutedRpc.instance.InvokeRoutedRPC(owner, Keys.RpcHandOver, zdo.m_uid, ZDOMan.GetSessionID());
         }
 
         // Attaches the listed loads to the claws without writing the list. Every peer runs this.
@@ -423,10 +422,10 @@ namespace ElderDragons.Gameplay
         // Throttled to once a second.
         private void Refuse(ZDOID id)
         {
-            if (UnityEngine.Time.time - _refusedAt < 1f) return;
-            _refusedAt = UnityEngine.Time.time;
+            if (Time.time - _refusedAt < 1f) return;
+            _refusedAt = Time.time;
             if (NView.IsOwner()) ReleaseOne(id);
-            else NView.InvokeRPC("ED_LetGo", id);
+            else NView.InvokeRPC(Keys.RpcLetGo, id);
         }
 
         private void ReleaseAllLocal()
@@ -454,7 +453,7 @@ namespace ElderDragons.Gameplay
         public static Elder Of(Component c) => c != null ? c.GetComponent<Elder>() : null;
 
         // The one the Character is attached to.
-        private static readonly System.Collections.Generic.Dictionary<Character, Elder> s_byCharacter = new System.Collections.Generic.Dictionary<Character, Elder>();
+        private static readonly Dictionary<Character, Elder> s_byCharacter = new Dictionary<Character, Elder>();
         public static Elder For(Character c) => c != null && s_byCharacter.TryGetValue(c, out var found) ? found : null;
 
         private void Awake()
@@ -477,8 +476,8 @@ namespace ElderDragons.Gameplay
         {
             if (NView == null || !NView.IsValid()) return;
             if (NView.IsOwner() && Carrying) WriteCarry(new List<ZDOID>());
-            NView.Register<ZDOID>("ED_LetGo", (sender, id) => ReleaseOne(id));
-            NView.Register("ED_Release", sender => { if (KnockedOut) Release(); });
+            NView.Register<ZDOID>(Keys.RpcLetGo, (sender, id) => ReleaseOne(id));
+            NView.Register(Keys.RpcRelease, sender => { if (KnockedOut) Release(); });
         }
 
         private void OnDestroy()
@@ -518,7 +517,7 @@ namespace ElderDragons.Gameplay
             }
         }
 
-        public static double NeededSeconds => ElderRules.MaturingSeconds(Cfg.MaturingDays.Value, 1800d);
+        public static double NeededSeconds => ElderRules.MaturingSeconds(Cfg.MaturingDays.Value, Cfg.DaySeconds);
 
         public double SinceAwake
         {
@@ -543,9 +542,9 @@ namespace ElderDragons.Gameplay
             UpdateKnockoutLook();
             RiderOffWhenDown();
             UpdateCarryLocal();
-            if (NView.IsOwner() && UnityEngine.Time.time >= _nextSlow)
+            if (NView.IsOwner() && Time.time >= _nextSlow)
             {
-                _nextSlow = UnityEngine.Time.time + 1f;
+                _nextSlow = Time.time + 1f;
                 OwnerSlowUpdate();
             }
         }
@@ -554,7 +553,7 @@ namespace ElderDragons.Gameplay
         private void FixedUpdate()
         {
             if (!Valid) return;
-            TrackClaws(UnityEngine.Time.fixedDeltaTime);
+            TrackClaws(Time.fixedDeltaTime);
             OwnerLandingCheck();
         }
 

@@ -179,7 +179,7 @@ namespace ElderDragons.Gameplay
         // The state is synced via ZDO and the AI only runs on the instance's owner machine.
         [HarmonyPatch(typeof(MonsterAI), nameof(MonsterAI.UpdateAI))]
         [HarmonyPriority(Priority.Last)]
-        [HarmonyAfter("Ygg.BetterRiding")]
+        [HarmonyAfter(ElderDragonsPlugin.BetterRidingGuid)]
         static class StayDownWhileKnockedOut
         {
             static void Postfix(MonsterAI __instance)
@@ -387,10 +387,10 @@ namespace ElderDragons.Gameplay
             // Only a dragon on its way to becoming an Elder shows how far it has matured.
             if (!e.ElderStage) return null;
             var needed = Elder.NeededSeconds;
-            var solved = e.LivedSeconds;
+            var lived = e.LivedSeconds;
             // Flooring keeps 99.9% at 99, so 100 never shows early.
-            var pct = (int)Math.Floor(ElderRules.Maturity(solved, needed) * 100);
-            var days = ElderRules.DaysLeft(solved, needed, 1800);
+            var pct = (int)Math.Floor(ElderRules.Maturity(lived, needed) * 100);
+            var days = ElderRules.DaysLeft(lived, needed, Cfg.DaySeconds);
             // Zero or fewer days shows the "due" line; exactly one day takes the singular text.
             return days <= 0 ? Lang.T("ed_hover_maturing_due")
                 : Lang.T(days == 1 ? "ed_hover_maturing_one" : "ed_hover_maturing", pct, days);

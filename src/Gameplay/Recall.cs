@@ -15,12 +15,12 @@ namespace ElderDragons.Gameplay
         {
             ZRoutedRpc rpc = ZRoutedRpc.instance;
             if (rpc == null) return;
-            rpc.Register<ZPackage>("ED_Recall", RPC_Recall);
-            rpc.Register<ZPackage>("ED_Warp", RPC_Warp);
-            rpc.Register<ZPackage>("ED_Arrived", RPC_Arrived);
-            rpc.Register<string, string>("ED_Message", RPC_Message);
-            rpc.Register<long, string, string>("ED_MessageFor", RPC_MessageFor);
-            rpc.Register<ZDOID, long>("ED_HandOver", RPC_HandOver);
+            rpc.Register<ZPackage>(Keys.RpcRecall, RPC_Recall);
+            rpc.Register<ZPackage>(Keys.RpcWarp, RPC_Warp);
+            rpc.Register<ZPackage>(Keys.RpcArrived, RPC_Arrived);
+            rpc.Register<string, string>(Keys.RpcMessage, RPC_Message);
+            rpc.Register<long, string, string>(Keys.RpcMessageFor, RPC_MessageFor);
+            rpc.Register<ZDOID, long>(Keys.RpcHandOver, RPC_HandOver);
         }
 
         public static void Call(Player p, Transform totem)
@@ -43,7 +43,7 @@ namespace ElderDragons.Gameplay
             spots.AddRange(water); // dry slots first, flooded water surface as overflow
             pkg.Write(18);
             for (int i = 0; i < 18; i++) pkg.Write(spots[i]);
-            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "ED_Recall", pkg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), Keys.RpcRecall, pkg);
         }
 
         static float Ground(Vector3 at, float fallback)
@@ -82,10 +82,10 @@ namespace ElderDragons.Gameplay
             ZPackage arrived = new ZPackage();
             arrived.Write(called.Count);
             foreach (Vector3 at in called) arrived.Write(at);
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "ED_Arrived", arrived);
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, Keys.RpcArrived, arrived);
             string line = slot == 0 && skippedRidden == 0 ? "ed_totem_none"
                 : skippedRidden == 1 ? "ed_totem_called_ridden_one" : skippedRidden > 1 ? "ed_totem_called_ridden" : "ed_totem_called";
-            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "ED_Message", line, slot + "|" + skippedRidden);
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, Keys.RpcMessage, line, slot + "|" + skippedRidden);
             ElderDragonsPlugin.Log.LogInfo($"Totem call by {follow}: {slot} Elder Dragons called, {skippedRidden} ridden.");
         }
 
@@ -136,7 +136,7 @@ namespace ElderDragons.Gameplay
             // bounce sent us here.
             if (owner != 0L && owner != failed && tries < 2 &&
                 (owner == ZDOMan.GetSessionID() || ZNet.instance.GetPeer(owner) != null))
-                ZRoutedRpc.instance.InvokeRoutedRPC(owner, "ED_Warp", WarpPackage(z.m_uid, at, rot, follow, tries));
+                ZRoutedRpc.instance.InvokeRoutedRPC(owner, Keys.RpcWarp, WarpPackage(z.m_uid, at, rot, follow, tries));
             else
             {
                 // Nobody else holds it (or its holder looks dead): we become owner.
@@ -200,7 +200,7 @@ namespace ElderDragons.Gameplay
         static void Bounce(ZDOID id, Vector3 at, Quaternion rot, string follow, int tries)
         {
             if (ZNet.instance.IsServer()) return; // the server decides ownership; a handoff race is not an error
-            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "ED_Warp",
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), Keys.RpcWarp,
                 WarpPackage(id, at, rot, follow, tries));
         }
 
@@ -270,7 +270,7 @@ namespace ElderDragons.Gameplay
         {
             long who = e.OwnerId;
             if (who == 0L || ZRoutedRpc.instance == null) return;
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "ED_MessageFor", who, token, arg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, Keys.RpcMessageFor, who, token, arg);
         }
 
         static void RPC_MessageFor(long sender, long playerId, string token, string arg)
